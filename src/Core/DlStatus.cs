@@ -1,0 +1,3 @@
+namespace MelbeLix.Core;
+
+public enum DlStatus { Queued, Running, Paused, Done, Error }

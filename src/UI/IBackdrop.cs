@@ -1,0 +1,3 @@
+namespace MelbeLix.UI;
+
+public interface IBackdrop { string? BackdropUrl { get; } }
