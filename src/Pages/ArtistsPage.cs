@@ -79,7 +79,7 @@ public sealed class ArtistsPage : PageBase
         int id = J.I(j["id"]);
         var img = Img(J.S(j["image"]), 110, 110, 55, 220, Stretch.UniformToFill);
         img.HorizontalAlignment = HorizontalAlignment.Center;
-        var n = U.T(name, 13, FontWeight.Bold, maxLines: 2, center: true);
+        var n = U.T(name, 13, FontWeight.Bold, maxLines: 2);
         n.TextAlignment = TextAlignment.Center;
         var cnt = U.T(Fa.Digits(J.I(j["count"])) + " اثر", 11.5, color: C.Muted);
         cnt.HorizontalAlignment = HorizontalAlignment.Center;

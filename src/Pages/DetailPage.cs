@@ -84,7 +84,7 @@ namespace MelbeLix.Pages {
             foreach (var (label, ct) in tabs) {
                 // The loop variable is copied so each tab's lambda captures its own target.
                 var target = ct;
-                var tab = U.Btn(label, onTap: () => ScrollTo(target), filled: true);
+                var tab = U.Btn(label, onClick: () => ScrollTo(target));
                 tab.Margin = new Thickness(0, 0, 8, 0);
                 bar.Children.Add(tab);
             }
@@ -231,7 +231,7 @@ namespace MelbeLix.Pages {
 
             var meta = U.Row(12);
             if (f.Imdb.Length > 0 && f.Imdb != "0")
-                meta.Children.Add(U.Glass(U.Row(10, U.Imdb(), U.T(f.Imdb, 22, FontWeight.Black, null, false, 0, true), U.T("/10" + (f.ImdbVotes.Length > 0 ? " · " + Fa.Digits(f.ImdbVotes) + " رأی" : ""), 12, color: C.Muted2)), new Thickness(16, 10), 16));
+                meta.Children.Add(U.Glass(U.Row(10, U.Imdb(""), U.T(f.Imdb, 22, FontWeight.Black, null, false, 0, true), U.T("/10" + (f.ImdbVotes.Length > 0 ? " · " + Fa.Digits(f.ImdbVotes) + " رأی" : ""), 12, color: C.Muted2)), new Thickness(16, 10), 16));
             // _votes and _extraTags are long-lived controls reused across hero rebuilds. They must
             // be detached from the old parent first, because a control cannot have two parents.
             if (_votes.Parent is Border bp) bp.Child = null;
@@ -357,7 +357,7 @@ namespace MelbeLix.Pages {
                 host.Children.Clear();
                 host.Children.Add(U.Bar(U.T("پخش آنلاین", 19, FontWeight.Black), U.IconBtn("x", () => MainWindow.Instance.CloseDialog(), "بستن", 36, 15), 12));
                 // Picking a season rebuilds the whole dialog content through recursion on Rebuild.
-                host.Children.Add(U.Seg(_f.Seasons.Select(s => "فصل " + Fa.Digits(s.Number)).ToArray(), si, k => { si = k; Rebuild(); }, height: 38));
+                host.Children.Add(U.Seg(_f.Seasons.Select(s => "فصل " + Fa.Digits(s.Number)).ToArray(), si, k => { si = k; Rebuild(); }, h: 38));
                 var grid = new WrapPanel();
                 var sn = _f.Seasons[si];
                 foreach (var e in sn.Episodes) {
@@ -420,7 +420,7 @@ namespace MelbeLix.Pages {
                 }, false, true, null, C.Grad(1, 0, 0, 0, ("#1F5B6CFF", 0), ("#525B6CFF", Math.Max(0.01, item.Progress)), ("#0BFFFFFF", Math.Min(1, item.Progress + 0.001))),
                    new SolidColorBrush(Color.Parse("#805B6CFF")));
             }
-            else b = U.Btn(label, ln.HasLink ? "down" : "lock", onTap, accent: accent, filled: true);
+            else b = U.Btn(label, ln.HasLink ? "down" : "lock", onTap, accent: accent);
             b.Width = width; b.Height = 46;
             return b;
         }
@@ -432,7 +432,7 @@ namespace MelbeLix.Pages {
             // The version index is clamped on each render, because a reload may bring fewer
             // versions.
             _version = Math.Clamp(_version, 0, f.Versions.Count - 1);
-            _box.Children.Add(U.Bar(header, f.Versions.Count > 1 ? U.Seg(f.Versions.Select(e => e.Label).ToArray(), _version, k => { _version = k; RenderBox(); }, height: 38) : null, 12));
+            _box.Children.Add(U.Bar(header, f.Versions.Count > 1 ? U.Seg(f.Versions.Select(e => e.Label).ToArray(), _version, k => { _version = k; RenderBox(); }, h: 38) : null, 12));
 
             var v = f.Versions[_version];
             bool first = true;
@@ -476,14 +476,14 @@ namespace MelbeLix.Pages {
             }
             if (v.SubFa.Length > 0 || v.SubEn.Length > 0)
                 _box.Children.Add(U.Row(10, U.T("زیرنویس جداگانه:", 12.5, color: C.Muted),
-                    v.SubFa.Length > 0 ? U.Btn("فارسی", "cc", () => Nav.OpenUrl(v.SubFa), filled: true) : null,
-                    v.SubEn.Length > 0 ? U.Btn("انگلیسی", "cc", () => Nav.OpenUrl(v.SubEn), filled: true) : null));
+                    v.SubFa.Length > 0 ? U.Btn("فارسی", "cc", () => Nav.OpenUrl(v.SubFa)) : null,
+                    v.SubEn.Length > 0 ? U.Btn("انگلیسی", "cc", () => Nav.OpenUrl(v.SubEn)) : null));
         }
 
         private void SeriesBox(FilmDetail f) {
             if (f.Seasons.Count == 0) { _box.Children.Add(U.Empty("down", "لینکی برای این فصل ثبت نشده.")); return; }
             _season = Math.Clamp(_season, 0, f.Seasons.Count - 1);
-            var seg = U.Seg(f.Seasons.Select(s => "فصل " + Fa.Digits(s.Number)).ToArray(), _season, k => { _season = k; RenderBox(); }, height: 38);
+            var seg = U.Seg(f.Seasons.Select(s => "فصل " + Fa.Digits(s.Number)).ToArray(), _season, k => { _season = k; RenderBox(); }, h: 38);
             _box.Children.Add(U.Bar(U.Row(12, U.T("دانلود و تماشا", 20, FontWeight.Black), U.T("دانلود داخل برنامه با " + Fa.Digits(Downloads.Instance.Connections) + " اتصال هم‌زمان", 12.5, color: C.Muted)), seg, 12));
 
             var sn = f.Seasons[_season];
@@ -536,8 +536,8 @@ namespace MelbeLix.Pages {
                     // do.
                     var avail = g.eps.Where(x => x.ln.HasLink).ToList();
                     var all = U.Row(10,
-                        U.Btn("کپی همه لینک‌ها", "copy", () => _ = Copy(string.Join("\n", avail.Select(x => x.ln.Url)), Fa.Digits(avail.Count) + " لینک کپی شد."), filled: true),
-                        Idm.Available ? U.Btn("ارسال به IDM", "link", async () => { if (await Nav.NeedLogin()) { Idm.Send(avail.Select(x=>x.ln.Url)); Nav.Toast("به IDM فرستاده شد."); } }, filled: true) : null,
+                        U.Btn("کپی همه لینک‌ها", "copy", () => _ = Copy(string.Join("\n", avail.Select(x => x.ln.Url)), Fa.Digits(avail.Count) + " لینک کپی شد.")),
+                        Idm.Available ? U.Btn("ارسال به IDM", "link", async () => { if (await Nav.NeedLogin()) { Idm.Send(avail.Select(x=>x.ln.Url)); Nav.Toast("به IDM فرستاده شد."); } }) : null,
                         U.Btn("دانلود همه‌ی فصل (" + Fa.Digits(avail.Count) + " قسمت)", "down", async () => {
                             if (!await Nav.NeedLogin()) return;
                             foreach (var (en, ep) in avail)
@@ -545,7 +545,7 @@ namespace MelbeLix.Pages {
                                     $"فصل {Fa.Digits(sn.Number)} · قسمت {Fa.Digits(en.Number)} · {g.q}", f.Id, f.Poster, f.Cover);
                             Nav.Toast(Fa.Digits(avail.Count) + " قسمت به صف دانلود اضافه شد.");
                             RenderBox();
-                        }, accent: true, filled: true));
+                        }, accent: true));
                     all.HorizontalAlignment = HorizontalAlignment.Right; all.Margin = new Thickness(18, 0, 18, 18);
                     if (avail.Count > 0) panel.Children.Add(all);
                 }

@@ -142,20 +142,20 @@ public sealed class DownloadsPage : PageBase
         var info = U.Col(14,
             U.Bar(U.Col(2,
                 U.T("در حال دانلود", 12, FontWeight.Bold, C.AccentText),
-                U.T(d.Title, 24, FontWeight.Black, line: 1, ellipsis: true),
+                U.T(d.Title, 24, FontWeight.Black, maxLines: 1),
                 U.T(d.Subtitle, 12.5, FontWeight.Normal, C.Muted2)),
                 U.Row(8,
                     U.Btn("توقف", "pause", () => { Downloads.Instance.Pause(d); Draw(); }),
                     U.IconBtn("x", () => Remove(d), "لغو و حذف")), 12),
             U.Bar(U.Row(12,
                 U.T(Fa.Digits((int)(d.Progress * 100)) + "٪", 40, FontWeight.Black),
-                U.T(d.Total > 0 ? Fa.Bytes(d.Received) + " از " + Fa.Bytes(d.Total) : Fa.Bytes(d.Received), 14, FontWeight.Normal, C.Muted2, ellipsis: true)),
+                U.T(d.Total > 0 ? Fa.Bytes(d.Received) + " از " + Fa.Bytes(d.Total) : Fa.Bytes(d.Received), 14, FontWeight.Normal, C.Muted2, maxLines: 1)),
                 d.Remaining > TimeSpan.Zero ? U.T(Fa.Left(d.Remaining), 14, FontWeight.Bold) : null, 12),
             U.Progress(d.Progress, 10));
 
         var dash = new Grid { ColumnDefinitions = new ColumnDefinitions("1.2*,*") };
         var speedBox = U.Box(U.Col(6,
-            U.Bar(U.T("سرعت", 12, FontWeight.Normal, C.Muted), U.T(Speed(d.Speed), 20, FontWeight.Black, ellipsis: true), 12),
+            U.Bar(U.T("سرعت", 12, FontWeight.Normal, C.Muted), U.T(Speed(d.Speed), 20, FontWeight.Black, maxLines: 1), 12),
             chart), new SolidColorBrush(Color.Parse("#40000000"), 1), 16, new Thickness(14, 12), C.Line);
         var partBox = U.Box(U.Col(10,
             U.T(Fa.Digits(list.Count) + " اتصال هم‌زمان", 12, FontWeight.Normal, C.Muted), parts),
@@ -190,7 +190,7 @@ public sealed class DownloadsPage : PageBase
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         grid.Children.Add(U.Img(d.Poster, 46, 68, 9, 92, Stretch.UniformToFill));
         var mid = U.Col(6,
-            U.Bar(U.Row(10, U.T(d.Title, 14.5, FontWeight.Bold, line: 1, ellipsis: true), U.T(d.Subtitle, 12, FontWeight.Normal, C.Muted)),
+            U.Bar(U.Row(10, U.T(d.Title, 14.5, FontWeight.Bold, maxLines: 1), U.T(d.Subtitle, 12, FontWeight.Normal, C.Muted)),
                 new Border { BorderBrush = chipBrush, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(7),
                     Padding = new Thickness(7, 0), Child = U.T(chip, 11.5, FontWeight.Bold, chipBrush) }, 12),
             U.Progress(d.Progress, 5, d.Status == DlStatus.Running ? null : chipBrush),
@@ -226,8 +226,8 @@ public sealed class DownloadsPage : PageBase
         {
             PostId = d.PostId, Title = d.Title, Subtitle = d.Subtitle, Url = d.File, IsLocal = true, Backdrop = d.Backdrop
         }));
-        var col = U.Col(6, playable, U.T(d.Title, 13.5, FontWeight.Bold, line: 1, ellipsis: true),
-            U.Bar(U.T($"{d.Subtitle} · {Fa.Bytes(d.Total)}", 11.5, FontWeight.Normal, C.Muted, line: 1),
+        var col = U.Col(6, playable, U.T(d.Title, 13.5, FontWeight.Bold, maxLines: 1),
+            U.Bar(U.T($"{d.Subtitle} · {Fa.Bytes(d.Total)}", 11.5, FontWeight.Normal, C.Muted, maxLines: 1),
                 U.Row(4, U.IconBtn("folder", () => Nav.OpenUrl(Path.GetDirectoryName(d.File) ?? ""), "باز کردن پوشه", 32, 14),
                     U.IconBtn("trash", () => Remove(d), "حذف فایل", 32, 14)), 12));
         col.Width = 180;

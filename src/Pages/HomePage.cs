@@ -21,7 +21,7 @@ public sealed class HomePage : PageBase, IBackdrop
     DateTime _loadedAt = DateTime.Now;
     bool _refreshing;
 
-    public HomePage() : base(body: false)
+    public HomePage() : base()
     {
         _hero = new Panel { Height = 430 };
         Load(() => Api.Instance.Home(), Render);
@@ -127,7 +127,7 @@ public sealed class HomePage : PageBase, IBackdrop
             seriesHost.Children.Add(Cards.Row(
                 h.UpdatedTitle.Contains("انیمه") ? "سریال‌های به‌روز شده" : h.UpdatedTitle,
                 items.Select(p => Cards.SeriesWide(p, 360)),
-                moreTap: () => MainWindow.Instance.Go(new ArchivePage("سریال‌های به‌روز شده", sf), false, -2)));
+                onMore: () => MainWindow.Instance.Go(new ArchivePage("سریال‌های به‌روز شده", sf), false, -2)));
         }
         // Anime items are removed here; they appear in the anime row instead.
         var upd = h.Updated.Where(p => !p.Anime).ToList();
@@ -138,7 +138,7 @@ public sealed class HomePage : PageBase, IBackdrop
 
         var movies = h.Sections.FirstOrDefault(s => s.Title.Contains("فیلم"));
         if (movies != null)
-            Body.Children.Add(Cards.PosterRow(movies.Title, movies.Items, moreTap:
+            Body.Children.Add(Cards.PosterRow(movies.Title, movies.Items, onMore:
                 () => MainWindow.Instance.Go(new ArchivePage(movies.Title, movies.Filters), false, -2)));
 
         var animeHost = new StackPanel();
@@ -154,7 +154,7 @@ public sealed class HomePage : PageBase, IBackdrop
             animeHost.Children.Clear();
             animeHost.Children.Add(Cards.Row("انیمه‌های به‌روز شده",
                 items.Select(p => Cards.SeriesWide(p, 360)),
-                moreTap: () => MainWindow.Instance.Go(new ArchivePage("انیمه‌های به‌روز شده", af), false, -2)));
+                onMore: () => MainWindow.Instance.Go(new ArchivePage("انیمه‌های به‌روز شده", af), false, -2)));
         }
         if (mergedAnime.Count > 0) PutAnime(mergedAnime);
         _ = Fill(af, mergedAnime, anime: true, PutAnime);
@@ -166,12 +166,12 @@ public sealed class HomePage : PageBase, IBackdrop
         if (feat.Count < 4 && top != null) feat = feat.Concat(top.Items).GroupBy(p => p.Id).Select(g => g.First()).ToList();
         foreach (var sv in feat) sv.IsSeries = true;
         if (feat.Count > 0) Body.Children.Add(Cards.PosterRow(top?.Title ?? "برترین سریال‌ها", feat,
-            moreTap: top == null ? null : () => MainWindow.Instance.Go(new ArchivePage(top.Title, top.Filters), false, -2)));
+            onMore: top == null ? null : () => MainWindow.Instance.Go(new ArchivePage(top.Title, top.Filters), false, -2)));
 
         // Sections already shown in their own rows are skipped by reference, so none appears
         // twice.
         foreach (var s in h.Sections.Where(s => s != movies && s != anime && s != top))
-            Body.Children.Add(Cards.PosterRow(s.Title, s.Items, moreTap:
+            Body.Children.Add(Cards.PosterRow(s.Title, s.Items, onMore:
                 () => MainWindow.Instance.Go(new ArchivePage(s.Title, s.Filters), false, -2)));
     }
 
@@ -247,7 +247,7 @@ public sealed class HomePage : PageBase, IBackdrop
             meta,
             p.Story.Length > 0 ? U.T(p.Story, 14, FontWeight.Normal, C.Text2, true, 2) : null,
             U.Row(10,
-                U.Btn("تماشا و دانلود", "play", () => Nav.Detail(p.Id), primary: true),
+                U.Btn("تماشا و دانلود", "play", () => Nav.Detail(p.Id), accent: true),
                 U.Btn("اطلاعات بیشتر", "info", () => Nav.Detail(p.Id)),
                 U.IconBtn("bookmark", async () => { if (await Nav.NeedLogin()) Nav.Toast(await Api.Instance.ToggleWatchlist(p.Id)); },
                     "لیست تماشا")));
@@ -352,7 +352,7 @@ public sealed class HomePage : PageBase, IBackdrop
     {
         // A transparent number drawn over the coloured copy keeps the digit's layout, and the
         // coloured copy gives the visible outline.
-        var number = new TextBlock { Text = Fa.Digits(rank), FontSize = 150, FontWeight = FontWeight.Black, Foreground = Brushes.Transparent,
+        TextBlock number = new TextBlock { Text = Fa.Digits(rank), FontSize = 150, FontWeight = FontWeight.Black, Foreground = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(-6, 0, 0, -24) },
             stroke = new TextBlock { Text = number.Text, FontSize = 150, FontWeight = FontWeight.Black,
                 Foreground = new SolidColorBrush(Color.Parse("#4D6B98FF")),

@@ -37,7 +37,7 @@ public sealed class BoxOfficePage : PageBase
                 var poster = U.Img(p.Poster, 54, 80, 10, 108);
                 Grid.SetColumn(poster, 1); row.Children.Add(poster);
                 var mid = U.Col(4,
-                    U.T(p.En.Length > 0 ? p.En : J.S(it["title"]), 15, FontWeight.Bold, maxLines: 1, ellipsis: true),
+                    U.T(p.En.Length > 0 ? p.En : J.S(it["title"]), 15, FontWeight.Bold, maxLines: 1),
                     U.T(p.FaTitle, 12.5, color: C.Muted));
                 mid.Margin = new(16, 0);
                 Grid.SetColumn(mid, 2); row.Children.Add(mid);

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using MelbeLix.Core;
-using MelbeLix.Admin;
 using MelbeLix.UI;
 using Control = Avalonia.Controls.Control;
 
@@ -65,8 +64,8 @@ namespace MelbeLix.Pages
             Body.Children.Add(Cards.PageTitle("ویرایش پروفایل"));
             var name = U.Input("نام نمایشی", s.DisplayName);
             var email = U.Input("ایمیل", s.Email);
-            var pass = U.Input("رمز عبور جدید (اختیاری)", "", pass: true);
-            var pass2 = U.Input("تکرار رمز جدید", "", pass: true);
+            var pass = U.Input("رمز عبور جدید (اختیاری)", "", password: true);
+            var pass2 = U.Input("تکرار رمز جدید", "", password: true);
             var err = U.T("", 12.5, FontWeight.Normal, C.Bad, wrap: true);
             var c = U.Col(12, U.T("نام نمایشی", 12.5, FontWeight.Normal, C.Muted2), name,
                 U.T("ایمیل", 12.5, FontWeight.Normal, C.Muted2), email,

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -16,8 +17,8 @@ public sealed class NotificationsPage : PageBase
         // After a bulk action, the unread count is refreshed before the page is rebuilt in place,
         // replacing the current entry.
         Body.Children.Add(Cards.PageTitle("اعلان‌ها",
-            U.Row(10, U.Btn("خواندن همه", "ok", async () => { await Api.Instance.NotifAction("read_all"); await Api.Instance.RefreshUnread(); MainWindow.Instance.Go(new NotificationsPage(), replace: true, tab: -2); }),
-                        U.Btn("پاک کردن همه", "trash", async () => { await Api.Instance.NotifAction("delete_all"); await Api.Instance.RefreshUnread(); MainWindow.Instance.Go(new NotificationsPage(), replace: true, tab: -2); }))));
+            U.Row(10, U.Btn("خواندن همه", "ok", async () => { await Api.Instance.NotifAction("read_all"); await Api.Instance.RefreshUnread(); MainWindow.Instance.Go(new NotificationsPage(), root: true, section: -2); }),
+                        U.Btn("پاک کردن همه", "trash", async () => { await Api.Instance.NotifAction("delete_all"); await Api.Instance.RefreshUnread(); MainWindow.Instance.Go(new NotificationsPage(), root: true, section: -2); }))));
         var list = new StackPanel { Spacing = 10 };
         Body.Children.Add(list);
         Load(async () => await Api.Instance.Notifs(), items =>
@@ -44,7 +45,7 @@ public sealed class NotificationsPage : PageBase
                 g.Children.Add(txt);
 
                 // Deleting one item rebuilds the page but does not refresh the unread count.
-                var del = U.IconBtn("trash", async () => { await Api.Instance.NotifAction("delete", id); MainWindow.Instance.Go(new NotificationsPage(), replace: true, tab: -2); }, "حذف");
+                var del = U.IconBtn("trash", async () => { await Api.Instance.NotifAction("delete", new[] { id }); MainWindow.Instance.Go(new NotificationsPage(), root: true, section: -2); }, "حذف");
                 Grid.SetColumn(del, 2);
                 g.Children.Add(del);
 
@@ -54,7 +55,7 @@ public sealed class NotificationsPage : PageBase
                 {
                     // Marking as read is best effort. A failure is swallowed so the tap still
                     // navigates, and the unread refresh is not awaited.
-                    if (unread) { try { await Api.Instance.NotifAction("read", id); _ = Api.Instance.RefreshUnread(); } catch { } }
+                    if (unread) { try { await Api.Instance.NotifAction("read", new[] { id }); _ = Api.Instance.RefreshUnread(); } catch { } }
                     // The target is guessed from type, title and text together, lowercased, so
                     // either an English or a Persian keyword matches.
                     var kind = (J.S(j["type"]) + " " + J.S(j["title"]) + " " + J.S(j["message"]) + " " + J.S(j["text"])).ToLowerInvariant();
@@ -68,10 +69,10 @@ public sealed class NotificationsPage : PageBase
                         var tid = m.Success ? int.Parse(m.Groups[1].Value) : (J.I(j["ticket_id"])>0 ? J.I(j["ticket_id"]) : postId);
                         // An id with no matching ticket, or a failed ticket fetch, opens the
                         // ticket list instead.
-                        try { var tickets = await Api.Instance.Tickets(); var jt = tickets.FirstOrDefault(x => J.I(x["id"]) == tid); MainWindow.Instance.Go(jt != null ? (Avalonia.Controls.Control)new TicketChatPage(jt) : new TicketsPage(), replace: false, tab: -2); }
-                        catch { MainWindow.Instance.Go(new TicketsPage(), replace: false, tab: -2); }
+                        try { var tickets = await Api.Instance.Tickets(); var jt = tickets.FirstOrDefault(x => J.I(x["id"]) == tid); MainWindow.Instance.Go(jt != null ? (Avalonia.Controls.Control)new TicketChatPage(jt, "") : new TicketsPage(), root: false, section: -2); }
+                        catch { MainWindow.Instance.Go(new TicketsPage(), root: false, section: -2); }
                     }
-                    else if (kind.Contains("درخواست") || kind.Contains("request")) MainWindow.Instance.Go(new RequestsPage(), replace: false, tab: -2);
+                    else if (kind.Contains("درخواست") || kind.Contains("request")) MainWindow.Instance.Go(new RequestsPage(), root: false, section: -2);
                     else if (postId > 0) { Nav.Detail(postId); }
                 }));
             }

@@ -22,7 +22,7 @@ public sealed class PanelPage : PageBase
             Body.Children.Add(U.Empty("user", "برای دیدن پنل کاربری وارد حساب شوید."));
             // Goes to Browse only when NeedLogin reports success; otherwise the guest view stays
             // on screen.
-            var b = U.Btn("ورود به حساب", "user", async () => { if (await Nav.NeedLogin()) MainWindow.Instance.GoSection(Sections.Browse); });
+            var b = U.Btn("ورود به حساب", "user", async () => { if (await Nav.NeedLogin()) MainWindow.Instance.GoSection(0); });
             b.HorizontalAlignment = HorizontalAlignment.Center;
             Body.Children.Add(b);
             return;
@@ -56,7 +56,7 @@ public sealed class PanelPage : PageBase
                         : null
                 )),
                 U.Row(10, wallet ? U.Btn("خرید / تمدید اشتراک", "crown", () => Nav.OpenUrl(AppConfig.SiteUrl + "/panel/plans"), true, true) : null,
-                    U.Btn("خروج", "logout", () => { Session.Instance.Logout(); MainWindow.Instance.GoSection(Sections.Login); }, false, true)), 12),
+                    U.Btn("خروج", "logout", () => { Session.Instance.Logout(); MainWindow.Instance.GoSection(MainWindow.PanelIndex); }, false, true)), 12),
                 new Thickness(22), 22));
         }, head);
 
@@ -77,14 +77,14 @@ public sealed class PanelPage : PageBase
         Item("list", "لیست\u200Cهای من", "#B39CFF", () => MainWindow.Instance.Go(new ListsPage(1), false));
         Item("eye", "دیده\u200Cشده\u200Cها", "#3DDC97", () => MainWindow.Instance.Go(new ListsPage(2), false));
         Item("bell", "اعلانات", "#FF7AA8", () => MainWindow.Instance.Go(new NotificationsPage(), false));
-        Item("down", "دانلودها", "#4FD1E6", () => MainWindow.Instance.GoSection(Sections.Downloads));
+        Item("down", "دانلودها", "#4FD1E6", () => MainWindow.Instance.GoSection(MainWindow.DownloadsIndex));
         Item("ticket", "تیکت\u200Cهای پشتیبانی", "#4FD1E6", () => MainWindow.Instance.Go(new TicketsPage(), false));
         Item("film", "درخواست فیلم و سریال", "#FFBE5A", () => MainWindow.Instance.Go(new RequestsPage(), false));
         Item("chat", "دیدگاه\u200Cهای من", "#C9D3E3", () => MainWindow.Instance.Go(new MyCommentsPage(), false));
         Item("key", "ورود آسان", "#F5C518", () => MainWindow.Instance.Go(new EasyLoginPage(), false));
         Item("edit", "ویرایش پروفایل", "#9AA6BF", () => MainWindow.Instance.Go(new EditProfilePage(), false));
         Item("speed", "تنظیمات پخش آنلاین", "#4FD1E6", () => MainWindow.Instance.Go(new PlayerSettingsPage(), false));
-        Item("gear", "تنظیمات اپ", "#9AA6BF", () => MainWindow.Instance.GoSection(Sections.Settings));
+        Item("gear", "تنظیمات اپ", "#9AA6BF", () => MainWindow.Instance.GoSection(MainWindow.SettingsIndex));
         Body.Children.Add(wp);
 
         // The wallet check runs off the UI thread so the tiles show at once; the wallet tile is

@@ -7,6 +7,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -1329,7 +1330,7 @@ public sealed class PlayerView : UserControl
         var art = Ux.Img(next.Backdrop.Length > 0 ? next.Backdrop : next.Poster, 150, 86, 12, 300, Stretch.UniformToFill);
         var text = Ux.Col(4,
             Ux.T("قسمت بعد", 12, FontWeight.Bold, C.AccentText),
-            Ux.T(next.Subtitle, 14, FontWeight.Bold, wrap: true, max: 2),
+            Ux.T(next.Subtitle, 14, FontWeight.Bold, wrap: true, maxLines: 2),
             Ux.Row(8, Ux.Btn("پخش", "play", () => PlayNext(next), true),
                       Ux.Btn("بستن", "x", () => { _nextDismissed = true; _nextCard.IsVisible = false; })));
         text.Width = 190; text.VerticalAlignment = VerticalAlignment.Center;

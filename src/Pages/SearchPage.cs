@@ -49,7 +49,7 @@ public sealed class SearchPage : PageBase
         // نوار جستجوی عمومی — دکمهٔ «جستجوی پیشرفته» کنارش
         var row = new Grid { ColumnDefinitions = new("*,Auto,Auto") };
         row.Children.Add(_box);
-        var go = U.Btn("جستجو", "search", Run, primary: true);
+        var go = U.Btn("جستجو", "search", Run, accent: true);
         go.Margin = new Thickness(10, 0, 0, 0);
         Grid.SetColumn(go, 1);
         row.Children.Add(go);
@@ -194,7 +194,7 @@ public sealed class SearchPage : PageBase
 
         // Rebuilds the page with a fresh Filters while keeping the typed text, the chosen type and
         // an open panel.
-        var actions = U.Row(10, U.Btn("پاک کردن همه", "x", () => MainWindow.Instance.Go(new SearchPage(_box.Text ?? "", null, _type, true), true, 1), soft: true), U.Btn("نمایش نتایج", "search", Run, primary: true));
+        var actions = U.Row(10, U.Btn("پاک کردن همه", "x", () => MainWindow.Instance.Go(new SearchPage(_box.Text ?? "", null, _type, true), true, 1)), U.Btn("نمایش نتایج", "search", Run, accent: true));
         var bottom = new Grid { ColumnDefinitions = new("*,Auto") };
         bottom.Children.Add(sw);
         Grid.SetColumn(actions, 1);

@@ -68,7 +68,7 @@ public sealed class Top250Page : PageBase
                     var meta = U.Row(8);
                     if (p.Year.Length > 0) meta.Children.Add(U.Tag(Fa.Digits(p.Year)));
                     foreach (var g in p.Genres.Take(3)) meta.Children.Add(U.T(g, 12, color: C.Muted));
-                    var mid = U.Col(5, U.T(p.En, 16, FontWeight.Bold, maxLines: 1, ellipsis: true),
+                    var mid = U.Col(5, U.T(p.En, 16, FontWeight.Bold, maxLines: 1),
                         p.FaTitle.Length > 0 ? U.T(p.FaTitle, 12.5, color: C.Muted2, maxLines: 1) : null, meta);
                     mid.Margin = new(16, 0); mid.VerticalAlignment = VerticalAlignment.Center;
                     Grid.SetColumn(mid, 2); row.Children.Add(mid);
@@ -79,7 +79,7 @@ public sealed class Top250Page : PageBase
                         // A rating of 8.5 fills 85% of the bar.
                         var bar = U.Progress(v / 10d, 5, C.Grad(0, 0, 1, 0, ("#F5C518", 0), ("#FFDD66", 1)));
                         bar.Width = 120;
-                        var right = U.Col(6, U.Row(6, U.T("IMDb", 11, FontWeight.Black, C.Gold, ellipsis: true),
+                        var right = U.Col(6, U.Row(6, U.T("IMDb", 11, FontWeight.Black, C.Gold, maxLines: 1),
                             U.T(Fa.Digits(p.Imdb), 18, FontWeight.Black)), bar);
                         right.VerticalAlignment = VerticalAlignment.Center;
                         Grid.SetColumn(right, 3); row.Children.Add(right);
@@ -97,14 +97,14 @@ public sealed class Top250Page : PageBase
             () => Api.Instance.Top250(series, 1),
             async first =>
             {
-                Render(first.Items);
+                Render(first.items);
                 // Pages 2 onward are fetched one at a time, capped at page 13 or at the reported
                 // Total, whichever is smaller.
-                for (int p = 2; p <= Math.Min(13, first.Total); p++)
+                for (int p = 2; p <= Math.Min(13, first.pages); p++)
                 {
                     // An empty page or any failed request ends the paging quietly, and the pages
                     // already rendered stay on screen.
-                    try { var x = await Api.Instance.Top250(series, p); if (x.Items.Count == 0) break; Render(x.Items); }
+                    try { var x = await Api.Instance.Top250(series, p); if (x.items.Count == 0) break; Render(x.items); }
                     catch { break; }
                 }
             }, list);
@@ -128,7 +128,7 @@ public sealed class Top250Page : PageBase
         var c = U.Col(8,
             U.Row(10, U.T('#' + Fa.Digits(rank), 34, FontWeight.Black, RankBrush(rank)),
                 p.Imdb.Length > 0 ? new Border { Padding = new(10, 4), CornerRadius = new(10), Background = new SolidColorBrush(Color.Parse("#CC000000")), Child = U.Imdb(p.Imdb) } : null),
-            U.T(p.En, 20, FontWeight.Black, C.White, maxLines: 1, ellipsis: true),
+            U.T(p.En, 20, FontWeight.Black, C.White, maxLines: 1),
             p.FaTitle.Length > 0 ? U.T(p.FaTitle + (p.Year.Length > 0 ? " · " + Fa.Digits(p.Year) : ""), 12.5, color: new SolidColorBrush(Color.Parse("#B3FFFFFF")), maxLines: 1) : null);
         c.VerticalAlignment = VerticalAlignment.Bottom; c.Margin = new(18, 0, 18, 16);
         var card = new Border

@@ -251,7 +251,7 @@ public static class Cards
         // The right-hand limit is extent - viewport; each step scrolls 80% of the visible width so
         // that part of the previous view stays on screen.
         nav.Children.Add(U.IconBtn("chev", () => { sv.Offset = new(Math.Min(sv.Extent.Width - sv.Viewport.Width, sv.Offset.X + sv.Viewport.Width * 0.8), 0); }, "بعدی", 36, 15));
-        if (onMore != null) nav.Children.Add(U.Btn("مشاهده همه", "chev", onMore, iconRight: true));
+        if (onMore != null) nav.Children.Add(U.Btn("مشاهده همه", "chev", onMore));
 
         return U.Col(0, U.H2(title, sub, nav), sv);
     }

@@ -139,9 +139,8 @@ public sealed class MainWindow : Window
         if (int.TryParse(Arg("--section"), out var s)) GoSection(s);
         if (int.TryParse(Arg("--detail"), out var id)) Go(new Pages.DetailPage(id));
         var st = Arg("--selftest");
-        // Self-test mode quits the app when it finishes. Setting Quitting before Close makes the
-        // close a real exit. The early return skips the other hooks.
-        if (st != null) { _ = Task.Run(async () => { await SelfTest.Run(st); Dispatcher.UIThread.Post(() => { Core.Background.Quitting = true; Close(); }); }); return; }
+        // Self-test mode quits the app when it finishes. The early return skips the other hooks.
+        if (st != null) { _ = Task.Run(async () => { await SelfTest.Run(st); Dispatcher.UIThread.Post(Core.Background.Quit); }); return; }
         if (a.Contains("--stress")) // minimize/restore/click storm
             DispatcherTimer.RunOnce(() =>
             {
@@ -167,7 +166,7 @@ public sealed class MainWindow : Window
                 catch (Exception e) { Log.Write("shot: " + e); }
                 // Screenshot mode always exits after it tries the capture, whether or not saving
                 // succeeded.
-                Core.Background.Quitting = true; Close();
+                Core.Background.Quit();
             }, TimeSpan.FromSeconds(int.TryParse(Arg("--wait"), out var w) ? w : 14));
     }
 

@@ -107,7 +107,7 @@ public static class U
             // a fill and no stroke, otherwise a stroke and no fill.
             bool solid = d.StartsWith('!');
             var geo = Geometry.Parse(solid ? d[1..] : d);
-            canvas.Children.Add(new Path { Data = geo, Stroke = solid ? null : (color ?? C.Text), Fill = solid ? (color ?? C.Text) : null, StrokeThickness = stroke, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round });
+            canvas.Children.Add(new Avalonia.Controls.Shapes.Path { Data = geo, Stroke = solid ? null : (color ?? C.Text), Fill = solid ? (color ?? C.Text) : null, StrokeThickness = stroke, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round });
         }
         return new Viewbox { Width = size, Height = size, Child = canvas, VerticalAlignment = VerticalAlignment.Center };
     }
