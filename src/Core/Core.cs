@@ -475,7 +475,7 @@ public static class PlayerPrefs
             ["sub_bg"] = s.GetInt("sub_bg2", 1),
             ["speed"] = s.Get("pref_speed", "1"),
             ["autoplay_next"] = s.GetBool("autoplay_next", true),
-            ["resume_ask"] = s.GetBool("resume_ask", false),
+            ["resume_ask"] = s.GetBool("resume", true),
         };
     }
 

@@ -25,6 +25,7 @@ public sealed class Downloads
     readonly string _path = Path.Combine(AppConfig.DataDir, "downloads.json");
     readonly Timer _timer;
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+    static readonly JsonSerializerOptions Json = new() { IgnoreReadOnlyProperties = true };
     double _lastTick;
     int _posted, _ticks;
 
@@ -38,6 +39,7 @@ public sealed class Downloads
     public int Connections => Math.Clamp(Store.Instance.GetInt("dl_connections", 8), 1, 32);
     public int Parallel => Math.Clamp(Store.Instance.GetInt("dl_parallel", 2), 1, 8);
 
+    /// <summary>Where new files go; each read creates the folder if it is missing.</summary>
     public string Folder
     {
         get
@@ -47,23 +49,16 @@ public sealed class Downloads
             try { Directory.CreateDirectory(f); } catch (Exception e) { Log.Write("dl folder: " + e.Message); }
             return f;
         }
-        set { Store.Instance.Set("dl_folder", value); Raise(); }
+        set => Store.Instance.Set("dl_folder", value);
     }
 
     Downloads()
     {
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MelbeLix/" + AppConfig.Version);
-        try
-        {
-            var list = File.Exists(_path) ? JsonSerializer.Deserialize<List<DlItem>>(File.ReadAllText(_path)) : null;
-            // Nothing runs yet after a restart: a running item waits for the user, a queued one starts again.
-            foreach (var d in list ?? new())
-            {
-                if (d.Status == DlStatus.Running) d.Status = DlStatus.Paused;
-                _items.Add(d);
-            }
-        }
+        try { if (File.Exists(_path)) _items.AddRange(JsonSerializer.Deserialize<List<DlItem>>(File.ReadAllText(_path)) ?? new()); }
         catch (Exception e) { Log.Write("dl load: " + e.Message); }
+        // After a restart a running item waits for the user; a queued one starts again.
+        foreach (var d in _items) if (d.Status == DlStatus.Running) d.Status = DlStatus.Paused;
         _timer = new Timer(_ => Tick(), null, 1000, 1000);
         Pump();
     }
@@ -75,13 +70,12 @@ public sealed class Downloads
         lock (_lock)
         {
             d = _items.FirstOrDefault(i => i.Url == url);
+            if (d != null && d.Status != DlStatus.Error) return d;
             if (d == null)
             {
-                d = new DlItem { Url = url, Title = title, Subtitle = subtitle, PostId = postId, Poster = poster ?? "", Backdrop = backdrop ?? "" };
+                _items.Add(d = new DlItem { Url = url, Title = title, Subtitle = subtitle, PostId = postId, Poster = poster ?? "", Backdrop = backdrop ?? "" });
                 d.File = Unique(Path.Combine(Folder, FileName(url, d.Id)));
-                _items.Add(d);
             }
-            else if (d.Status != DlStatus.Error) return d;
             d.Status = DlStatus.Queued; d.Error = "";
         }
         Changes();
@@ -90,14 +84,10 @@ public sealed class Downloads
 
     public DlItem? ByUrl(string url) { lock (_lock) return _items.FirstOrDefault(i => i.Url == url); }
 
+    /// <summary>Stops a running or queued item; its parts keep what they have.</summary>
     public void Pause(DlItem d)
     {
-        lock (_lock)
-        {
-            if (d.Status is not (DlStatus.Running or DlStatus.Queued)) return;
-            d.Status = DlStatus.Paused; d.Speed = 0;
-            d.Cts?.Cancel();
-        }
+        lock (_lock) { if (d.Status is not (DlStatus.Running or DlStatus.Queued)) return; d.Status = DlStatus.Paused; d.Speed = 0; d.Cts?.Cancel(); }
         Changes();
     }
 
@@ -106,23 +96,15 @@ public sealed class Downloads
     /// <summary>Queues a paused or failed item again; it continues from its parts' Done.</summary>
     public void Resume(DlItem d)
     {
-        lock (_lock)
-        {
-            if (d.Status is not (DlStatus.Paused or DlStatus.Error) || !_items.Contains(d)) return;
-            d.Status = DlStatus.Queued; d.Error = "";
-        }
+        lock (_lock) { if (d.Status is not (DlStatus.Paused or DlStatus.Error) || !_items.Contains(d)) return; d.Status = DlStatus.Queued; d.Error = ""; }
         Changes();
     }
 
+    /// <summary>Cancels and drops an item; with deleteFile its temp file and finished file go too.</summary>
     public void Remove(DlItem d, bool deleteFile)
     {
         Task? t;
-        lock (_lock)
-        {
-            if (!_items.Remove(d)) return;
-            d.Cts?.Cancel();
-            _tasks.TryGetValue(d, out t);
-        }
+        lock (_lock) { if (!_items.Remove(d)) return; d.Cts?.Cancel(); _tasks.TryGetValue(d, out t); }
         // A running item is deleted once its workers have let go of the temp file.
         if (deleteFile) (t ?? Task.CompletedTask).ContinueWith(_ => { Delete(d.File + ".part"); if (d.Status == DlStatus.Done) Delete(d.File); });
         Changes();
@@ -141,11 +123,10 @@ public sealed class Downloads
 
     void Save()
     {
+        // Written beside and then moved over, so a crash mid-write never loses the list.
         lock (_lock)
-        {
-            try { File.WriteAllText(_path, JsonSerializer.Serialize(_items)); }
+            try { File.WriteAllText(_path + ".tmp", JsonSerializer.Serialize(_items, Json)); File.Move(_path + ".tmp", _path, true); }
             catch (Exception e) { Log.Write("dl save: " + e.Message); }
-        }
     }
 
     /// <summary>Starts queued items, in order, until Parallel are running.</summary>
@@ -170,14 +151,13 @@ public sealed class Downloads
     /// <summary>Samples speed once a second, raises Changed while running and saves progress now and then.</summary>
     void Tick()
     {
-        double now = _clock.Elapsed.TotalSeconds, dt = Math.Max(0.1, now - _lastTick);
-        _lastTick = now;
+        Pump(); // picks up a raised Parallel setting
+        double now = _clock.Elapsed.TotalSeconds, dt = Math.Max(0.1, now - _lastTick); _lastTick = now;
         var run = Items.Where(d => d.Status == DlStatus.Running).ToList();
         foreach (var d in run)
         {
             long r = d.Received;
-            d.Speed = Math.Max(0, r - d.LastBytes) / dt;
-            d.LastBytes = r;
+            d.Speed = Math.Max(0, r - d.LastBytes) / dt; d.LastBytes = r;
             // The history is filled once and then shifted in place, so its Count never changes
             // while the page copies it.
             var h = d.SpeedHistory;
@@ -235,6 +215,15 @@ public sealed class Downloads
         }
     }
 
+    /// <summary>Sends with response headers only; no answer within Stall is a timeout, not a pause.</summary>
+    async Task<HttpResponseMessage> Send(HttpRequestMessage req, CancellationToken ct)
+    {
+        using var to = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        to.CancelAfter(Stall);
+        try { return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, to.Token); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no answer in {Stall.TotalSeconds} s"); }
+    }
+
     static bool Transient(Exception e) =>
         e is IOException or TimeoutException || e is HttpRequestException h && (h.StatusCode == null || (int)h.StatusCode >= 500);
 
@@ -242,15 +231,9 @@ public sealed class Downloads
     async Task Plan(DlItem d, string tmp, CancellationToken ct)
     {
         long total = -1; bool ranges = false;
-        using (var req = new HttpRequestMessage(HttpMethod.Get, d.Url))
-        using (var to = CancellationTokenSource.CreateLinkedTokenSource(ct))
+        using (var req = new HttpRequestMessage(HttpMethod.Get, d.Url) { Headers = { Range = new RangeHeaderValue(0, 0) } })
+        using (var res = await Send(req, ct))
         {
-            to.CancelAfter(Stall);
-            req.Headers.Range = new RangeHeaderValue(0, 0);
-            HttpResponseMessage res;
-            try { res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, to.Token); }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no answer in {Stall.TotalSeconds} s"); }
-            using var _ = res;
             if (res.StatusCode == HttpStatusCode.PartialContent && res.Content.Headers.ContentRange?.Length is long len) { total = len; ranges = true; }
             else if (res.StatusCode != HttpStatusCode.RequestedRangeNotSatisfiable) { res.EnsureSuccessStatusCode(); total = res.Content.Headers.ContentLength ?? -1; }
         }
@@ -274,37 +257,34 @@ public sealed class Downloads
     {
         bool open = p.End < p.Start;
         long len = p.End - p.Start + 1;
-        if (!open && p.Done >= len) return;
+        if (open ? d.Total > 0 && p.Done >= d.Total : p.Done >= len) return;
+        using var req = new HttpRequestMessage(HttpMethod.Get, d.Url);
+        if (!open) req.Headers.Range = new RangeHeaderValue(p.Start + p.Done, p.End);
+        else if (p.Done > 0) req.Headers.Range = new RangeHeaderValue(p.Done, null);
+        using var res = await Send(req, ct);
+        res.EnsureSuccessStatusCode();
+        if (res.StatusCode != HttpStatusCode.PartialContent)
+        {
+            if (!open) throw new HttpRequestException("server ignored the byte range");
+            p.Done = 0; // range ignored: start over
+        }
+        await using var fs = new FileStream(tmp, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, 1, true);
+        await using var src = await res.Content.ReadAsStreamAsync(ct);
+        fs.Position = p.Start + p.Done;
+        var buf = new byte[1 << 16];
         // The stall timer restarts before each read, so only a silent connection times out.
         using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        stall.CancelAfter(Stall);
-        try
+        while (open || p.Done < len)
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, d.Url);
-            if (!open) req.Headers.Range = new RangeHeaderValue(p.Start + p.Done, p.End);
-            else if (p.Done > 0) req.Headers.Range = new RangeHeaderValue(p.Done, null);
-            using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stall.Token);
-            res.EnsureSuccessStatusCode();
-            if (res.StatusCode != HttpStatusCode.PartialContent)
-            {
-                if (!open) throw new HttpRequestException("server ignored the byte range");
-                p.Done = 0; // range ignored: start over
-            }
-            await using var fs = new FileStream(tmp, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, 1, true);
-            await using var src = await res.Content.ReadAsStreamAsync(stall.Token);
-            fs.Position = p.Start + p.Done;
-            var buf = new byte[1 << 16];
-            while (open || p.Done < len)
-            {
-                stall.CancelAfter(Stall);
-                int n = await src.ReadAsync(buf, stall.Token);
-                if (n == 0) break;
-                if (!open) n = (int)Math.Min(n, len - p.Done);
-                await fs.WriteAsync(buf.AsMemory(0, n), ct);
-                p.Done += n;
-            }
+            stall.CancelAfter(Stall);
+            int n;
+            try { n = await src.ReadAsync(buf, stall.Token); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no data for {Stall.TotalSeconds} s"); }
+            if (n == 0) break;
+            if (!open) n = (int)Math.Min(n, len - p.Done);
+            await fs.WriteAsync(buf.AsMemory(0, n), ct);
+            p.Done += n;
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no data for {Stall.TotalSeconds} s"); }
         // An open part of known size must still reach it, or the file would be cut short.
         if (open ? d.Total > 0 && p.Done < d.Total : p.Done < len) throw new IOException("connection closed before the download ended");
     }

@@ -162,10 +162,11 @@ namespace MelbeLix.Pages
                     catch (Exception e) { err.Text = e.Message; }
                 }, true),
                 U.Btn("خروج از حساب", "logout", () => { MainWindow.Instance.CloseDialog(); }, false, true)));
-            // The lock is set before the dialog is shown and cleared only after it returns, so the
-            // dialog cannot be dismissed the usual way while it is open.
+            // The lock is set once the dialog is shown (showing resets it) and cleared only after it
+            // returns, so the dialog cannot be dismissed the usual way while it is open.
+            var shown = MainWindow.Instance.ShowDialog(w, 480);
             MainWindow.Instance.DialogLocked = true; // بدون تکمیل اطلاعات بسته نشود
-            await MainWindow.Instance.ShowDialog(w, 480);
+            await shown;
             MainWindow.Instance.DialogLocked = false;
             // The logout button only closes the dialog. The logout itself happens here, whenever
             // the dialog closes without a successful save while the account is still incomplete.

@@ -214,12 +214,11 @@ public sealed class CommentsView : StackPanel
         if (c.Spoiler)
         {
             text.IsVisible = false;
-            var reveal = U.Btn("این نظر اسپویلر دارد — نمایش", "eye", () => { }, false, true, null, new SolidColorBrush(Color.Parse("#26FF6B7A")));
+            Avalonia.Controls.Border? reveal = null;
+            // Revealing swaps which of the two stacked children is visible.
+            reveal = U.Btn("این نظر اسپویلر دارد — نمایش", "eye", () => { reveal!.IsVisible = false; text.IsVisible = true; }, false, true, null, new SolidColorBrush(Color.Parse("#26FF6B7A")));
             var host = new Panel();
             host.Children.Add(text); host.Children.Add(reveal);
-            // The button's own action is empty. Revealing happens here on pointer release,
-            // swapping which of the two stacked children is visible.
-            reveal.PointerReleased += (_, _) => { reveal.IsVisible = false; text.IsVisible = true; };
             body = host;
         }
         var replyHost = new Avalonia.Controls.StackPanel();

@@ -444,7 +444,7 @@ public sealed class PlayerView : UserControl
         });
         mp.Playing += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            if (!ReferenceEquals(mp, _mp)) return;
+            if (_stopped || !ReferenceEquals(mp, _mp)) return;
             _paused = false;
             _status.Text = "";
             RenderPlayIcon();
@@ -467,7 +467,7 @@ public sealed class PlayerView : UserControl
         });
         mp.EndReached += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            if (ReferenceEquals(mp, _mp)) OnEnd();
+            if (!_stopped && ReferenceEquals(mp, _mp)) OnEnd();
         });
         // embedded (internal) subtitles become available — switch to them if chosen
         mp.ESAdded += (_, e) =>
@@ -621,9 +621,9 @@ public sealed class PlayerView : UserControl
         var en = SubTrack.Load(req.SubEn);
         var faTrack = await fa;
         var enTrack = await en;
-        // The result is discarded if the user switched to another item while the downloads were in
-        // flight.
-        if (!ReferenceEquals(req, _req)) return;
+        // The result is discarded if the user switched to another item or closed the player while
+        // the downloads were in flight.
+        if (_stopped || !ReferenceEquals(req, _req)) return;
         _subFa = faTrack;
         _subEn = enTrack;
         int mode = Store.Instance.GetInt("sub_mode", 1);
