@@ -10,15 +10,10 @@ public sealed class Downloads
 {
     public static readonly Downloads Instance = new();
     const int History = 60, MinPart = 1 << 20;
-    static readonly TimeSpan Stall = TimeSpan.FromSeconds(60);
 
     // Api.Http has a 30 s overall timeout, too short for a film, so downloads get their own
     // client. No decompression: byte ranges must count the bytes on the wire.
-    readonly HttpClient _http = new(new SocketsHttpHandler
-    {
-        ConnectTimeout = TimeSpan.FromSeconds(30),
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-    }) { Timeout = Timeout.InfiniteTimeSpan };
+    readonly HttpClient _http = new() { Timeout = Timeout.InfiniteTimeSpan };
     readonly object _lock = new();
     readonly List<DlItem> _items = new();
     readonly Dictionary<DlItem, Task> _tasks = new();
@@ -123,9 +118,8 @@ public sealed class Downloads
 
     void Save()
     {
-        // Written beside and then moved over, so a crash mid-write never loses the list.
         lock (_lock)
-            try { File.WriteAllText(_path + ".tmp", JsonSerializer.Serialize(_items, Json)); File.Move(_path + ".tmp", _path, true); }
+            try { File.WriteAllText(_path, JsonSerializer.Serialize(_items, Json)); }
             catch (Exception e) { Log.Write("dl save: " + e.Message); }
     }
 
@@ -182,11 +176,8 @@ public sealed class Downloads
             using var fail = CancellationTokenSource.CreateLinkedTokenSource(ct);
             await Task.WhenAll(d.Parts.Select(p => Task.Run(async () =>
             {
-                // A dropped connection or a 5xx is tried again twice, from where the part stopped.
-                for (int t = 1; ; t++)
-                    try { await Fetch(d, p, tmp, fail.Token); return; }
-                    catch (Exception e) when (!fail.IsCancellationRequested && t < 3 && Transient(e)) { Log.Write($"download part retry {t}: {e.Message}"); }
-                    catch (Exception e) when (!ct.IsCancellationRequested) { Interlocked.CompareExchange(ref err, e, null); fail.Cancel(); return; }
+                try { await Fetch(d, p, tmp, fail.Token); }
+                catch (Exception e) when (!ct.IsCancellationRequested) { Interlocked.CompareExchange(ref err, e, null); fail.Cancel(); }
             })));
             ct.ThrowIfCancellationRequested();
             if (err != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(err);
@@ -215,17 +206,8 @@ public sealed class Downloads
         }
     }
 
-    /// <summary>Sends with response headers only; no answer within Stall is a timeout, not a pause.</summary>
-    async Task<HttpResponseMessage> Send(HttpRequestMessage req, CancellationToken ct)
-    {
-        using var to = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        to.CancelAfter(Stall);
-        try { return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, to.Token); }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no answer in {Stall.TotalSeconds} s"); }
-    }
-
-    static bool Transient(Exception e) =>
-        e is IOException or TimeoutException || e is HttpRequestException h && (h.StatusCode == null || (int)h.StatusCode >= 500);
+    Task<HttpResponseMessage> Send(HttpRequestMessage req, CancellationToken ct) =>
+        _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
 
     /// <summary>Asks the server for the size and range support, then splits the file into parts and preallocates the temp file.</summary>
     async Task Plan(DlItem d, string tmp, CancellationToken ct)
@@ -272,14 +254,9 @@ public sealed class Downloads
         await using var src = await res.Content.ReadAsStreamAsync(ct);
         fs.Position = p.Start + p.Done;
         var buf = new byte[1 << 16];
-        // The stall timer restarts before each read, so only a silent connection times out.
-        using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
         while (open || p.Done < len)
         {
-            stall.CancelAfter(Stall);
-            int n;
-            try { n = await src.ReadAsync(buf, stall.Token); }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw new TimeoutException($"no data for {Stall.TotalSeconds} s"); }
+            int n = await src.ReadAsync(buf, ct);
             if (n == 0) break;
             if (!open) n = (int)Math.Min(n, len - p.Done);
             await fs.WriteAsync(buf.AsMemory(0, n), ct);

@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
 using MelbeLix.Core;
 using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(MelbeLix.Tests.Setup))]
 
 // The program keeps one session and one prefs store per process, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +18,10 @@ namespace MelbeLix.Tests;
 static class Setup
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "melbelix-tests-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>The program's own App (Fluent theme, dark) on Avalonia's headless platform.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     [ModuleInitializer]
     internal static void Init()
