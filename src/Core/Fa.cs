@@ -29,18 +29,20 @@ public static class Fa
         return b.ToString();
     }
 
-    static bool Persian(string w) => w.Any(c => c is >= '\u0600' and <= '\u06FF' or >= '\uFB50' and <= '\uFEFF' or '\u200C');
+    static bool PersianLetter(char c) => char.IsLetter(c) && c is >= '\u0600' and <= '\u06FF' or >= '\uFB50' and <= '\uFEFF';
 
     /// <summary>
-    /// A site name holds the Latin and the Persian title together; each word goes to the side of
-    /// its script. For example "Inception 2010 تلقین" gives ("Inception 2010", "تلقین").
+    /// A site name holds the Latin and the Persian title together; it is cut where the second
+    /// script starts. For example "Inside Out 2 درون و بیرون 2" gives ("Inside Out 2", "درون و بیرون 2").
     /// </summary>
     public static (string En, string Fa) SplitTitle(string? name)
     {
-        var words = (name ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        const string sep = " -–—|:·";
-        return (string.Join(' ', words.Where(w => !Persian(w))).Trim(sep.ToCharArray()),
-                string.Join(' ', words.Where(Persian)).Trim(sep.ToCharArray()));
+        var s = name ?? "";
+        int fa = s.ToList().FindIndex(PersianLetter), en = s.ToList().FindIndex(char.IsAsciiLetter);
+        var sep = " -–—|:·".ToCharArray();
+        if (fa < 0) return (s.Trim(sep), "");
+        if (en < 0) return ("", s.Trim(sep));
+        return en < fa ? (s[..fa].Trim(sep), s[fa..].Trim(sep)) : (s[en..].Trim(sep), s[..en].Trim(sep));
     }
 
     /// <summary>

@@ -11,12 +11,12 @@ public class ModelTests
     public void Card_reads_loose_types_and_finds_series_numbers_in_Persian_text()
     {
         var p = PostCard.From(JsonNode.Parse("""
-            {"id":"42","name":"Breaking Bad بریکینگ بد","doble":1,"def":"1","top250":"7",
+            {"id":"42","name":"Inside Out 2 درون و بیرون 2","doble":1,"def":"1","top250":"7",
              "update_info":"فصل ۳ قسمت ۱۲","released":"20 Jan 2008"}
             """));
         Assert.Equal(42, p.Id);
-        Assert.Equal("Breaking Bad", p.En);
-        Assert.Equal("بریکینگ بد", p.FaTitle);
+        Assert.Equal("Inside Out 2", p.En);
+        Assert.Equal("درون و بیرون 2", p.FaTitle);
         Assert.True(p.HasDub && p.HasSub);
         Assert.Equal(7, p.Top250);
         Assert.True(p.IsSeries);
