@@ -185,7 +185,7 @@ public class AccountTests : IDisposable
         Assert.Equal(44, Store.Instance.GetInt("sub_size"));
     }
 
-    static string SiteLog
+    internal static string SiteLog
     {
         get
         {

@@ -41,6 +41,8 @@ static class Ui
     public static void Click(Window w, string text)
     {
         var t = Texts(w).First(x => x.Text == text);
+        t.BringIntoView();
+        w.UpdateLayout();
         var p = t.TranslatePoint(new Point(t.Bounds.Width / 2, t.Bounds.Height / 2), w)!.Value;
         w.MouseMove(p);
         w.MouseDown(p, MouseButton.Left);
