@@ -1,6 +1,7 @@
 // Stand-in for the film site (stubs/site), NOT the real site: the media host on plain http (no token).
-// Every image URL gets a small grey PNG, every stream/download URL the same short AVI clip that is
-// made here at start (raw I420 video with a moving bar, two PCM tone tracks), and subtitle URLs get
+// Every image URL gets a small grey PNG, every stream/trailer URL the same short AVI clip that is
+// made here at start (raw I420 video with a moving bar, two PCM tone tracks), every download URL a
+// Matroska copy of that clip with the title's subtitles embedded (Mkv.cs), and subtitle URLs get
 // SRT (or a ZIP holding one) written from the seed. All answers support Range requests.
 using System.IO.Compression;
 using System.Text;
@@ -13,9 +14,12 @@ public sealed class Media
     const int W = 320, H = 180, Fps = 10, Secs = 24, Rate = 16000;
     readonly Seed _sd;
     readonly byte[] _clip;
+    readonly byte[][] _frames, _pcm;
     readonly Dictionary<string, byte[]> _cache = new();
+    readonly Dictionary<string, ReadOnlyMemory<byte>> _mkv = new();   // a few recent download files (~22 MB each)
+    static readonly Matroska.Track[] Audio = { new("per", "Persian", true), new("eng", "English", false) };
 
-    public Media(Seed sd) { _sd = sd; _clip = Avi(); }
+    public Media(Seed sd) { _sd = sd; (_frames, _pcm) = Clip(); _clip = Avi(_frames, _pcm); }
 
     public void Map(WebApplication app)
     {
@@ -26,6 +30,8 @@ public sealed class Media
             var file = parts[^1];
             if (parts[0] is "stream" or "dl" or "trailer" && file.EndsWith(".avi"))
                 return Results.Bytes(_clip, "video/x-msvideo", enableRangeProcessing: true);
+            if (parts[0] == "dl" && parts.Length == 4 && file.EndsWith(".mkv") && int.TryParse(parts[1], out var did) && _sd.Get(did) is { } dt)
+                return Results.Bytes(Mkv(dt, parts[2]), "video/x-matroska", enableRangeProcessing: true);
             if (parts[0] == "img" && file.EndsWith(".png"))
                 return Results.Bytes(Cached("img/" + parts[1] + "/" + file, () => Png(parts[1], file)), "image/png", enableRangeProcessing: true);
             if (parts[0] == "sub" && parts.Length == 4 && int.TryParse(parts[1], out var id) && _sd.Get(id) is { } t)
@@ -52,8 +58,28 @@ public sealed class Media
         return ms.ToArray();
     }
 
+    /// <summary>A download file: the clip as Matroska with the title's Persian and English cues embedded.</summary>
+    ReadOnlyMemory<byte> Mkv(Title t, string key)
+    {
+        var ep = Regex.Match(key, @"^s(\d+)e(\d+)$");
+        var title = t.En + (ep.Success ? " " + key.ToUpperInvariant() : $" ({t.Year})");
+        lock (_mkv)
+        {
+            if (_mkv.TryGetValue(t.Id + "/" + key, out var b)) return b;
+            if (_mkv.Count >= 4) _mkv.Clear();
+            var subs = new[] { new Matroska.Sub("per", "Persian", true, Cues(t, key, true)), new Matroska.Sub("eng", "English", false, Cues(t, key, false)) };
+            return _mkv[t.Id + "/" + key] = Matroska.Build(title, W, H, Fps, Rate, _frames, Audio, _pcm, subs);
+        }
+    }
+
     // ---------- subtitles: 8 cues of 2.5 s inside the clip's 24 s ----------
     string Srt(Title t, string key, bool fa)
+    {
+        static string Ts(double x) => TimeSpan.FromSeconds(x).ToString(@"hh\:mm\:ss\,fff");
+        return string.Concat(Cues(t, key, fa).Select((c, i) => $"{i + 1}\n{Ts(c.From)} --> {Ts(c.To)}\n{c.Text}\n\n"));
+    }
+
+    List<(double From, double To, string Text)> Cues(Title t, string key, bool fa)
     {
         var m = Regex.Match(key, @"s(\d+)e(\d+)");
         int s = m.Success ? int.Parse(m.Groups[1].Value) : 0, e = m.Success ? int.Parse(m.Groups[2].Value) : 0;
@@ -73,13 +99,7 @@ public sealed class Media
             lines.Add($"IMDb rating {t.Imdb} from {t.Votes} votes.");
             while (lines.Count < 8) lines.Add($"English test subtitle, line {lines.Count + 1}.");
         }
-        var sb = new StringBuilder();
-        for (int i = 0; i < lines.Count; i++)
-        {
-            static string Ts(double x) => TimeSpan.FromSeconds(x).ToString(@"hh\:mm\:ss\,fff");
-            sb.Append($"{i + 1}\n{Ts(0.5 + i * 2.9)} --> {Ts(0.5 + i * 2.9 + 2.5)}\n{lines[i]}\n\n");
-        }
-        return sb.ToString();
+        return lines.Select((l, i) => (0.5 + i * 2.9, 0.5 + i * 2.9 + 2.5, l)).ToList();
     }
 
     // ---------- PNG: flat dark grey, size by kind, a slight tint per id ----------
@@ -110,8 +130,25 @@ public sealed class Media
         var c = new byte[4]; BE(c, 0, (int)~crc); s.Write(c);
     }
 
-    // ---------- AVI: 320x180 I420 at 10 fps for 24 s, two mono 16-bit PCM tracks ----------
-    static byte[] Avi()
+    // ---------- the clip: 320x180 I420 frames at 10 fps for 24 s, two mono 16-bit PCM tracks ----------
+    static (byte[][] frames, byte[][] pcm) Clip()
+    {
+        int frames = Fps * Secs, samples = frames * (Rate / Fps);
+        var fr = new byte[frames][];
+        for (int f = 0; f < frames; f++) DrawFrame(fr[f] = new byte[W * H * 3 / 2], f, frames);
+        var pcm = new[] { new byte[samples * 2], new byte[samples * 2] };
+        for (int tr = 0; tr < 2; tr++)
+            for (int i = 0; i < samples; i++)
+            {
+                double t = (double)i / Rate, amp = tr == 0 ? (t % 1 < 0.5 ? 0.25 : 0.0) : 0.12;
+                short v = (short)(amp * 32767 * Math.Sin(2 * Math.PI * (tr == 0 ? 440 : 660) * t));
+                pcm[tr][i * 2] = (byte)v; pcm[tr][i * 2 + 1] = (byte)(v >> 8);
+            }
+        return (fr, pcm);
+    }
+
+    // ---------- AVI of the clip ----------
+    static byte[] Avi(byte[][] frameData, byte[][] pcm)
     {
         int frames = Fps * Secs, fsize = W * H * 3 / 2, spf = Rate / Fps, asize = spf * 2;
         var ms = new MemoryStream();
@@ -148,23 +185,15 @@ public sealed class Media
 
         long movi = Open("LIST", "movi");
         var index = new List<(string id, int off, int size)>();
-        var frame = new byte[fsize]; var pcm = new byte[asize];
         for (int f = 0; f < frames; f++)
         {
-            DrawFrame(frame, f, frames);
             index.Add(("00dc", (int)(ms.Position - movi), fsize));
-            long c = Open("00dc"); w.Write(frame); Close(c);
+            long c = Open("00dc"); w.Write(frameData[f]); Close(c);
             for (int tr = 0; tr < 2; tr++)
             {
-                for (int i = 0; i < spf; i++)
-                {
-                    double t = (double)(f * spf + i) / Rate, amp = tr == 0 ? (t % 1 < 0.5 ? 0.25 : 0.0) : 0.12;
-                    short v = (short)(amp * 32767 * Math.Sin(2 * Math.PI * (tr == 0 ? 440 : 660) * t));
-                    pcm[i * 2] = (byte)v; pcm[i * 2 + 1] = (byte)(v >> 8);
-                }
                 var id = tr == 0 ? "01wb" : "02wb";
                 index.Add((id, (int)(ms.Position - movi), asize));
-                long a = Open(id); w.Write(pcm); Close(a);
+                long a = Open(id); w.Write(pcm[tr], f * asize, asize); Close(a);
             }
         }
         Close(movi);

@@ -79,7 +79,7 @@ public sealed class Seed
     public string Img(string kind, object id) => $"{M}/media/img/{kind}/{id}.png";
     static string Key(Title t, string key) => key.StartsWith('s') ? key.ToUpperInvariant() : t.Year.ToString();
     public string Stream(Title t, string key, string q) => $"{M}/media/stream/{t.Id}/{key}/{q}/{t.Slug}.{Key(t, key)}.{q}.avi";
-    public string Dl(Title t, string key, string q) => $"{M}/media/dl/{t.Id}/{key}/{t.Slug}.{Key(t, key)}.{Regex.Replace(q, "[^A-Za-z0-9]+", ".")}.avi";
+    public string Dl(Title t, string key, string q) => $"{M}/media/dl/{t.Id}/{key}/{t.Slug}.{Key(t, key)}.{Regex.Replace(q, "[^A-Za-z0-9]+", ".")}.mkv";
     public string SubUrl(Title t, string key, string lang, string ext = "srt") => $"{M}/media/sub/{t.Id}/{key}/{t.Slug}.{Key(t, key)}.{lang}.{ext}";
     public string Trailer(Title t) => $"{M}/media/trailer/{t.Id}/{t.Slug}.Trailer.avi";
 

@@ -87,7 +87,7 @@ public class AccountTests : IDisposable
     [Fact]
     public async Task Watchlist_vote_and_new_episode_bell_toggle_and_show_on_the_title()
     {
-        await Demo();
+        await NewUser();
         var before = (await A.Film(18305, true)).Watchlisted;
         await A.ToggleWatchlist(18305);
         Assert.Equal(!before, (await A.Film(18305, true)).Watchlisted);

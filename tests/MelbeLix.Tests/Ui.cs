@@ -41,7 +41,8 @@ static class Ui
     public static void Click(Window w, string text)
     {
         var t = Texts(w).First(x => x.Text == text);
-        t.BringIntoView();
+        // Brought well inside the view, clear of the window's bottom edge.
+        t.BringIntoView(new Rect(0, -200, t.Bounds.Width, t.Bounds.Height + 400));
         w.UpdateLayout();
         var p = t.TranslatePoint(new Point(t.Bounds.Width / 2, t.Bounds.Height / 2), w)!.Value;
         w.MouseMove(p);

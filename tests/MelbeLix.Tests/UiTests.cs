@@ -34,8 +34,8 @@ public class UiTests
         w.Go(new DetailPage(19010));
         Assert.True(await Ui.Until(() => Ui.Shows(w, "این نظر اسپویلر دارد — نمایش")));
         Assert.False(Ui.Shows(w, text));
-        Ui.Click(w, "این نظر اسپویلر دارد — نمایش");
-        Assert.True(await Ui.Until(() => Ui.Shows(w, text), 3));
+        // Each click reveals the first hidden comment, so other spoilers on the title are opened on the way.
+        Assert.True(await Ui.Until(() => Ui.Shows(w, text) || Click(w, "این نظر اسپویلر دارد — نمایش"), 10), string.Join(" / ", Ui.Texts(w).Select(t => t.Text)));
         Session.Instance.Logout();
     }
 
@@ -56,5 +56,11 @@ public class UiTests
         Assert.True(Session.Instance.LoggedIn);
         w.CloseDialog();
         Assert.True(await Ui.Until(() => !Session.Instance.LoggedIn, 3));
+    }
+
+    static bool Click(Avalonia.Controls.Window w, string text)
+    {
+        if (Ui.Shows(w, text)) Ui.Click(w, text);
+        return false;
     }
 }
