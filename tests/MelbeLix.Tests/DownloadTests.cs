@@ -80,4 +80,30 @@ public class DownloadTests
         Store.Instance.Set("dl_parallel", 2);
         D.Remove(a, true); D.Remove(b, true);
     }
+
+    [Fact]
+    public async Task A_server_without_ranges_gives_one_open_part()
+    {
+        var body = Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray();
+        using var http = new System.Net.HttpListener();
+        var port = Random.Shared.Next(20000, 30000);
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var c = await http.GetContextAsync();
+                c.Response.SendChunked = true; // no length, no ranges
+                await c.Response.OutputStream.WriteAsync(body);
+                c.Response.Close();
+            }
+        });
+        var d = D.Enqueue($"http://127.0.0.1:{port}/plain.bin", "x", "", 0, "", "");
+        Assert.True(await Until(() => d.Status is DlStatus.Done or DlStatus.Error), d.Error);
+        var part = Assert.Single(d.Parts);
+        Assert.True(part.End < part.Start);
+        Assert.Equal(body, await File.ReadAllBytesAsync(d.File));
+        D.Remove(d, true);
+    }
 }

@@ -73,4 +73,27 @@ public class ModelTests
         Assert.False(Updater.Newer("1.0", "1.0.0"));
         Assert.False(Updater.Newer(AppConfig.Version, AppConfig.Version));
     }
+
+    [Fact]
+    public void Filters_map_anime_and_IMDb_ids_and_home_sections_drop_list_values()
+    {
+        var q = new Filters { Type = "anime", Year = "2020", Dubbed = true }.ArchiveQuery(2);
+        Assert.Equal(("anime", "series", "2020", "1", "2"), (q["genre"], q["type_of_post"], q["yearr"], q["has_dubbed"], q["page"]));
+        var s = new Filters { Type = "movie", Subtitle = true }.SearchQuery("watch tt0111161 now", 1);
+        Assert.Equal(("tt0111161", "movie", "1"), (s["s"], s["type_of_post"], s["has_subtitle"]));
+        Assert.Equal("12", new HomeSection { CatId = "12", PostType = "all", Genre = "3,4" }.Filters.Category);
+    }
+
+    [Fact]
+    public void Qualities_merge_online_first_and_drop_a_10bit_twin()
+    {
+        var m = PlayRequest.Merge(new() { ["720p"] = "http://o/720.mp4" }, new()
+        {
+            new DlLink("http://d/720.mkv", "720p", "", "", true),
+            new DlLink("http://d/1080.mkv", "1080p", "", "", true),
+            new DlLink("http://d/1080.10bit.mkv", "1080p x265 10bit", "", "", true),
+            new DlLink("http://d/2160.mkv", "2160p", "", "", false),
+        });
+        Assert.Equal(new Dictionary<string, string> { ["1080"] = "http://d/1080.mkv", ["720"] = "http://o/720.mp4" }, m);
+    }
 }
