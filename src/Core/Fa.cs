@@ -38,7 +38,8 @@ public static class Fa
     public static (string En, string Fa) SplitTitle(string? name)
     {
         var s = name ?? "";
-        int fa = s.ToList().FindIndex(PersianLetter), en = s.ToList().FindIndex(char.IsAsciiLetter);
+        var chars = s.ToCharArray();
+        int fa = Array.FindIndex(chars, PersianLetter), en = Array.FindIndex(chars, char.IsAsciiLetter);
         var sep = " -–—|:·".ToCharArray();
         if (fa < 0) return (s.Trim(sep), "");
         if (en < 0) return ("", s.Trim(sep));
