@@ -106,10 +106,16 @@ public class AccountTests : IDisposable
         await NewUser();
         var text = "نظر " + Guid.NewGuid().ToString("N")[..6];
         await A.SendComment(19006, text, spoiler: true);
-        var mine = Comment.From(J.L((await A.Comments(19006))["data"]).Concat(J.L((await A.Comments(19006))["comments"])).First(c => Comment.From(c).Text == text));
+        // The comments view's own rule: "data" when it has items, else "comments".
+        async Task<List<Comment>> Listed()
+        {
+            var r = await A.Comments(19006);
+            return (J.L(r["data"]).Count > 0 ? J.L(r["data"]) : J.L(r["comments"])).Select(Comment.From).ToList();
+        }
+        var mine = (await Listed()).First(c => c.Text == text);
         Assert.True(mine.Spoiler);
         await A.SendComment(19006, "پاسخ", mine.Id);
-        var again = J.L((await A.Comments(19006))["data"]).Concat(J.L((await A.Comments(19006))["comments"])).Select(Comment.From).First(c => c.Id == mine.Id);
+        var again = (await Listed()).First(c => c.Id == mine.Id);
         Assert.Contains(again.Replies, r => r.Text == "پاسخ");
         var (ok, vote, likes, _) = await A.CommentVote(mine.Id, true);
         Assert.True(ok);
