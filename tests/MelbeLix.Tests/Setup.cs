@@ -3,11 +3,13 @@ using Avalonia;
 using Avalonia.Headless;
 using MelbeLix.Core;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: AvaloniaTestApplication(typeof(MelbeLix.Tests.Setup))]
 
 // The program keeps one session and one prefs store per process, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("MelbeLix.Tests.PlayerLast", "MelbeLix.Tests")]
 
 namespace MelbeLix.Tests;
 
@@ -30,4 +32,14 @@ static class Setup
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
         AppConfig.SiteUrl = Environment.GetEnvironmentVariable("MELBELIX_SITE") ?? "https://localhost:8443";
     }
+}
+
+/// <summary>
+/// Runs the player's tests last: after its video frames the headless renderer keeps showing a
+/// stale scene, so pointer clicks in later window tests would miss their targets.
+/// </summary>
+public sealed class PlayerLast : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains(nameof(PlayerTests)));
 }
