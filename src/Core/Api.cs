@@ -26,7 +26,7 @@ public sealed class Api
 
     JsonObject? _config;
     public bool NeedsComplete { get; private set; }
-    public int Unread { get; private set; }
+    public int Unread { get; internal set; }
     public event Action? UnreadChanged;
 
     // ---------- core ----------
@@ -506,7 +506,10 @@ public sealed class Api
         var b = new Dictionary<string, object?> { ["id"] = Session.Instance.UserId, ["token"] = Session.Instance.Token,
             ["email"] = email, ["newEmail"] = newEmail.Length == 0 ? email : newEmail, ["name"] = name };
         if (password.Length > 0) b["password"] = password;
-        return J.M(await Post("/mobile/v1/editUser", b));
+        var r = J.M(await Post("/mobile/v1/editUser", b));
+        // The saved address is the session's from now on, for the form and the next edit.
+        Session.Instance.SetUser(0, "", "", (string)b["newEmail"]!);
+        return r;
     }
 
     public async Task<JsonObject> Dashboard() => J.M(await Get("/mobile/v2/dashboard", Tok()));

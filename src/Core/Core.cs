@@ -136,10 +136,11 @@ public sealed class Session
         Changed?.Invoke();
     }
 
-    public void SetUser(int id, string name, string avatar)
+    public void SetUser(int id, string name, string avatar, string email = "")
     {
-        // A zero id, an empty name or an empty avatar leaves the current value unchanged.
+        // A zero id, an empty name, avatar or email leaves the current value unchanged.
         if (id > 0) { UserId = id; Store.Instance.Set("user_id", id); }
+        if (email.Length > 0) { Email = email; Store.Instance.Set("email", email); }
         if (name.Length > 0) { DisplayName = name; Store.Instance.Set("display_name", name); }
         if (avatar.Length > 0) { Avatar = avatar; Store.Instance.Set("avatar", avatar); }
         Changed?.Invoke();
@@ -149,6 +150,7 @@ public sealed class Session
     {
         Token = Email = Avatar = DisplayName = "";
         UserId = 0;
+        Api.Instance.Unread = 0; // a guest has no notifications
         foreach (var k in new[] { "token", "display_name", "email", "user_id", "avatar" })
             Store.Instance.Remove(k);
         Changed?.Invoke();

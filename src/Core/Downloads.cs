@@ -22,7 +22,7 @@ public sealed class Downloads
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     static readonly JsonSerializerOptions Json = new() { IgnoreReadOnlyProperties = true };
     double _lastTick;
-    int _posted, _ticks;
+    int _posted, _ticks, _idle = 3;
 
     /// <summary>Raised on the UI thread after any state change, and about once a second while running.</summary>
     public event Action? Changed;
@@ -142,7 +142,7 @@ public sealed class Downloads
         }
     }
 
-    /// <summary>Samples speed once a second, raises Changed while running and saves progress now and then.</summary>
+    /// <summary>Samples speed once a second, raises Changed while running (and twice after) and saves progress now and then.</summary>
     void Tick()
     {
         Pump(); // picks up a raised Parallel setting
@@ -159,7 +159,10 @@ public sealed class Downloads
             for (int i = 1; i < h.Count; i++) h[i - 1] = h[i];
             h[^1] = d.Speed;
         }
-        if (run.Count == 0) return;
+        // The two ticks after the last item stopped raise Changed too, for views that dropped the
+        // change that ended it.
+        _idle = run.Count > 0 ? 0 : Math.Min(_idle + 1, 3);
+        if (_idle > 2) return;
         if (++_ticks % 5 == 0) Save();
         Raise();
     }

@@ -27,6 +27,8 @@ namespace MelbeLix.Pages {
         private DateTime _lastRender;
 
         public string BackdropUrl => _f?.Cover;
+        // The saved position is a start point only while the "resume" setting is on.
+        private int ResumeAt => Store.Instance.GetBool("resume", true) ? _f.ResumeSeconds : 0;
 
         private readonly StackPanel _votes = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
         private readonly WrapPanel _extraTags = new WrapPanel();
@@ -246,7 +248,7 @@ namespace MelbeLix.Pages {
             string playLabel = f.IsSeries ? "پخش آنلاین" : "تماشای آنلاین";
             if (f.IsSeries && f.ResumeEpisode > 0) playLabel = "ادامه: فصل " + Fa.Digits(f.ResumeSeason) + " · قسمت " + Fa.Digits(f.ResumeEpisode);
             // A movie resume point under 30 seconds is ignored, and the plain watch label is kept.
-            if (!f.IsSeries && f.ResumeSeconds > 30) playLabel = "ادامه از " + Fa.Time(TimeSpan.FromSeconds(f.ResumeSeconds));
+            if (!f.IsSeries && ResumeAt > 30) playLabel = "ادامه از " + Fa.Time(TimeSpan.FromSeconds(ResumeAt));
 
             // Local toggle results override the fetched flags, so a rebuilt hero shows the state
             // after the user's action.
@@ -256,7 +258,7 @@ namespace MelbeLix.Pages {
                     // A series with no resume episode opens the episode picker rather than
                     // building a request for episode 0.
                     if (f.IsSeries && f.ResumeEpisode <= 0) _ = PickEpisode();
-                    else _ = Play(PlayRequest.Build(f, f.ResumeSeason, f.ResumeEpisode, 0, f.ResumeSeconds));
+                    else _ = Play(PlayRequest.Build(f, f.ResumeSeason, f.ResumeEpisode, 0, ResumeAt));
                 }, accent: true),
                 f.IsSeries ? U.Btn("انتخاب قسمت", "list", () => _ = PickEpisode()) : null,
                 U.IconBtn(listed ? "bookmarkf" : "bookmark", () => _ = ToggleList(), listed ? "در لیست تماشا" : "افزودن به لیست تماشا"),
@@ -461,7 +463,7 @@ namespace MelbeLix.Pages {
                     U.IconBtn("play", () => _ = Play(new PlayRequest {
                         PostId = f.Id, Title = Fa.SplitTitle(f.Name).Item1, Subtitle = main, Url = ln.Url,
                         Qualities = PlayRequest.Merge(v.Online, v.Links), SubFa = v.SubFa, SubEn = v.SubEn,
-                        MovieRow = v.Row, StartAt = f.ResumeSeconds, Backdrop = f.Cover
+                        MovieRow = v.Row, StartAt = ResumeAt, Backdrop = f.Cover
                     }), "پخش آنلاین", 38, 14),
                     U.IconBtn("copy", () => _ = Copy(ln.Url, "لینک کپی شد."), "کپی لینک", 38, 15),
                     DlButton(ln, "دانلود", () => _ = Download(ln, main), 170, accent: true));

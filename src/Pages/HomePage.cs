@@ -331,7 +331,7 @@ public sealed class HomePage : PageBase, IBackdrop
             try
             {
                 var det = await Api.Instance.Film(c.Post.Id, false);
-                var req = PlayRequest.Build(det, c.Season, c.Episode, c.MovieRow, c.Position);
+                var req = PlayRequest.Build(det, c.Season, c.Episode, c.MovieRow, Store.Instance.GetBool("resume", true) ? c.Position : 0);
                 // When no play request can be built, the detail page opens instead.
                 if (req == null)
                 {

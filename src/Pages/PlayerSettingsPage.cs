@@ -46,7 +46,7 @@ public sealed class PlayerSettingsPage : PageBase
         Panel Range(string label, string key, int min, int max, int def, string suffix = "")
         {
             var val = T(Fa.Digits(s.GetInt(key, def)) + suffix, 12.5, FontWeight.Bold);
-            var sl = new Slider { Minimum = min, Maximum = max, Value = s.GetInt(key, def), FlowDirection = FlowDirection.LeftToRight, IsSnapToTickEnabled = true, TickFrequency = 1, MaxWidth = 520, HorizontalAlignment = HorizontalAlignment.Left };
+            var sl = new Slider { Minimum = min, Maximum = max, Value = s.GetInt(key, def), FlowDirection = FlowDirection.LeftToRight, IsSnapToTickEnabled = true, TickFrequency = 1, Width = 520, HorizontalAlignment = HorizontalAlignment.Left };
             // The slider snaps to whole ticks, so the cast to int drops nothing; each move writes
             // the value and refreshes the preview without rebuilding the page.
             sl.PropertyChanged += (_, e) => { if (e.Property == Slider.ValueProperty) { s.Set(key, (int)sl.Value); val.Text = Fa.Digits((int)sl.Value) + suffix; Preview(); } };

@@ -24,7 +24,7 @@ public sealed class SearchPage : PageBase
     readonly StackPanel _adv = new() { Spacing = 12, IsVisible = false };
     int _type;
     int _page;
-    int _max = 1;
+    int _max;
     bool _busy;
     string _q = "", _yearLabel = "";
 

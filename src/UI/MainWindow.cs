@@ -91,7 +91,7 @@ public sealed class MainWindow : Window
         // thread.
         Session.Instance.Changed += () => Dispatcher.UIThread.Post(() =>
         {
-            RenderUser();
+            RenderUser(); RenderNav();
             // Changed also fires for profile-only updates such as avatar or name. In that case
             // only the user card is redrawn and the cached pages are kept.
             if (Session.Instance.Token == _lastToken) return;
@@ -763,8 +763,8 @@ public sealed class MainWindow : Window
             BoxShadow = Avalonia.Media.BoxShadows.Parse("0 30 80 0 #B3000000"), Child = content,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var dim = new Border { Background = new SolidColorBrush(Color.Parse("#B3000000")) };
-        // clicking the dimmed backdrop closes the dialog
-        dim.PointerReleased += (_, e) => { if (ReferenceEquals(e.Source, dim)) CloseDialog(); };
+        // clicking the dimmed backdrop closes the dialog, unless it is locked
+        dim.PointerReleased += (_, e) => { if (ReferenceEquals(e.Source, dim) && !DialogLocked) CloseDialog(); };
         _overlay.Children.Clear();
         _overlay.Children.Add(dim); _overlay.Children.Add(card);
         _overlay.IsVisible = true;

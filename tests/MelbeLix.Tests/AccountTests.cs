@@ -79,8 +79,11 @@ public class AccountTests : IDisposable
         Assert.False(A.NeedsComplete);
         await A.EditProfile("نام تازه", S.Email, "", "");
         Assert.Equal("نام تازه", J.S((await A.Account())["display_name"]));
+        await A.EditProfile("نام تازه", S.Email, "new-" + u + "@example.com", "");
+        Assert.Equal("new-" + u + "@example.com", S.Email);
+        await A.EditProfile("نام دیگر", S.Email, "", "");
         S.Logout();
-        await A.Login(u, "secret123");
+        await A.Login("new-" + u + "@example.com", "secret123");
         Assert.True(S.LoggedIn);
     }
 

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using MelbeLix.Core;
 using Xunit;
 
@@ -81,29 +82,68 @@ public class DownloadTests
         D.Remove(a, true); D.Remove(b, true);
     }
 
-    [Fact]
-    public async Task A_server_without_ranges_gives_one_open_part()
+    /// <summary>A server with no length and no ranges; each answer sends its first half, waits for the gate, then the rest.</summary>
+    static System.Net.HttpListener Plain(byte[] body, Task gate, out string url)
     {
-        var body = Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray();
-        using var http = new System.Net.HttpListener();
+        var http = new System.Net.HttpListener();
         var port = Random.Shared.Next(20000, 30000);
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
+        url = $"http://127.0.0.1:{port}/plain.bin";
         _ = Task.Run(async () =>
         {
             while (http.IsListening)
             {
                 var c = await http.GetContextAsync();
-                c.Response.SendChunked = true; // no length, no ranges
-                await c.Response.OutputStream.WriteAsync(body);
-                c.Response.Close();
+                c.Response.SendChunked = true;
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        await c.Response.OutputStream.WriteAsync(body.AsMemory(0, body.Length / 2));
+                        await gate;
+                        await c.Response.OutputStream.WriteAsync(body.AsMemory(body.Length / 2));
+                        c.Response.Close();
+                    }
+                    catch { c.Response.Abort(); } // the size probe lets go early
+                });
             }
         });
-        var d = D.Enqueue($"http://127.0.0.1:{port}/plain.bin", "x", "", 0, "", "");
+        return http;
+    }
+
+    [Fact]
+    public async Task A_server_without_ranges_gives_one_open_part()
+    {
+        var body = Enumerable.Range(0, 300_000).Select(i => (byte)i).ToArray();
+        using var http = Plain(body, Task.CompletedTask, out var url);
+        var d = D.Enqueue(url, "x", "", 0, "", "");
         Assert.True(await Until(() => d.Status is DlStatus.Done or DlStatus.Error), d.Error);
         var part = Assert.Single(d.Parts);
         Assert.True(part.End < part.Start);
         Assert.Equal(body, await File.ReadAllBytesAsync(d.File));
+        D.Remove(d, true);
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_that_throttles_changes_still_sees_the_last_download_end()
+    {
+        var gate = new TaskCompletionSource();
+        using var http = Plain(new byte[300_000], gate.Task, out var url);
+        DlItem? d = null;
+        DateTime drawn = default;
+        var shown = DlStatus.Queued;
+        // The detail page's rule: a change within 900 ms of its last redraw is dropped.
+        void Draw() { if ((DateTime.Now - drawn).TotalMilliseconds < 900) return; drawn = DateTime.Now; shown = d!.Status; }
+        D.Changed += Draw;
+        d = D.Enqueue(url, "x", "", 0, "", "");
+        Assert.True(await Ui.Until(() => shown == DlStatus.Running));
+        var first = drawn;
+        // Right after a running tick's redraw, the file ends.
+        Assert.True(await Ui.Until(() => drawn > first));
+        gate.SetResult();
+        Assert.True(await Ui.Until(() => shown == DlStatus.Done, 5), shown.ToString());
+        D.Changed -= Draw;
         D.Remove(d, true);
     }
 }

@@ -7,8 +7,10 @@ using Xunit.Abstractions;
 
 [assembly: AvaloniaTestApplication(typeof(MelbeLix.Tests.Setup))]
 
-// The program keeps one session and one prefs store per process, so tests run one at a time.
+// The program keeps one session and one prefs store per process, so tests run one at a time;
+// its main window lives across tests, so they share one UI thread and queue.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: TestCollectionOrderer("MelbeLix.Tests.PlayerLast", "MelbeLix.Tests")]
 
 namespace MelbeLix.Tests;

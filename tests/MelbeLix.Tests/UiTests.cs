@@ -1,9 +1,13 @@
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using MelbeLix.Core;
+using Avalonia.VisualTree;
 using MelbeLix.Pages;
+using MelbeLix.UI;
 using Xunit;
 
 namespace MelbeLix.Tests;
@@ -16,12 +20,68 @@ public class UiTests
     {
         Session.Instance.Logout();
         var w = Ui.Window();
-        var expect = new[] { "ترند هفته", "Shogun", "کالکشن‌ها", "جدول پخش هفتگی سریال‌ها", "برای دیدن لیست تماشا", "Moana 2", "The Godfather" };
+        var expect = new[] { "ترند هفته", "اسم فیلم، سریال یا هنرمند را بنویسید", "کالکشن‌ها", "جدول پخش هفتگی سریال‌ها", "برای دیدن لیست تماشا", "Moana 2", "The Godfather" };
         for (int s = 0; s < expect.Length; s++)
         {
             w.GoSection(s);
             Assert.True(await Ui.Until(() => Ui.Shows(w, expect[s])), $"section {s}: {expect[s]}");
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Search_loads_nothing_before_a_query_and_finds_a_typed_one()
+    {
+        var w = Ui.Window();
+        w.GoSection(1);
+        await Ui.Until(() => false, 2);
+        Assert.All(w.GetVisualDescendants().OfType<AutoGrid>(), g => Assert.Empty(g.Children));
+        var box = w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("نام فیلم"));
+        box.Text = "Shogun";
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.True(await Ui.Until(() => Ui.Shows(w, "Shogun")));
+    }
+
+    [AvaloniaFact]
+    public async Task Resume_setting_decides_whether_a_film_continues_from_its_saved_position()
+    {
+        await AccountTests.NewUser();
+        await Api.Instance.SaveProgress(19004, false, 0, 0, 0, 600, 8880, "close");
+        var w = Ui.Window();
+        foreach (var resume in new[] { false, true })
+        {
+            Store.Instance.Set("resume", resume);
+            w.Go(new DetailPage(19004));
+            Assert.True(await Ui.Until(() => Ui.Shows(w, "تماشای آنلاین") || Ui.Shows(w, "ادامه از ")));
+            Assert.Equal(resume, Ui.Shows(w, "ادامه از ۱۰:۰۰"));
+        }
+        Session.Instance.Logout();
+    }
+
+    [AvaloniaFact]
+    public async Task Subtitle_sliders_in_player_settings_have_a_track_to_drag()
+    {
+        var w = Ui.Window();
+        w.Go(new PlayerSettingsPage());
+        await Ui.Until(() => false, 1);
+        var sliders = w.GetVisualDescendants().OfType<Slider>().ToList();
+        Assert.Equal(2, sliders.Count);
+        Assert.All(sliders, s => Assert.True(s.Bounds.Width > 10 * s.GetVisualDescendants().OfType<Thumb>().First().Bounds.Width, $"{s.Bounds.Width}"));
+    }
+
+    [AvaloniaFact]
+    public async Task Logout_leaves_the_guest_no_unread_count()
+    {
+        await AccountTests.Demo();
+        await Api.Instance.RefreshUnread();
+        Assert.True(Api.Instance.Unread > 0);
+        var w = Ui.Window();
+        w.GoSection(0);
+        // The sidebar's notifications entry carries the count as a badge beside its label.
+        bool Badge() => Ui.Texts(Ui.Texts(w).First(t => t.Text == "اعلان‌ها").FindAncestorOfType<DockPanel>()!).Count() > 1;
+        Assert.True(Badge());
+        Session.Instance.Logout();
+        Assert.Equal(0, Api.Instance.Unread);
+        Assert.True(await Ui.Until(() => !Badge()));
     }
 
     [AvaloniaFact]
@@ -40,7 +100,7 @@ public class UiTests
     }
 
     [AvaloniaFact]
-    public async Task Complete_profile_dialog_stays_open_on_Escape()
+    public async Task Complete_profile_dialog_stays_open_on_Escape_and_a_backdrop_click()
     {
         var phone = "0935" + Random.Shared.Next(1000000, 9999999);
         await Api.Instance.OtpSend(phone);
@@ -51,6 +111,10 @@ public class UiTests
         _ = LoginDialog.CompleteProfile();
         Assert.True(await Ui.Until(() => Ui.Shows(w, "تکمیل اطلاعات حساب")));
         w.KeyPress(Key.Escape, RawInputModifiers.None);
+        await Ui.Until(() => false, 1);
+        Assert.True(Ui.Shows(w, "تکمیل اطلاعات حساب"));
+        w.MouseDown(new(4, w.Bounds.Height - 4), MouseButton.Left);
+        w.MouseUp(new(4, w.Bounds.Height - 4), MouseButton.Left);
         await Ui.Until(() => false, 1);
         Assert.True(Ui.Shows(w, "تکمیل اطلاعات حساب"));
         Assert.True(Session.Instance.LoggedIn);
