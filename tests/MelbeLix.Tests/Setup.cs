@@ -8,10 +8,11 @@ using Xunit.Abstractions;
 [assembly: AvaloniaTestApplication(typeof(MelbeLix.Tests.Setup))]
 
 // The program keeps one session and one prefs store per process, so tests run one at a time;
-// its main window lives across tests, so they share one UI thread and queue.
+// its main window lives across tests, so they share one UI thread and queue (a queue reset per
+// test would drop the renderer's pending work and leave later clicks on a stale scene).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
-[assembly: TestCollectionOrderer("MelbeLix.Tests.PlayerLast", "MelbeLix.Tests")]
+[assembly: TestCollectionOrderer("MelbeLix.Tests.UiFirst", "MelbeLix.Tests")]
 
 namespace MelbeLix.Tests;
 
@@ -37,11 +38,11 @@ static class Setup
 }
 
 /// <summary>
-/// Runs the player's tests last: after its video frames the headless renderer keeps showing a
-/// stale scene, so pointer clicks in later window tests would miss their targets.
+/// Runs the window tests first, so that the headless UI thread owns the UI dispatcher before the
+/// download tests post their changes to it from plain threads.
 /// </summary>
-public sealed class PlayerLast : ITestCollectionOrderer
+public sealed class UiFirst : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
-        collections.OrderBy(c => c.DisplayName.Contains(nameof(PlayerTests)));
+        collections.OrderBy(c => !c.DisplayName.Contains(nameof(UiTests)));
 }
