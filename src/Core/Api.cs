@@ -115,9 +115,9 @@ public sealed class Api
     Task<HomeData>? _warm; DateTime _warmAt;
     /// <summary>
     /// Reuses the in-flight or finished home task so a later Home call within 3 minutes shares it.
-    /// The timestamp is reset on every call, even when the existing task is reused.
+    /// The timestamp is set only when a task starts, so a stale task is reloaded as in Home.
     /// </summary>
-    public Task<HomeData> WarmHome() { _warmAt = DateTime.Now; return _warm ??= LoadHome(); }
+    public Task<HomeData> WarmHome() => Home();
     async Task<HomeData> LoadHome()
     {
         try { return HomeData.From(await Get("/mobile/v2/home_screen")); }

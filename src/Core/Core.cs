@@ -428,7 +428,6 @@ public static class WinToast
                 dwInfoFlags = 0x24, hBalloonIcon = _icon,
                 dwState = 1, dwStateMask = 1,
             };
-            Shell_NotifyIcon(1, ref d);
             // If this call fails, the entry is created with the other message instead.
             if (!Shell_NotifyIcon(1, ref d))
                 Shell_NotifyIcon(0, ref d);

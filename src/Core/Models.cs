@@ -212,7 +212,7 @@ public sealed class PlayRequest
         foreach (var (r, u) in plain)
             merged.TryAdd(r, u);       // online/mirror link wins the height
         foreach (var (r, u) in tenbit)
-            if (!merged.ContainsKey(r)) merged[r + " 10bit"] = u;
+            if (!merged.ContainsKey(r)) merged.TryAdd(r + " 10bit", u);
         // Removes a " 10bit" key when the bare height is also present. For example, {"1080", "1080
         // 10bit", "720 10bit"} becomes {"1080", "720 10bit"}.
         foreach (var k in merged.Keys.Where(k => k.EndsWith(" 10bit") && merged.ContainsKey(k.Split(' ')[0])).ToList())

@@ -66,9 +66,13 @@ public sealed class ArchivePage : PageBase
         _busy = true;
         Control ld = U.Loading();
         _more.Children.Add(ld);
+        var sort = _f.Sort;
         try
         {
             var (list, max) = await Api.Instance.Archive(_f, _page + 1);
+            // A sort picked while this page loaded cleared the grid and was turned away as busy:
+            // the old sort's page is dropped, and the new sort loads once this call ends.
+            if (sort != _f.Sort) return;
             _page++;
             // When the server reports no page count, the current page is treated as the last, so
             // scrolling stops requesting.
@@ -87,9 +91,13 @@ public sealed class ArchivePage : PageBase
                 _more.Children.Add(U.Empty("film", "چیزی پیدا نشد."));
         }
         catch (Exception ex) { _more.Children.Add(U.T(ex.Message, 13, FontWeight.Normal, C.Muted)); }
-        // Runs after both success and a caught error, so the loader is always removed and paging
-        // can continue.
-        _more.Children.Remove(ld);
-        _busy = false;
+        // Runs after success, a caught error and a dropped page, so the loader is always removed
+        // and paging can continue.
+        finally
+        {
+            _more.Children.Remove(ld);
+            _busy = false;
+            if (sort != _f.Sort) _ = More();
+        }
     }
 }

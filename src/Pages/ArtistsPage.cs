@@ -62,7 +62,8 @@ public sealed class ArtistsPage : PageBase
         {
             var (list, has) = await Api.Instance.Artists(q, _page + 1);
             // The query may change while the request is in flight; a stale page must not be
-            // appended or advance _page, since the reset already started a fresh load.
+            // appended or advance _page. The reset's own load was turned away as busy, so the
+            // load for the new query starts once this one ends.
             if (q != _q) return;
             _page++; _has = has;
             foreach (var a in list) _wp.Children.Add(Card(a));
@@ -71,7 +72,7 @@ public sealed class ArtistsPage : PageBase
                 _more.Children.Add(U.Empty("user", "هنرمندی پیدا نشد؛ نام هنرمند را انگلیسی بنویسید (مثل Brad Pitt)."));
         }
         catch (Exception e) { _more.Children.Add(U.T(e.Message, 13, color: C.Muted)); }
-        finally { _more.Children.Remove(sp); _busy = false; }
+        finally { _more.Children.Remove(sp); _busy = false; if (q != _q) _ = More(); }
     }
     public static Control Card(JsonObject j)
     {

@@ -82,9 +82,9 @@ public sealed class CollectionsPage : PageBase
             _top.Children.Add(U.H2("برترین کالکشن‌ها", "بر اساس میانگین امتیاز IMDb"));
             _top.Children.Add(hero);
         }
-        // Ratings arrive after the first Draw, so a grid already sorted by rating has to be
-        // redrawn. Other sorts do not read Imdb and keep their order.
-        if (_sort == 2) Draw();
+        // Ratings arrive after the first Draw, so the grid is redrawn: its cards show the IMDb
+        // chips, and a grid sorted by rating takes its order.
+        Draw();
     }
 
     private void Draw()

@@ -452,8 +452,8 @@ namespace MelbeLix.Pages {
                 // appear in either.
                 bool tenBit = TenBit(ln.Quality + " " + q2 + " " + ln.Url.Split('/').Last());
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-                // 2160 is shown as 4K; a quality with no known resolution is labelled HD.
-                grid.Children.Add(ResBox(res.Length > 0 ? (res == "2160" ? "4K" : res + "p") : "HD", rec, tenBit));
+                // 2160 and 4K are shown as 4K; a quality with no known resolution is labelled HD.
+                grid.Children.Add(ResBox(res.Length > 0 ? (res == "2160" || res.Equals("4K", StringComparison.OrdinalIgnoreCase) ? "4K" : res + "p") : "HD", rec, tenBit));
                 var col = U.Col(3, U.T(main + "   " + q2, 14.5, FontWeight.Bold, null, false, 1, true),
                     U.T(sub, 12, FontWeight.Normal, C.Muted, false, 0, true));
                 Grid.SetColumn(col, 1); col.Margin = new Thickness(16, 0); col.VerticalAlignment = VerticalAlignment.Center;

@@ -37,12 +37,12 @@ public static class Idm
             {
                 // One link opens the manager's dialog; several are added silently to the queue
                 // with /a /n.
-                Process.Start(exe, list.Count == 1 ? $"/d \"{url}\"" : $"/d \"{url}\" /a /n");
+                Process.Start(exe, list.Count == 1 ? $"/d \"{url}\"" : $"/d \"{url}\" /a /n")?.Dispose();
             }
             catch { }
         }
         // Starts the queue once, after every link is added.
         if (list.Count > 1)
-            try { Process.Start(exe, "/s"); } catch { }
+            try { Process.Start(exe, "/s")?.Dispose(); } catch { }
     }
 }

@@ -25,6 +25,7 @@ public sealed class SearchPage : PageBase
     int _type;
     int _page;
     int _max;
+    int _run;
     bool _busy;
     string _q = "", _yearLabel = "";
 
@@ -192,9 +193,9 @@ public sealed class SearchPage : PageBase
             }));
         }
 
-        // Rebuilds the page with a fresh Filters while keeping the typed text, the chosen type and
-        // an open panel.
-        var actions = U.Row(10, U.Btn("پاک کردن همه", "x", () => MainWindow.Instance.Go(new SearchPage(_box.Text ?? "", null, _type, true), true, 1)), U.Btn("نمایش نتایج", "search", Run, accent: true));
+        // Rebuilds the page with a fresh Filters that keeps only the chosen type, and with the
+        // typed text and an open panel.
+        var actions = U.Row(10, U.Btn("پاک کردن همه", "x", () => MainWindow.Instance.Go(new SearchPage(_box.Text ?? "", new Filters { Type = _f.Type }, _type, true), true, 1)), U.Btn("نمایش نتایج", "search", Run, accent: true));
         var bottom = new Grid { ColumnDefinitions = new("*,Auto") };
         bottom.Children.Add(sw);
         Grid.SetColumn(actions, 1);
@@ -229,9 +230,10 @@ public sealed class SearchPage : PageBase
         _more.Children.Clear();
         _page = 0;
         _max = 1;
-        // Clears _busy so a new search is not blocked by a load from the previous query that is
-        // still running.
+        // Clears _busy so a new search is not blocked by a load from the previous run that is
+        // still running; _run tells that older load it is stale.
         _busy = false;
+        _run++;
         _ = More();
     }
 
@@ -242,6 +244,7 @@ public sealed class SearchPage : PageBase
         var loading = U.Loading();
         _more.Children.Add(loading);
         var q = _q;
+        var run = _run;
         try
         {
             var page = _page + 1;
@@ -294,9 +297,9 @@ public sealed class SearchPage : PageBase
             }
 
             // Run() clears _busy, so an older call can finish after a newer search has started.
-            // Its results are dropped when the query text has changed, and _page and _max are left
-            // alone.
-            if (q != _q) return; // کاربر جستجو را عوض کرده
+            // Its results are dropped when Run has been called since (new text, type or filters),
+            // and _page and _max are left alone.
+            if (run != _run) return; // کاربر جستجو را عوض کرده
             _page = page;
             // Keeps _max at least equal to the page just loaded, so paging stops cleanly when max
             // is smaller.
@@ -325,7 +328,8 @@ public sealed class SearchPage : PageBase
         finally
         {
             _more.Children.Remove(loading);
-            _busy = false;
+            // A stale call leaves _busy to the newer load that is still running.
+            if (run == _run) _busy = false;
         }
     }
 }

@@ -60,7 +60,7 @@ public static class Cards
         var title = U.T(p.En.Length > 0 ? p.En : p.FaTitle, size, FontWeight.ExtraBold, C.White, false, 1, true);
         title.TextAlignment = TextAlignment.Center;
         var stack = U.Col(1, title);
-        if (p.FaTitle.Length > 0 && p.FaTitle != p.En)
+        if (p.En.Length > 0 && p.FaTitle.Length > 0 && p.FaTitle != p.En)
             stack.Children.Add(U.T(p.FaTitle, size - 3.5, FontWeight.Medium, new SolidColorBrush(Color.Parse("#94EEF3FF")), maxLines: 1));
         return stack;
     }

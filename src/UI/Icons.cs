@@ -83,10 +83,10 @@ public static class Icons
     /// <summary>
     /// A full circle is drawn as two relative half-arcs, because a single arc with identical start
     /// and end points draws nothing. For example, Circle(11,11,6) gives "M5,11 a6,6 0 1,0 12,0 a6,6
-    /// 0 1,0 -12,0". The numbers are formatted with the current culture.
+    /// 0 1,0 -12,0". The numbers are formatted with the invariant culture, as path data needs.
     /// </summary>
     private static string Circle(double cx, double cy, double r)
-        => $"M{cx - r},{cy} a{r},{r} 0 1,0 {2 * r},0 a{r},{r} 0 1,0 {-2 * r},0";
+        => FormattableString.Invariant($"M{cx - r},{cy} a{r},{r} 0 1,0 {2 * r},0 a{r},{r} 0 1,0 {-2 * r},0");
 
     /// <summary>
     /// This builds a rounded rectangle clockwise from the end of the top-left corner: straight
@@ -94,7 +94,7 @@ public static class Icons
     /// and runs to H9.5 before the first corner arc. r should be at most half of w and h.
     /// </summary>
     private static string Rect(double x, double y, double w, double h, double r)
-        => $"M{x + r},{y} H{x + w - r} A{r},{r} 0 0 1 {x + w},{y + r} V{y + h - r} A{r},{r} 0 0 1 {x + w - r},{y + h} H{x + r} A{r},{r} 0 0 1 {x},{y + h - r} V{y + r} A{r},{r} 0 0 1 {x + r},{y} Z";
+        => FormattableString.Invariant($"M{x + r},{y} H{x + w - r} A{r},{r} 0 0 1 {x + w},{y + r} V{y + h - r} A{r},{r} 0 0 1 {x + w - r},{y + h} H{x + r} A{r},{r} 0 0 1 {x},{y + h - r} V{y + r} A{r},{r} 0 0 1 {x + r},{y} Z");
 
     /// <summary>
     /// An unknown name never throws. It returns the "info" icon, so a misspelled key shows that

@@ -409,8 +409,9 @@ public sealed class MainWindow : Window
             _suggest.IsOpen = false; _sugCts?.Cancel(); box.Text = "";
             Go(new Pages.SearchPage(q), true, 1);
         }
-        // The handler is added at the tunnel stage so Enter is handled before the TextBox or the
-        // window-level key handler can act on it.
+        // The handler is added at the tunnel stage so Enter is handled before the TextBox can act
+        // on it. It also runs for handled keys: the window's own tunnel handler sees Escape first
+        // and marks it handled.
         box.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Escape) _suggest.IsOpen = false;
@@ -420,7 +421,7 @@ public sealed class MainWindow : Window
                 e.Handled = true;
                 submit(box.Text!.Trim());
             }
-        }, RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Tunnel, true);
         box.TextChanged += async (_, _) =>
         {
             // Each keystroke cancels the previous debounce or request. Only the latest query can

@@ -1,5 +1,8 @@
+using System.Globalization;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using MelbeLix.Core;
+using MelbeLix.UI;
 using Xunit;
 
 namespace MelbeLix.Tests;
@@ -95,5 +98,20 @@ public class ModelTests
             new DlLink("http://d/2160.mkv", "2160p", "", "", false),
         });
         Assert.Equal(new Dictionary<string, string> { ["1080"] = "http://d/1080.mkv", ["720"] = "http://o/720.mp4" }, m);
+    }
+
+    [Fact]
+    public void Icon_paths_keep_their_decimal_point_under_a_Persian_culture()
+    {
+        var was = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fa-IR");
+        try
+        {
+            string Path(string shape, params object[] a) =>
+                (string)typeof(Icons).GetMethod(shape, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, a)!;
+            Assert.Equal("M9.5,11 a1.5,1.5 0 1,0 3,0 a1.5,1.5 0 1,0 -3,0", Path("Circle", 11.0, 11.0, 1.5));
+            Assert.StartsWith("M5.5,4 H9.5 A1.5,1.5 0 0 1 11,5.5", Path("Rect", 4.0, 4.0, 7.0, 7.0, 1.5));
+        }
+        finally { CultureInfo.CurrentCulture = was; }
     }
 }

@@ -1,9 +1,12 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using MelbeLix.Core;
 using MelbeLix.UI;
 
 namespace MelbeLix.Tests;
@@ -50,4 +53,37 @@ static class Ui
         w.MouseUp(p, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
+}
+
+/// <summary>
+/// A pass-through to the site stand-in that holds its answers until Open. The program is pointed
+/// at it while a test runs, so that the user's next step lands while a request is still loading.
+/// </summary>
+sealed class HeldSite : IDisposable
+{
+    readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    readonly TaskCompletionSource _open = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly string _site = AppConfig.SiteUrl;
+
+    public HeldSite()
+    {
+        _listener.Start();
+        var site = new Uri(_site);
+        AppConfig.SiteUrl = $"https://localhost:{((IPEndPoint)_listener.LocalEndpoint).Port}";
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await _listener.AcceptTcpClientAsync();
+                var server = new TcpClient();
+                await server.ConnectAsync(site.Host, site.Port);
+                _ = client.GetStream().CopyToAsync(server.GetStream());
+                _ = _open.Task.ContinueWith(_ => server.GetStream().CopyToAsync(client.GetStream()));
+            }
+        });
+    }
+
+    public void Open() => _open.TrySetResult();
+
+    public void Dispose() { Open(); AppConfig.SiteUrl = _site; _listener.Stop(); }
 }

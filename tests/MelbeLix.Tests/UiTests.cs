@@ -42,6 +42,70 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public async Task Search_type_holds_for_a_search_still_loading_and_after_clearing_the_filters()
+    {
+        var w = Ui.Window();
+        w.GoSection(1);
+        w.UpdateLayout();
+        var box = w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("نام فیلم"));
+        using (var site = new HeldSite())
+        {
+            box.Text = "Dark";
+            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            await Ui.Until(() => false, 1);
+            Ui.Click(w, "سریال");
+            site.Open();
+            Assert.True(await Ui.Until(() => Ui.Shows(w, "Dark")));
+            await Ui.Until(() => false, 2);
+            Assert.Single(Ui.Texts(w), t => t.Text == "Dark");
+        }
+        Ui.Click(w, "جستجوی پیشرفته");
+        Ui.Click(w, "پاک کردن همه");
+        Assert.True(await Ui.Until(() => Ui.Shows(w, "Dark")));
+        await Ui.Until(() => false, 2);
+        Assert.False(Ui.Shows(w, "The Dark Knight"));
+    }
+
+    [AvaloniaFact]
+    public async Task Artist_search_typed_while_the_first_page_loads_finds_the_artist()
+    {
+        var w = Ui.Window();
+        using var site = new HeldSite();
+        w.Go(new ArtistsPage());
+        w.UpdateLayout();
+        w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("جستجوی هنرمند")).Text = "Brad";
+        await Ui.Until(() => false, 1);
+        site.Open();
+        Assert.True(await Ui.Until(() => Ui.Shows(w, "Brad Pitt")));
+        Assert.Single(Ui.Texts(w), t => t.Text!.EndsWith(" اثر"));
+    }
+
+    [AvaloniaFact]
+    public async Task Archive_sort_picked_while_a_page_loads_shows_that_sort()
+    {
+        Api.Instance.ResetHome();
+        var best = (await Api.Instance.Archive(new Filters { Type = "movie", Sort = "imdb_score" })).items;
+        var w = Ui.Window();
+        using var site = new HeldSite();
+        w.Go(new ArchivePage("فیلم‌ها", new Filters { Type = "movie" }));
+        await Ui.Until(() => false, 1);
+        Ui.Click(w, "امتیاز IMDb");
+        site.Open();
+        var grid = w.GetVisualDescendants().OfType<AutoGrid>().First();
+        Assert.True(await Ui.Until(() => grid.Children.Count >= best.Count));
+        Assert.All(best, (p, i) => Assert.True(Ui.Shows(grid.Children[i], p.En), p.En));
+    }
+
+    [AvaloniaFact]
+    public async Task Collection_cards_show_their_IMDb_rating_once_ratings_arrive()
+    {
+        var w = Ui.Window();
+        w.Go(new CollectionsPage());
+        Assert.True(await Ui.Until(() => Ui.Shows(w, "برترین کالکشن‌ها")));
+        Assert.True(await Ui.Until(() => Ui.Shows(w.GetVisualDescendants().OfType<AutoGrid>().First(), "IMDb"), 3));
+    }
+
+    [AvaloniaFact]
     public async Task Resume_setting_decides_whether_a_film_continues_from_its_saved_position()
     {
         await AccountTests.NewUser();
