@@ -40,6 +40,10 @@ static class Ui
 
     public static bool Shows(Visual root, string text) => Texts(root).Any(t => t.Text!.Contains(text));
 
+    /// <summary>The text box whose placeholder starts with the given words.</summary>
+    public static TextBox Box(Visual root, string watermark) =>
+        root.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith(watermark));
+
     /// <summary>A left click, as a user makes it, on the middle of the visible text.</summary>
     public static void Click(Window w, string text)
     {

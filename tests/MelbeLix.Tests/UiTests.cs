@@ -35,7 +35,7 @@ public class UiTests
         w.GoSection(1);
         await Ui.Until(() => false, 2);
         Assert.All(w.GetVisualDescendants().OfType<AutoGrid>(), g => Assert.Empty(g.Children));
-        var box = w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("نام فیلم"));
+        var box = Ui.Box(w, "نام فیلم");
         box.Text = "Shogun";
         box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
         Assert.True(await Ui.Until(() => Ui.Shows(w, "Shogun")));
@@ -47,7 +47,7 @@ public class UiTests
         var w = Ui.Window();
         w.GoSection(1);
         w.UpdateLayout();
-        var box = w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("نام فیلم"));
+        var box = Ui.Box(w, "نام فیلم");
         using (var site = new HeldSite())
         {
             box.Text = "Dark";
@@ -73,7 +73,7 @@ public class UiTests
         using var site = new HeldSite();
         w.Go(new ArtistsPage());
         w.UpdateLayout();
-        w.GetVisualDescendants().OfType<TextBox>().First(b => $"{b.Watermark}".StartsWith("جستجوی هنرمند")).Text = "Brad";
+        Ui.Box(w, "جستجوی هنرمند").Text = "Brad";
         await Ui.Until(() => false, 1);
         site.Open();
         Assert.True(await Ui.Until(() => Ui.Shows(w, "Brad Pitt")));
