@@ -61,7 +61,7 @@ start() {
   nohup dotnet "$DLL" --seed "$DIR/seed.json" --state "$STATE" --https-port "$HTTPS_PORT" --media-port "$MEDIA_PORT" >> "$LOG" 2>&1 < /dev/null &
   echo $! > "$PIDF"
   for i in $(seq 240); do
-    if ! running; then tail -20 "$LOG" >&2; say "server exited"; exit 1; fi
+    if ! kill -0 "$(cat "$PIDF")" 2>/dev/null; then tail -20 "$LOG" >&2; say "server exited"; exit 1; fi
     [ -f "$CERT" ] && [ "$i" -ge 2 ] && trust
     answers && break
     [ "$i" = 240 ] && { tail -20 "$LOG" >&2; say "no answer after 120 s"; exit 1; }
