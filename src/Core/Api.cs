@@ -40,7 +40,7 @@ public sealed class Api
         var r = new HttpRequestMessage(m, url);
         r.Headers.TryAddWithoutValidation("X-API-KEY", AppConfig.ApiKey);
         r.Headers.TryAddWithoutValidation("X-APP-VERSION", "7.0.0");
-        r.Headers.TryAddWithoutValidation("X-KELAKET-CLIENT", "melbelix-android");
+        r.Headers.TryAddWithoutValidation("X-KELAKET-CLIENT", AppConfig.ClientName);
         r.Headers.TryAddWithoutValidation("X-ASL-PLATFORM", OperatingSystem.IsMacOS() ? "mac" : "windows");
         if (Session.Instance.LoggedIn)
             r.Headers.TryAddWithoutValidation("X-USER-TOKEN", Session.Instance.Token);
@@ -358,8 +358,7 @@ public sealed class Api
     public async Task<List<ContinueItem>> WatchHistory()
     {
         var j = J.M(await Get("/mobile/v2/watch_progress", new() { ["type"] = "all", ["per_page"] = "60" }));
-        var data = J.L(j["data"]);
-        return data.Select(ContinueItem.From).ToList();
+        return J.L(j["data"]).Select(ContinueItem.From).ToList();
     }
 
     /// <summary>Resume-position sync.</summary>

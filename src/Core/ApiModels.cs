@@ -188,16 +188,16 @@ public sealed class HomeData
     public static HomeData From(JsonNode? n)
     {
         var o = J.M(n);
-        var bd = J.M(o["watch_progress"]);
+        var wp = J.M(o["watch_progress"]);
         var us = J.M(o["updatedSeries"]);
         var d = new HomeData
         {
             Featured = J.L(o["featuredFilms"]).Select(PostCard.From).ToList(),
             Updated = J.L(us["data"]).Select(PostCard.From).ToList(),
-            Continue = J.L(bd["data"]).Select(ContinueItem.From).ToList()
+            Continue = J.L(wp["data"]).Select(ContinueItem.From).ToList()
         };
         if (J.S(us["title"]).Length > 0) d.UpdatedTitle = J.S(us["title"]);
-        if (J.S(bd["title"]).Length > 0) d.ContinueTitle = J.S(bd["title"]);
+        if (J.S(wp["title"]).Length > 0) d.ContinueTitle = J.S(wp["title"]);
         foreach (var x in J.L(o["selectedCats"]))
         {
             var s = J.M(x);

@@ -54,24 +54,24 @@ public sealed class FilmDetail
         };
         // Set after the initializer so it can fall back to the parsed Poster.
         d.Cover = J.S(o["cover"]).Length > 0 ? J.S(o["cover"]) : d.Poster;
-        var n1 = 0;
+        var row = 0;
         foreach (var vn in J.L(o["film_dl"]))
         {
             // Row numbers are 1-based in film_dl order, and PlayRequest.Build matches the chosen
             // version on this value.
-            n1++;
+            row++;
             var v = J.M(vn);
             // Only the first playonline entry is used. When there is none, an empty map is used so
             // its fields read as empty.
-            var oo = J.L(v["playonline"]).Count > 0 ? J.M(J.L(v["playonline"])[0]) : [];
+            var online = J.L(v["playonline"]).Count > 0 ? J.M(J.L(v["playonline"])[0]) : [];
             var ver = new FilmVersion
             {
                 Label = J.S(v["version_label"]).Length == 0 ? "دانلود" : J.S(v["version_label"]),
                 Type = J.S(v["version_type"]),
-                OnlineUrl = J.S(oo["link"]), Online = Qualities(oo["quality"]),
-                SubFa = J.S(oo["subtitle"]),
-                SubEn = J.S(oo["subtitle_en"]).Length > 0 ? J.S(oo["subtitle_en"]) : J.S(v["subtitle_en"]),
-                Row = n1,
+                OnlineUrl = J.S(online["link"]), Online = Qualities(online["quality"]),
+                SubFa = J.S(online["subtitle"]),
+                SubEn = J.S(online["subtitle_en"]).Length > 0 ? J.S(online["subtitle_en"]) : J.S(v["subtitle_en"]),
+                Row = row,
             };
             foreach (var link in J.L(v["data"]))
             {
@@ -84,17 +84,17 @@ public sealed class FilmDetail
             d.Versions.Add(ver);
         }
 
-        var n2 = 0;
+        var position = 0;
         foreach (var sn in J.L(o["serial_dl"]))
         {
-            n2++;
+            position++;
             var s = J.M(sn);
             var season = new Season { Name = J.S(s["seasonName"]), Status = J.S(s["episodeCount"]) };
-            var mm = System. Text.RegularExpressions.Regex.Match(season.Name, @"\d+");
+            var mm = System.Text.RegularExpressions.Regex.Match(season.Name, @"\d+");
             // The season number is the first number in the season name, for example "Season 3"
             // gives 3. If the name has none, its 1-based position in the feed is used. The
             // int.Parse call throws on a digit run that overflows int.
-            season.Number = mm.Success ? int.Parse(mm.Value) : n2;
+            season.Number = mm.Success ? int.Parse(mm.Value) : position;
             // Where a link has no size, take it from the first link of the same quality that has one.
             var firstSize = new Dictionary<string, string>();
             foreach (var en in J.L(s["episode"]))
@@ -168,11 +168,11 @@ public sealed class PlayRequest
     {
         // The first listed height found in the text wins. "4k" maps to 2160 only when no numeric
         // height appears.
-        var m = System. Text.RegularExpressions.Regex.Match(q.ToLowerInvariant(), @"(2160|1440|1080|720|576|480|360|240)");
+        var m = System.Text.RegularExpressions.Regex.Match(q.ToLowerInvariant(), @"(2160|1440|1080|720|576|480|360|240)");
         if (m.Success) return m.Value;
         return q.ToLowerInvariant().Contains("4k") ? "2160" : "";
     }
-    private static bool Ten(string q)
+    private static bool IsTenBit(string q)
     {
         var s = q.ToLowerInvariant();
         return s.Contains("10bit") || s.Contains("10 bit") || s.Contains("10-bit") || s.Contains("hi10");
@@ -192,7 +192,7 @@ public sealed class PlayRequest
             if (r.Length == 0) { merged[q] = u; continue; }
             // TryAdd keeps the first 10-bit online url for a height. A plain entry overwrites
             // earlier ones, so the last plain url for a height wins.
-            if (Ten(q)) merged.TryAdd(r + " 10bit", u);
+            if (IsTenBit(q)) merged.TryAdd(r + " 10bit", u);
             else merged[r] = u;
         }
         var plain = new Dictionary<string, string>();
@@ -206,7 +206,7 @@ public sealed class PlayRequest
             if (r.Length == 0) continue;
             // The 10-bit check also reads the file name, the last URL segment, because the quality
             // and encoder text may not mention it.
-            if (Ten(d.Quality + " " + d.Encoder + " " + d.Url.Split('/').Last())) tenbit.TryAdd(r, d.Url);
+            if (IsTenBit(d.Quality + " " + d.Encoder + " " + d.Url.Split('/').Last())) tenbit.TryAdd(r, d.Url);
             else plain.TryAdd(r, d.Url);
         }
         foreach (var (r, u) in plain)
@@ -225,7 +225,7 @@ public sealed class PlayRequest
 
     public static PlayRequest? Build(FilmDetail f, int season = 0, int episode = 0, int movieRow = 0, int startAt = 0)
     {
-        var series = Fa.SplitTitle(f.Name).Item1;
+        var title = Fa.SplitTitle(f.Name).En;
         if (f.IsSeries)
         {
             var si = f.Seasons.FindIndex(x => x.Number == season);
@@ -247,7 +247,7 @@ public sealed class PlayRequest
             var hasNext = ei + 1 < s.Episodes.Count || (si + 1 < f.Seasons.Count && f.Seasons[si + 1].Episodes.Count > 0);
             return new PlayRequest
             {
-                Film = f, PostId = f.Id, Title = series,
+                Film = f, PostId = f.Id, Title = title,
                 Subtitle = "فصل " + Fa.Digits(s.Number) + " · " + Fa.Digits(ep.Title.Length > 0 ? ep.Title : "قسمت " + ep.Number),
                 Url = url, Qualities = qs, SubFa = ep.SubFa, SubEn = ep.SubEn, IsSeries = true,
                 Season = s.Number, Episode = ep.Number, Poster = f.Poster, Backdrop = f.Cover,
@@ -268,7 +268,7 @@ public sealed class PlayRequest
         if (vurl.Length == 0) return null;
         return new PlayRequest
         {
-            Film = f, PostId = f.Id, Title = series, Subtitle = "نسخه " + ver.Label,
+            Film = f, PostId = f.Id, Title = title, Subtitle = "نسخه " + ver.Label,
             Url = vurl, Qualities = vq, SubFa = ver.SubFa, SubEn = ver.SubEn, MovieRow = ver.Row,
             StartAt = startAt, Poster = f.Poster, Backdrop = f.Cover,
         };

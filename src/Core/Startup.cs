@@ -16,7 +16,7 @@ public static class Startup
             // Only https addresses are restored; anything else keeps the built-in site address.
             if (siteUrl.StartsWith("https://")) AppConfig.SiteUrl = siteUrl;
             // remote /url.txt switch takes effect next launch
-            _ = Task.Run(async () => { try { var u = (await Api.Http.GetStringAsync("https://config.example/url.txt")).Trim().TrimEnd('/');
+            _ = Task.Run(async () => { try { var u = (await Api.Http.GetStringAsync(AppConfig.UrlTxt)).Trim().TrimEnd('/');
                 // Rejects non-https or space-containing replies and ignores all fetch errors.
                 if (u.StartsWith("https://") && !u.Contains(' ')) Store.Instance.Set("site_url", u); } catch { } });
             if (Session.Instance.LoggedIn)

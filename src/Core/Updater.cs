@@ -49,8 +49,7 @@ public static class Updater
         var status = U.T("", 12.5, color: C.Muted);
         var bar = new ProgressBar { Minimum = 0, Maximum = 1, Height = 6, IsVisible = false, Foreground = C.Accent, Background = C.Soft2 };
         bool busy = false;
-        Border? btnDl = null;
-        btnDl = U.Btn("بروزرسانی", "down", async () =>
+        var btnDl = U.Btn("بروزرسانی", "down", async () =>
         {
             if (busy) return; busy = true;
             bar.IsVisible = true; status.Text = "در حال دانلود…";
