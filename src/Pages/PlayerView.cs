@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Ux = MelbeLix.UI.U;
 
 using LibVLCSharp.Shared;
 
@@ -195,12 +194,12 @@ public sealed class PlayerView : UserControl
     readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoDisplayCb _disp;
     readonly Grid _ui;
     readonly Slider _seek = new() { Minimum = 0, Maximum = 1, FlowDirection = FlowDirection.LeftToRight };
-    readonly TextBlock _cur = Ux.T("00:00", 13, FontWeight.Bold, null, false, 0, true),
-        _total = Ux.T("00:00", 13, FontWeight.Normal, C.Muted2, false, 0, true);
+    readonly TextBlock _cur = U.T("00:00", 13, FontWeight.Bold, null, false, 0, true),
+        _total = U.T("00:00", 13, FontWeight.Normal, C.Muted2, false, 0, true);
     readonly ContentControl _playIcon = new(), _volIcon = new();
     readonly Slider _vol = new() { Minimum = 0, Maximum = 200, Width = 110, FlowDirection = FlowDirection.LeftToRight };
     readonly Border _menu = new() { IsVisible = false };
-    readonly TextBlock _status = Ux.T("", 15, FontWeight.Bold);
+    readonly TextBlock _status = U.T("", 15, FontWeight.Bold);
     readonly Border _nextBox = new() { IsVisible = false };
     bool _seeking, _stopped;
     long _length;
@@ -238,8 +237,8 @@ public sealed class PlayerView : UserControl
     bool _paused;
     Point? _lastPtr;
     double _wheelAcc;
-    readonly TextBlock _title = Ux.T("", 20, FontWeight.Black, null, false, 0, true);
-    readonly TextBlock _sub = Ux.T("", 13, FontWeight.Normal, C.Text2);
+    readonly TextBlock _title = U.T("", 20, FontWeight.Black, null, false, 0, true);
+    readonly TextBlock _sub = U.T("", 13, FontWeight.Normal, C.Text2);
     readonly Border _nextBtn = new(), _qualBtn = new();
     readonly Border _nextCard = new() { IsVisible = false };
     bool _nextDismissed;
@@ -769,28 +768,28 @@ public sealed class PlayerView : UserControl
     }
     void RenderSync()
     {
-        var head = Ux.Bar(Ux.Row(8, Ux.Icon("refresh", 17, C.AccentText), Ux.T("هماهنگی زیرنویس", 15, FontWeight.Black)),
-            Ux.Row(6, Ux.T(DelayText(), 12.5, color: C.Muted2),
-                Ux.IconBtn("x", () => _syncBox.IsVisible = false, "بستن", 28, 12)), 12);
+        var head = U.Bar(U.Row(8, U.Icon("refresh", 17, C.AccentText), U.T("هماهنگی زیرنویس", 15, FontWeight.Black)),
+            U.Row(6, U.T(DelayText(), 12.5, color: C.Muted2),
+                U.IconBtn("x", () => _syncBox.IsVisible = false, "بستن", 28, 12)), 12);
         Control Mark(bool heard)
         {
             bool done = heard ? _heardAt is not null : _seenAt is not null;
-            return Ux.Btn(heard ? "صدا شنیده شد" : "زیرنویس دیده شد", done ? "ok" : heard ? "vol" : "cc",
-                () => MarkSync(heard), done) as Control;
+            return U.Btn(heard ? "صدا شنیده شد" : "زیرنویس دیده شد", done ? "ok" : heard ? "vol" : "cc",
+                () => MarkSync(heard), done);
         }
         string status = _syncMsg.Length > 0 ? _syncMsg :
             _heardAt is not null ? "حالا وقتی همین جمله در زیرنویس آمد «زیرنویس دیده شد» را بزنید" :
             _seenAt is not null ? "حالا وقتی همین جمله را شنیدید «صدا شنیده شد» را بزنید" :
             "وقتی جمله‌ای را شنیدید «صدا شنیده شد» و وقتی همان جمله در زیرنویس آمد «زیرنویس دیده شد» را بزنید (ترتیب مهم نیست). کلیدهای H و J هم کار می‌کنند.";
-        var bar = Ux.T(status, 12.5, color: _syncMsg.Length > 0 ? new SolidColorBrush(Color.Parse("#8CF5A0")) : C.Muted2, wrap: true);
+        var bar = U.T(status, 12.5, color: _syncMsg.Length > 0 ? new SolidColorBrush(Color.Parse("#8CF5A0")) : C.Muted2, wrap: true);
         bar.TextAlignment = TextAlignment.Center;
         var btns = new Grid { ColumnDefinitions = new("*,8,*,8,Auto") };
         var b1 = Mark(true);
         var b2 = Mark(false); Grid.SetColumn(b2, 2);
-        var reset = Ux.Btn("بازنشانی", null, () => { SetDelay(0); _syncMsg = "تأخیر زیرنویس صفر شد"; RenderSync(); });
+        var reset = U.Btn("بازنشانی", null, () => { SetDelay(0); _syncMsg = "تأخیر زیرنویس صفر شد"; RenderSync(); });
         reset.Opacity = _subDelay == 0 ? 0.45 : 1; Grid.SetColumn(reset, 4);
         btns.Children.Add(b1); btns.Children.Add(b2); btns.Children.Add(reset);
-        _syncBox.Child = Ux.Col(10, head, bar, btns);
+        _syncBox.Child = U.Col(10, head, bar, btns);
     }
     /// <summary>Renders subtitle cues sequenced from the audio clock, with our own styling</summary>
     void SubTick()
@@ -870,15 +869,15 @@ public sealed class PlayerView : UserControl
         _menu.IsVisible = false;       // only one panel at a time
         var s = Store.Instance;
         // available subtitle sources: our own files OR tracks embedded in the downloaded file
-        bool File_ = FileQuality;
+        bool isFile = FileQuality;
         // Each language counts as available when there is either a sidecar file or an embedded
         // track in a downloaded file.
-        bool hasFa = _subFa != null || (File_ && EmbeddedSpu("fa") >= 0);
-        bool hasEn = _subEn != null || (File_ && EmbeddedSpu("en") >= 0);
-        var col = Ux.Col(10, Ux.Bar(Ux.Row(8, Ux.Icon("cc", 18, C.AccentText), Ux.T("زیرنویس", 16, FontWeight.Black)),
-            Ux.IconBtn("x", () => _subPanel.IsVisible = false, "بستن", 30, 13), 12));
+        bool hasFa = _subFa != null || (isFile && EmbeddedSpu("fa") >= 0);
+        bool hasEn = _subEn != null || (isFile && EmbeddedSpu("en") >= 0);
+        var col = U.Col(10, U.Bar(U.Row(8, U.Icon("cc", 18, C.AccentText), U.T("زیرنویس", 16, FontWeight.Black)),
+            U.IconBtn("x", () => _subPanel.IsVisible = false, "بستن", 30, 13), 12));
         int seg = _subMode switch { 1 => 0, 2 => 1, 3 => 2, _ => 3 };
-        col.Children.Add(Ux.Seg(["فارسی", "انگلیسی", "هر دو", "خاموش"], seg, k =>
+        col.Children.Add(U.Seg(["فارسی", "انگلیسی", "هر دو", "خاموش"], seg, k =>
         {
             int mode = k switch { 0 => 1, 1 => 2, 2 => 3, _ => 0 };
             // An unavailable choice only shows a notice and redraws the panel, so the selection
@@ -903,19 +902,19 @@ public sealed class PlayerView : UserControl
             // Raw embedded tracks are listed only when neither language could be matched, letting
             // the user pick an untagged track by hand.
             var emb = _mp.SpuDescription.Where(t => t.Id >= 0).ToList();
-            col.Children.Add(Ux.T(emb.Count > 0 ? "برای این مورد زیرنویس جدا نیست؛ زیرنویس داخل فایل:" : "برای این مورد زیرنویس ثبت نشده.",
+            col.Children.Add(U.T(emb.Count > 0 ? "برای این مورد زیرنویس جدا نیست؛ زیرنویس داخل فایل:" : "برای این مورد زیرنویس ثبت نشده.",
                 12, color: C.Muted2, wrap: true));
             foreach (var tr in emb)
             {
-                int u = tr.Id;
-                col.Children.Add(MenuItem(tr.Name ?? "زیرنویس " + u, _subMode == 4 && _mp.Spu == u,
-                    () => { _subMode = 4; _mp.SetSpu(u); ShowSubPanel(); }));
+                int id = tr.Id;
+                col.Children.Add(MenuItem(tr.Name ?? "زیرنویس " + id, _subMode == 4 && _mp.Spu == id,
+                    () => { _subMode = 4; _mp.SetSpu(id); ShowSubPanel(); }));
             }
         }
         if (_subMode == 3)
         {
-            col.Children.Add(Ux.T("چیدمان دو زبانه", 12, color: C.Muted2));
-            col.Children.Add(Ux.Seg(["انگلیسی بالا", "فارسی بالا", "هر دو پایین"], s.GetInt("sub_dual", 0), k =>
+            col.Children.Add(U.T("چیدمان دو زبانه", 12, color: C.Muted2));
+            col.Children.Add(U.Seg(["انگلیسی بالا", "فارسی بالا", "هر دو پایین"], s.GetInt("sub_dual", 0), k =>
             {
                 s.Set("sub_dual", k);
                 StyleSubs();
@@ -927,10 +926,10 @@ public sealed class PlayerView : UserControl
             col.Children.Add(Slider("مکان (فاصله از پایین)", "sub_pos", 0, 60, 9, v => Fa.Digits(v) + "٪"));
             col.Children.Add(Swatches(_subMode == 3 ? "رنگ زیرنویس اصلی" : "رنگ", "sub_color", 0));
             if (_subMode == 3) col.Children.Add(Swatches("رنگ زیرنویس دوم", "sub_color2", 1));
-            col.Children.Add(Ux.T("پس‌زمینه", 12.5, color: C.Muted2));
-            col.Children.Add(Ux.Seg(["بدون", "سایه", "کادر تیره"], s.GetInt("sub_bg2", 1),
+            col.Children.Add(U.T("پس‌زمینه", 12.5, color: C.Muted2));
+            col.Children.Add(U.Seg(["بدون", "سایه", "کادر تیره"], s.GetInt("sub_bg2", 1),
                 k => { s.Set("sub_bg2", k); StyleSubs(); }, 34));
-            var delay = Ux.T(DelayText(), 12.5, FontWeight.Bold);
+            var delay = U.T(DelayText(), 12.5, FontWeight.Bold);
             var dsl = new Slider { Minimum = -30, Maximum = 30, Value = Math.Clamp(_subDelay / 1000.0, -30, 30),
                 FlowDirection = FlowDirection.LeftToRight, TickFrequency = 0.5, IsSnapToTickEnabled = true };
             dsl.PropertyChanged += (_, e) =>
@@ -942,13 +941,13 @@ public sealed class PlayerView : UserControl
                 delay.Text = DelayText();
             };
             var row = new Grid { ColumnDefinitions = new("Auto,*,Auto"), FlowDirection = FlowDirection.LeftToRight };
-            row.Children.Add(Ux.IconBtn("min",
+            row.Children.Add(U.IconBtn("min",
                 () => dsl.Value = Math.Max(-30, dsl.Value - 0.5), "زودتر", 32, 13));
             Grid.SetColumn(dsl, 1); dsl.Margin = new Thickness(8, 0); row.Children.Add(dsl);
-            var plus = Ux.IconBtn("plus",
+            var plus = U.IconBtn("plus",
                 () => dsl.Value = Math.Min(30, dsl.Value + 0.5), "دیرتر", 32, 13);
             Grid.SetColumn(plus, 2); row.Children.Add(plus);
-            col.Children.Add(Ux.Col(2, Ux.Bar(Ux.T("هماهنگی زمان", 12.5, color: C.Muted2), delay, 12), row));
+            col.Children.Add(U.Col(2, U.Bar(U.T("هماهنگی زمان", 12.5, color: C.Muted2), delay, 12), row));
             col.Children.Add(MenuItem("هماهنگی زیرنویس (صدا شنیده شد / زیرنویس دیده شد)", false, ShowSync));
             col.Children.Add(MenuItem("بازگردانی پیش‌فرض", false, () =>
             {
@@ -970,7 +969,7 @@ public sealed class PlayerView : UserControl
     Control Slider(string label, string key, int min, int max, int def, Func<int, string> show)
     {
         var s = Store.Instance;
-        var val = Ux.T(show(s.GetInt(key, def)), 12.5, FontWeight.Bold);
+        var val = U.T(show(s.GetInt(key, def)), 12.5, FontWeight.Bold);
         var sl = new Slider { Minimum = min, Maximum = max, Value = s.GetInt(key, def),
             FlowDirection = FlowDirection.LeftToRight, IsSnapToTickEnabled = true, TickFrequency = 1 };
         sl.PropertyChanged += (_, e) =>
@@ -980,13 +979,13 @@ public sealed class PlayerView : UserControl
             val.Text = show((int)sl.Value);
             StyleSubs();
         };
-        return Ux.Col(0, Ux.Bar(Ux.T(label, 12.5, color: C.Muted2), val, 12), sl);
+        return U.Col(0, U.Bar(U.T(label, 12.5, color: C.Muted2), val, 12), sl);
     }
     /// <summary>یک نمونه رنگ که بلافاصله زیرنویس را با آن‌رنگ می‌دهد (بدون نیاز به بازگشت به برنامه)</summary>
     Control Swatches(string label, string key, int def)
     {
         var s = Store.Instance;
-        var row = Ux.Row(8);
+        var row = U.Row(8);
         for (int i = 0; i < SubColors.Length; i++)
         {
             int k = i;
@@ -997,14 +996,14 @@ public sealed class PlayerView : UserControl
                 Background = new SolidColorBrush(Color.Parse(SubColors[k])),
                 BorderBrush = on ? C.Accent : C.Line2, BorderThickness = new Thickness(on ? 3 : 1),
             };
-            row.Children.Add(Ux.Click(dot, () =>
+            row.Children.Add(U.Click(dot, () =>
             {
                 s.Set(key, k);
                 StyleSubs();
                 ShowSubPanel();
             }, SubColorNames[k]));
         }
-        return Ux.Col(6, Ux.T(label, 12.5, color: C.Muted2), row);
+        return U.Col(6, U.T(label, 12.5, color: C.Muted2), row);
     }
     string _panelKind = "", _menuKind = "";
     void TogglePanel(string kind, Action show)
@@ -1042,8 +1041,7 @@ public sealed class PlayerView : UserControl
     {
         // A seek stops one second short of the end so that skipping forward does not jump straight
         // into EndReached. Until the length is known, the upper bound is 0.
-        long to = Math.Clamp(_mp.Time + sec * 1000L, 0, Math.Max(0, _length - 1000));
-        _mp.Time = to;
+        _mp.Time = Math.Clamp(_mp.Time + sec * 1000L, 0, Math.Max(0, _length - 1000));
         Wake();
     }
     void OnEnd()
@@ -1201,13 +1199,13 @@ public sealed class PlayerView : UserControl
         _mp.Volume = v;
         _vol.Value = v;
         Store.Instance.Set("volume", v);
-        _volIcon.Content = Ux.Icon(v == 0 ? "mute" : "vol", 18);
+        _volIcon.Content = U.Icon(v == 0 ? "mute" : "vol", 18);
     }
 
     // ---------- chrome ----------
     void RenderPlayIcon()
     {
-        _playIcon.Content = Ux.Icon(_paused ? "play" : "pause", 22, C.BgB, 2.6);
+        _playIcon.Content = U.Icon(_paused ? "play" : "pause", 22, C.BgB, 2.6);
     }
     void BuildUi()
     {
@@ -1226,14 +1224,14 @@ public sealed class PlayerView : UserControl
         });
         // --- header ---
         var top = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new Thickness(30, 40, 22, 0), VerticalAlignment = VerticalAlignment.Top };
-        var actions = Ux.Row(10, _req.Film is { IsSeries: true } || _req.Film?.Versions.Count > 1
-            ? Ux.Btn(_req.Film!.IsSeries ? "فصل و قسمت" : "نسخه‌ها", "list", () => TogglePanel("eps", ShowEpisodes), false, false) as Control
-            : null!, Ux.Btn("زیرنویس", "cc", () => TogglePanel("sub", ShowSubPanel), false, false) as Control);
+        var actions = U.Row(10, _req.Film is { IsSeries: true } || _req.Film?.Versions.Count > 1
+            ? U.Btn(_req.Film!.IsSeries ? "فصل و قسمت" : "نسخه‌ها", "list", () => TogglePanel("eps", ShowEpisodes), false, false)
+            : null!, U.Btn("زیرنویس", "cc", () => TogglePanel("sub", ShowSubPanel), false, false));
         Grid.SetColumn(actions, 2);
         top.Children.Add(actions);
-        var titles = Ux.Col(2, _title, _sub);
+        var titles = U.Col(2, _title, _sub);
         titles.Margin = new Thickness(14, 0); Grid.SetColumn(titles, 1);
-        top.Children.Add(Ux.IconBtn("back", () => MainWindow.Instance.ClosePlayer(), "برگشت (Esc)", 44, 18)); top.Children.Add(titles);
+        top.Children.Add(U.IconBtn("back", () => MainWindow.Instance.ClosePlayer(), "برگشت (Esc)", 44, 18)); top.Children.Add(titles);
         _ui.Children.Add(top);
 
         // --- bottom: progress, then one neat row of controls ---
@@ -1253,7 +1251,7 @@ public sealed class PlayerView : UserControl
         seekRow.Children.Add(_total);
 
         RenderPlayIcon();
-        var playBtn = Ux.Click(new Border
+        var playBtn = U.Click(new Border
         {
             Width = 54, Height = 54, CornerRadius = new(27), Background = Brushes.White,
             Child = new Panel { Children = { _playIcon }, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
@@ -1267,30 +1265,30 @@ public sealed class PlayerView : UserControl
                 Store.Instance.Set("volume", (int)_vol.Value);
             }
         };
-        _volIcon.Content = Ux.Icon(_mp.Volume == 0 ? "mute" : "vol", 18);
-        var muteBtn = Ux.Click(new Border { Width = 44, Height = 44, CornerRadius = new(14), Background = C.Soft2, Child = new Panel
+        _volIcon.Content = U.Icon(_mp.Volume == 0 ? "mute" : "vol", 18);
+        var muteBtn = U.Click(new Border { Width = 44, Height = 44, CornerRadius = new(14), Background = C.Soft2, Child = new Panel
         { Children = { _volIcon }, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } },
             () => SetVolume(_mp.Volume > 0 ? 0 : 100), "بی‌صدا (M)");
-        var left = Ux.Row(10, playBtn,
-            Ux.IconBtn("r10", () => Skip(-10), "۱۰ ثانیه عقب (←)", 44, 18),
-            Ux.IconBtn("f10", () => Skip(10), "۱۰ ثانیه جلو (→)", 44, 18),
+        var left = U.Row(10, playBtn,
+            U.IconBtn("r10", () => Skip(-10), "۱۰ ثانیه عقب (←)", 44, 18),
+            U.IconBtn("f10", () => Skip(10), "۱۰ ثانیه جلو (→)", 44, 18),
             muteBtn, _vol);
         _vol.VerticalAlignment = VerticalAlignment.Center;
-        _nextBox.Child = Ux.Btn("قسمت بعد", "chevl", () => PlayNext(null), true);
+        _nextBox.Child = U.Btn("قسمت بعد", "chevl", () => PlayNext(null), true);
         _nextBox.IsVisible = false;
-        _nextBtn.Child = Ux.Btn("قسمت بعد", "chevl", () => PlayNext(null));
+        _nextBtn.Child = U.Btn("قسمت بعد", "chevl", () => PlayNext(null));
         _nextBtn.IsVisible = _req.Next != null;
         RenderQualityBtn();
         _qualBtn.IsVisible = true;
-        var right = Ux.Row(10, _nextBox, _nextBtn, Ux.Btn("صدا", "vol", () => ToggleMenu("tracks", ShowTracks)),
+        var right = U.Row(10, _nextBox, _nextBtn, U.Btn("صدا", "vol", () => ToggleMenu("tracks", ShowTracks)),
             _qualBtn,
-            Ux.IconBtn("speed", () => ToggleMenu("speed", ShowSpeed), "سرعت پخش", 44, 18),
-            Ux.IconBtn("full", () => MainWindow.Instance.ToggleFullscreen(), "تمام‌صفحه (F)", 44, 18));
+            U.IconBtn("speed", () => ToggleMenu("speed", ShowSpeed), "سرعت پخش", 44, 18),
+            U.IconBtn("full", () => MainWindow.Instance.ToggleFullscreen(), "تمام‌صفحه (F)", 44, 18));
         var ctrl = new Grid { ColumnDefinitions = new("Auto,*,Auto"), FlowDirection = FlowDirection.LeftToRight, Margin = new Thickness(0, 14, 0, 0) };
         ctrl.Children.Add(left);
         Grid.SetColumn(right, 2); right.FlowDirection = FlowDirection.RightToLeft;
         ctrl.Children.Add(right);
-        var bottom = Ux.Col(0, seekRow, ctrl);
+        var bottom = U.Col(0, seekRow, ctrl);
         bottom.VerticalAlignment = VerticalAlignment.Bottom;
         bottom.Margin = new Thickness(30, 0, 30, 28);
         _ui.Children.Add(bottom);
@@ -1327,14 +1325,14 @@ public sealed class PlayerView : UserControl
         // If the next item cannot be built, the card is treated as dismissed so that Tick does not
         // retry every tick.
         if (next == null) { _nextDismissed = true; return; }
-        var art = Ux.Img(next.Backdrop.Length > 0 ? next.Backdrop : next.Poster, 150, 86, 12, 300, Stretch.UniformToFill);
-        var text = Ux.Col(4,
-            Ux.T("قسمت بعد", 12, FontWeight.Bold, C.AccentText),
-            Ux.T(next.Subtitle, 14, FontWeight.Bold, wrap: true, maxLines: 2),
-            Ux.Row(8, Ux.Btn("پخش", "play", () => PlayNext(next), true),
-                      Ux.Btn("بستن", "x", () => { _nextDismissed = true; _nextCard.IsVisible = false; })));
+        var art = U.Img(next.Backdrop.Length > 0 ? next.Backdrop : next.Poster, 150, 86, 12, 300, Stretch.UniformToFill);
+        var text = U.Col(4,
+            U.T("قسمت بعد", 12, FontWeight.Bold, C.AccentText),
+            U.T(next.Subtitle, 14, FontWeight.Bold, wrap: true, maxLines: 2),
+            U.Row(8, U.Btn("پخش", "play", () => PlayNext(next), true),
+                      U.Btn("بستن", "x", () => { _nextDismissed = true; _nextCard.IsVisible = false; })));
         text.Width = 190; text.VerticalAlignment = VerticalAlignment.Center;
-        _nextCard.Child = Ux.Row(12, art, text);
+        _nextCard.Child = U.Row(12, art, text);
     }
     string QualityLabel()
     {
@@ -1355,8 +1353,7 @@ public sealed class PlayerView : UserControl
     }
     void RenderQualityBtn()
     {
-        var t = QualityLabel();
-        var row = Ux.Row(7, Ux.Icon("layers", 15, C.White), Ux.T(t, 13.5, FontWeight.Black, C.White, false, 0, true));
+        var row = U.Row(7, U.Icon("layers", 15, C.White), U.T(QualityLabel(), 13.5, FontWeight.Black, C.White, false, 0, true));
         var chip = new Border
         {
             Height = 40,
@@ -1368,19 +1365,19 @@ public sealed class PlayerView : UserControl
             Child = row,
         };
         row.VerticalAlignment = VerticalAlignment.Center;
-        _qualBtn.Child = Ux.Click(chip, () => ToggleMenu("q", ShowQualities), "کیفیت پخش");
+        _qualBtn.Child = U.Click(chip, () => ToggleMenu("q", ShowQualities), "کیفیت پخش");
     }
 
     // ---------- menus ----------
-    Control MenuItem(string text, bool on, Action a, string extra = "") => Ux.Click(new Border
+    Control MenuItem(string text, bool on, Action a, string extra = "") => U.Click(new Border
     {
         Padding = new Thickness(10, 9), CornerRadius = new(10), Background = on ? C.AccentSoft : Brushes.Transparent,
-        Child = Ux.Bar(Ux.Row(10, on ? Ux.Icon("ok", 15, C.AccentText) : new Border { Width = 15 }, Ux.T(text, 14, on ? FontWeight.Bold : FontWeight.Regular)),
-            extra.Length > 0 ? Ux.T(extra, 11.5, FontWeight.Normal, C.Muted, false, 0, true) : null, 12),
+        Child = U.Bar(U.Row(10, on ? U.Icon("ok", 15, C.AccentText) : new Border { Width = 15 }, U.T(text, 14, on ? FontWeight.Bold : FontWeight.Regular)),
+            extra.Length > 0 ? U.T(extra, 11.5, FontWeight.Normal, C.Muted, false, 0, true) : null, 12),
     }, a);
     void ShowTracks()
     {
-        var col = Ux.Col(2, Ux.T("صدا", 12, color: C.Muted));
+        var col = U.Col(2, U.T("صدا", 12, color: C.Muted));
         foreach (var tr in _mp.AudioTrackDescription.Where(t => t.Id >= 0))
         {
             int id = tr.Id;
@@ -1388,7 +1385,7 @@ public sealed class PlayerView : UserControl
                 () => { _mp.SetAudioTrack(id); ShowTracks(); }));
         }
         col.Children.Add(new Border { Height = 1, Background = C.Line, Margin = new Thickness(4, 8) });
-        col.Children.Add(Ux.Bar(Ux.T("تقویت صدا", 12.5, color: C.Muted2), Ux.T(Fa.Digits(_mp.Volume) + "٪", 12.5, FontWeight.Bold), 12));
+        col.Children.Add(U.Bar(U.T("تقویت صدا", 12.5, color: C.Muted2), U.T(Fa.Digits(_mp.Volume) + "٪", 12.5, FontWeight.Bold), 12));
         var boost = new Slider { Minimum = 0, Maximum = 200, Value = _mp.Volume, FlowDirection = FlowDirection.LeftToRight };
         boost.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty) SetVolume((int)boost.Value); };
         col.Children.Add(boost);
@@ -1397,7 +1394,7 @@ public sealed class PlayerView : UserControl
     }
     void ShowSpeed()
     {
-        var col = Ux.Col(2, Ux.T("سرعت پخش", 12, color: C.Muted));
+        var col = U.Col(2, U.T("سرعت پخش", 12, color: C.Muted));
         foreach (var v in new[] { 0.5f, 0.75f, 1f, 1.25f, 1.5f, 1.75f, 2f })
             col.Children.Add(MenuItem(v == 1 ? "عادی" : Fa.Digits(v.ToString("0.##")) + "×", Math.Abs(_rate - v) < .01,
                 () => { _rate = v; _mp.SetRate(v); _menu.IsVisible = false; }));
@@ -1407,17 +1404,17 @@ public sealed class PlayerView : UserControl
     {
         var f = _req.Film;
         if (f == null) return;
-        var col = Ux.Col(4);
+        var col = U.Col(4);
         if (!f.IsSeries)
         {
-            col.Children.Add(Ux.T("نسخه‌ها", 12, color: C.Muted));
+            col.Children.Add(U.T("نسخه‌ها", 12, color: C.Muted));
             foreach (var v in f.Versions)
             {
                 int row = v.Row;
                 col.Children.Add(MenuItem(v.Label.Length > 0 ? v.Label : "نسخه " + Fa.Digits(row), row == _req.MovieRow, () =>
                 {
-                    var r2 = PlayRequest.Build(f, 0, 0, row);
-                    if (r2 != null) Switch(r2);
+                    var req = PlayRequest.Build(f, 0, 0, row);
+                    if (req != null) Switch(req);
                     else Nav.Toast("لینک پخش برای این نسخه ثبت نشده.");
                 }));
             }
@@ -1429,7 +1426,7 @@ public sealed class PlayerView : UserControl
             if (_pickSeason < 0) _pickSeason = Math.Max(0, f.Seasons.FindIndex(x => x.Number == _req.Season));
             if (f.Seasons.Count > 1)
             {
-                var seasons = Ux.Row(6);
+                var seasons = U.Row(6);
                 for (int i = 0; i < f.Seasons.Count; i++)
                 {
                     int k = i;
@@ -1438,16 +1435,16 @@ public sealed class PlayerView : UserControl
                     {
                         Padding = new Thickness(14, 7), CornerRadius = new(18), BorderThickness = new Thickness(1),
                         Background = cur ? C.AccentGrad : C.Soft2, BorderBrush = cur ? Brushes.Transparent : C.Line2,
-                        Child = Ux.T("فصل " + Fa.Digits(f.Seasons[i].Number), 13, FontWeight.Bold, cur ? C.White : C.Text2),
+                        Child = U.T("فصل " + Fa.Digits(f.Seasons[i].Number), 13, FontWeight.Bold, cur ? C.White : C.Text2),
                     };
-                    seasons.Children.Add(Ux.Click(b, () => { _pickSeason = k; ShowEpisodes(); }));
+                    seasons.Children.Add(U.Click(b, () => { _pickSeason = k; ShowEpisodes(); }));
                 }
                 var scroll = new ScrollViewer { Content = seasons, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
                 Cards.DragScroll(scroll);
                 col.Children.Add(scroll);
             }
             var season = f.Seasons[Math.Clamp(_pickSeason, 0, f.Seasons.Count - 1)];
-            col.Children.Add(Ux.T($"فصل {Fa.Digits(season.Number)} · {Fa.Digits(season.Episodes.Count)} قسمت", 12, color: C.Muted));
+            col.Children.Add(U.T($"فصل {Fa.Digits(season.Number)} · {Fa.Digits(season.Episodes.Count)} قسمت", 12, color: C.Muted));
             var eps = new WrapPanel();
             foreach (var ep in season.Episodes)
             {
@@ -1467,24 +1464,24 @@ public sealed class PlayerView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Spacing = 0,
                         Children =
                         {
-                            Ux.T(Fa.Digits(en), 19, FontWeight.Black, C.White),
-                            Ux.T(cur ? "در حال پخش" : "قسمت", 9.5, color: cur ? C.White : C.Muted),
+                            U.T(Fa.Digits(en), 19, FontWeight.Black, C.White),
+                            U.T(cur ? "در حال پخش" : "قسمت", 9.5, color: cur ? C.White : C.Muted),
                         },
                     },
                 };
-                foreach (var bar in ((StackPanel)chip.Child).Children) ((Control)bar).HorizontalAlignment = HorizontalAlignment.Center;
+                foreach (var c in ((StackPanel)chip.Child).Children) c.HorizontalAlignment = HorizontalAlignment.Center;
                 string name = ep.Title.Length > 0 ? ep.Title : "قسمت " + Fa.Digits(en);
-                eps.Children.Add(Ux.Click(chip, () =>
+                eps.Children.Add(U.Click(chip, () =>
                 {
                     if (cur) { _subPanel.IsVisible = false; return; }   // already playing — just step out
-                    var r2 = PlayRequest.Build(f, sn, en);
-                    if (r2 != null) Switch(r2); else Nav.Toast("لینک پخش این قسمت ثبت نشده.");
+                    var req = PlayRequest.Build(f, sn, en);
+                    if (req != null) Switch(req); else Nav.Toast("لینک پخش این قسمت ثبت نشده.");
                 }, offline ? name + " (فقط دانلود)" : name));
             }
             col.Children.Add(eps);
         }
-        col.Children.Insert(0, Ux.Bar(Ux.Row(8, Ux.Icon("list", 18, C.AccentText), Ux.T(f.IsSeries ? "فصل و قسمت" : "نسخه‌ها", 16, FontWeight.Black)),
-            Ux.IconBtn("x", () => _subPanel.IsVisible = false, "بستن", 30, 13), 12));
+        col.Children.Insert(0, U.Bar(U.Row(8, U.Icon("list", 18, C.AccentText), U.T(f.IsSeries ? "فصل و قسمت" : "نسخه‌ها", 16, FontWeight.Black)),
+            U.IconBtn("x", () => _subPanel.IsVisible = false, "بستن", 30, 13), 12));
         _menu.IsVisible = false;
         _panelKind = "eps";
         _subPanel.Child = new ScrollViewer { MaxHeight = Math.Max(320, Bounds.Height - 200), Content = col };
@@ -1493,7 +1490,7 @@ public sealed class PlayerView : UserControl
     }
     void ShowQualities()
     {
-        var col = Ux.Col(2, Ux.T("کیفیت پخش", 12, color: C.Muted));
+        var col = U.Col(2, U.T("کیفیت پخش", 12, color: C.Muted));
         foreach (var (key, u) in _req.Qualities)
         {
             col.Children.Add(MenuItem(key.Contains('p') ? key : key + "p", u == _req.Url, () =>

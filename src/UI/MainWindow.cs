@@ -120,8 +120,8 @@ public sealed class MainWindow : Window
             // Scaling converts between them. For example, 1920 px at 1.5 scaling gives 1280
             // logical, and 80% of that is 1024.
             var s = Screens.Primary!.Scaling;
-            var logical = ((PixelRect)wa).Width / s; var logicalH = ((PixelRect)wa).Height / s;
-            Width = Math.Min(1280, logical * 0.8); Height = Math.Min(780, logicalH * 0.82);
+            var logicalW = ((PixelRect)wa).Width / s; var logicalH = ((PixelRect)wa).Height / s;
+            Width = Math.Min(1280, logicalW * 0.8); Height = Math.Min(780, logicalH * 0.82);
             // Position is in physical pixels, so the logical size is multiplied back by the
             // scaling to center the window inside the working area, including its X/Y offset.
             Position = new PixelPoint(((PixelRect)wa).X + (int)((((PixelRect)wa).Width - Width * s) / 2), ((PixelRect)wa).Y + (int)((((PixelRect)wa).Height - Height * s) / 2));
@@ -175,7 +175,7 @@ public sealed class MainWindow : Window
     {
         static Control Blob(string color, double size)
         {
-            var b = new Border
+            return new Border
             {
                 Width = size, Height = size, CornerRadius = new(size / 2),
                 IsHitTestVisible = false,
@@ -185,7 +185,6 @@ public sealed class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            return b;
         }
         var logoImg = new Image { Height = 74, Stretch = Stretch.Uniform };
         try { logoImg.Source = new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://MelbeLix/Assets/logo.png"))); }
@@ -224,12 +223,12 @@ public sealed class MainWindow : Window
             return col;
         }
         var b1 = Blob("#665B6CFF", 700); var b2 = Blob("#55C46BFF", 560); var b3 = Blob("#4433C2FF", 620);
-        var col2 = Lockup();
+        var lockup = Lockup();
         var root = new Panel
         {
             Background = new SolidColorBrush(Color.Parse("#0B0C10")),
             ClipToBounds = true,
-            Children = { b1, b2, b3, col2 },
+            Children = { b1, b2, b3, lockup },
         };
         // splash is effectively a titlebar — drag works anywhere on it
         root.PointerPressed += (_, e) =>
@@ -244,7 +243,7 @@ public sealed class MainWindow : Window
         // emblem is assigned inside Lockup(), which has already run above. The null-forgiving
         // operator relies on that order.
         emblem!.RenderTransform = scale;
-        col2.Opacity = 0;
+        lockup.Opacity = 0;
         var t0 = DateTime.Now;
         // About 30 fps. Every frame is computed from elapsed wall time, so a dropped tick does not
         // slow the animation.
@@ -260,7 +259,7 @@ public sealed class MainWindow : Window
             // the emblem breathing until the timer stops.
             var s = 0.6 + 0.4 * e + (p >= 1 ? 0.025 * Math.Sin((u - 0.9) * 3.2) : 0);
             scale.ScaleX = scale.ScaleY = s;
-            col2.Opacity = Math.Min(1, u / 0.5);
+            lockup.Opacity = Math.Min(1, u / 0.5);
             glow.Opacity = 0.55 + 0.45 * Math.Sin(u * 2.4);
             b1.RenderTransform = new TranslateTransform(Math.Sin(u * 0.7) * 260, Math.Cos(u * 0.5) * 140);
             b2.RenderTransform = new TranslateTransform(Math.Cos(u * 0.6) * -300, Math.Sin(u * 0.8) * 160);
@@ -514,8 +513,7 @@ public sealed class MainWindow : Window
         // The notifications page is pushed on the history stack with section -1, so the nav
         // highlights the bell entry.
         var btn = U.IconBtn("bell", () => Go(new Pages.NotificationsPage(), true, -1), "اعلان‌ها");
-        var p = new Panel { Children = { btn, _bellDot } };
-        return p;
+        return new Panel { Children = { btn, _bellDot } };
     }
 
     // ---------------------------------------------------------------- sidebar
