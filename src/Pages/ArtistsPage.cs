@@ -14,7 +14,7 @@ namespace MelbeLix.Pages;
 
 public sealed class ArtistsPage : PageBase
 {
-    private readonly AutoGrid _wp = new();
+    private readonly AutoGrid _grid = new();
     private readonly StackPanel _more = new();
     private int _page = 0;
     private string _q = "";
@@ -36,10 +36,10 @@ public sealed class ArtistsPage : PageBase
             // A new query restarts paging from the first page and clears existing cards before
             // loading.
             _q = (box.Text ?? "").Trim(); _page = 0; _has = true;
-            _wp.Children.Clear(); _more.Children.Clear(); _ = More();
+            _grid.Children.Clear(); _more.Children.Clear(); _ = More();
         };
         Body.Children.Add(Cards.PageTitle("هنرمندان", box));
-        Body.Children.Add(_wp);
+        Body.Children.Add(_grid);
         Body.Children.Add(_more);
         var scroller = (ScrollViewer)Content!;
         scroller.ScrollChanged += (s, e) =>
@@ -66,9 +66,9 @@ public sealed class ArtistsPage : PageBase
             // load for the new query starts once this one ends.
             if (q != _q) return;
             _page++; _has = has;
-            foreach (var a in list) _wp.Children.Add(Card(a));
+            foreach (var a in list) _grid.Children.Add(Card(a));
             // The empty message appears only when nothing at all has loaded for this query.
-            if (_wp.Children.Count == 0)
+            if (_grid.Children.Count == 0)
                 _more.Children.Add(U.Empty("user", "هنرمندی پیدا نشد؛ نام هنرمند را انگلیسی بنویسید (مثل Brad Pitt)."));
         }
         catch (Exception e) { _more.Children.Add(U.T(e.Message, 13, color: C.Muted)); }

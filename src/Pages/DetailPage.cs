@@ -145,17 +145,17 @@ namespace MelbeLix.Pages {
             _extraTags.Children.Clear();
             string day = J.S(_extra["air_day"]), net = J.S(_extra["network"]);
             // The air-day tag is shown only for series; the network tag is shown for any title.
-            if (_f.IsSeries && day.Length > 0) sc(U.Tag("روز پخش: " + day, C.AccentSoft, C.AccentText, icon: "cal"));
-            if (net.Length > 0) sc(U.Tag("شبکه: " + net, icon: "tv"));
+            if (_f.IsSeries && day.Length > 0) AddExtraTag(U.Tag("روز پخش: " + day, C.AccentSoft, C.AccentText, icon: "cal"));
+            if (net.Length > 0) AddExtraTag(U.Tag("شبکه: " + net, icon: "tv"));
             if (J.B(_extra["top250_series"]) || J.B(_extra["top250_movie"]))
-                sc(U.Tag("رتبه " + Fa.Digits(J.I(_extra["top250_rank"])) + " در ۲۵۰ برتر", null, C.Gold, icon: "trophy"));
+                AddExtraTag(U.Tag("رتبه " + Fa.Digits(J.I(_extra["top250_rank"])) + " در ۲۵۰ برتر", null, C.Gold, icon: "trophy"));
         }
 
         private void DrawVotes() {
             Control VoteBtn(string icon, int n, bool like, bool on, IBrush color) {
                 var b = new Border {
                     Padding = new Thickness(12, 7), CornerRadius = new CornerRadius(12), BorderThickness = new Thickness(1),
-                    Background = on ? (IBrush)new SolidColorBrush(((SolidColorBrush)color).Color, 0.18) : C.Soft2,
+                    Background = on ? new SolidColorBrush(((SolidColorBrush)color).Color, 0.18) : C.Soft2,
                     BorderBrush = on ? color : C.Line2,
                     Child = U.Row(7, U.Icon(icon, 15, on ? color : C.Text2, 2), U.T(Fa.Digits(n), 14, FontWeight.Black, on ? color : C.Text))
                 };
@@ -222,14 +222,14 @@ namespace MelbeLix.Pages {
             }
 
             var tags = new WrapPanel();
-            void addT(Control c) { c.Margin = new Thickness(0, 0, 8, 8); tags.Children.Add(c); }
+            void AddTag(Control c) { c.Margin = new Thickness(0, 0, 8, 8); tags.Children.Add(c); }
 
-            if (f.Released.Length > 0) addT(U.Tag(Fa.Digits(f.Released)));
-            if (f.Runtime.Length > 0) addT(U.Tag(Fa.Digits(f.Runtime)));
-            if (f.Rate.Length > 0) addT(U.Tag(f.Rate));
-            if (f.AirStatus.Length > 0) addT(U.Tag("● " + f.AirStatus, null, f.AirStatus.Contains("پایان") ? (IBrush)C.Muted2 : new SolidColorBrush(Color.Parse("#7EE2B0"))));
-            foreach (var g in f.Genres.Take(4)) addT(U.Tag(g));
-            if (f.UpdateInfo.Length > 0) addT(U.Tag(Fa.Digits(f.UpdateInfo), C.AccentSoft, C.AccentText, icon: "bell"));
+            if (f.Released.Length > 0) AddTag(U.Tag(Fa.Digits(f.Released)));
+            if (f.Runtime.Length > 0) AddTag(U.Tag(Fa.Digits(f.Runtime)));
+            if (f.Rate.Length > 0) AddTag(U.Tag(f.Rate));
+            if (f.AirStatus.Length > 0) AddTag(U.Tag("● " + f.AirStatus, null, f.AirStatus.Contains("پایان") ? C.Muted2 : new SolidColorBrush(Color.Parse("#7EE2B0"))));
+            foreach (var g in f.Genres.Take(4)) AddTag(U.Tag(g));
+            if (f.UpdateInfo.Length > 0) AddTag(U.Tag(Fa.Digits(f.UpdateInfo), C.AccentSoft, C.AccentText, icon: "bell"));
 
             var meta = U.Row(12);
             if (f.Imdb.Length > 0 && f.Imdb != "0")
@@ -461,7 +461,7 @@ namespace MelbeLix.Pages {
                 var act = U.Row(8,
                     U.T(ln.Size, 15, FontWeight.Black, null, false, 0, true),
                     U.IconBtn("play", () => _ = Play(new PlayRequest {
-                        PostId = f.Id, Title = Fa.SplitTitle(f.Name).Item1, Subtitle = main, Url = ln.Url,
+                        PostId = f.Id, Title = Fa.SplitTitle(f.Name).En, Subtitle = main, Url = ln.Url,
                         Qualities = PlayRequest.Merge(v.Online, v.Links), SubFa = v.SubFa, SubEn = v.SubEn,
                         MovieRow = v.Row, StartAt = ResumeAt, Backdrop = f.Cover
                     }), "پخش آنلاین", 38, 14),
@@ -491,28 +491,28 @@ namespace MelbeLix.Pages {
             var sn = f.Seasons[_season];
             // Episode links are grouped by season, version and quality into one collapsible row
             // each. The first link's size and subtitle flag stand for the whole group.
-            var keys = new List<(string key, string ver, string q, string quClean, string size, bool subFa, List<(Episode e, DlLink ln)> eps)>();
+            var groups = new List<(string key, string ver, string q, string other, string size, bool subFa, List<(Episode e, DlLink ln)> eps)>();
             foreach (var e in sn.Episodes)
                 foreach (var ln in e.Links) {
                     var (q, q2) = Fa.SplitQuality(ln.Quality);
                     // Links with an empty quality are skipped and never shown.
                     if (q.Length == 0) continue;
                     string key = $"{sn.Number}|{e.Version}|{q}";
-                    int i = keys.FindIndex(x => x.key == key);
-                    if (i < 0) { keys.Add((key, e.Version, q, q2, ln.Size.TrimStart('~'), e.SubFa.Length > 0, new List<(Episode, DlLink)>())); i = keys.Count - 1; }
-                    keys[i].eps.Add((e, ln));
+                    int i = groups.FindIndex(x => x.key == key);
+                    if (i < 0) { groups.Add((key, e.Version, q, q2, ln.Size.TrimStart('~'), e.SubFa.Length > 0, new List<(Episode, DlLink)>())); i = groups.Count - 1; }
+                    groups[i].eps.Add((e, ln));
                 }
-            if (keys.Count == 0) { _box.Children.Add(U.Empty("down", "لینکی برای این فصل ثبت نشده.")); return; }
+            if (groups.Count == 0) { _box.Children.Add(U.Empty("down", "لینکی برای این فصل ثبت نشده.")); return; }
             // If no group of this season is open, the first one opens, so one list is always
             // expanded.
-            if (!keys.Any(g => _open.Contains(g.key))) _open.Add(keys[0].key);
+            if (!groups.Any(g => _open.Contains(g.key))) _open.Add(groups[0].key);
             // The version name is added to group labels only when the season mixes versions.
-            bool multi = keys.Select(g => g.ver).Distinct().Count() > 1;
+            bool multi = groups.Select(g => g.ver).Distinct().Count() > 1;
 
-            foreach (var g in keys) {
+            foreach (var g in groups) {
                 bool open = _open.Contains(g.key);
                 var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
-                head.Children.Add(U.Col(3, U.T(g.q + "   " + g.quClean, 15, FontWeight.Black, null, false, 0, true),
+                head.Children.Add(U.Col(3, U.T(g.q + "   " + g.other, 15, FontWeight.Black, null, false, 0, true),
                     U.T($"{Fa.Digits(g.eps.Count)} قسمت{(g.size.Length > 0 ? " · هر قسمت " + g.size : "")}{(g.subFa ? " · SoftSub" : "")}{(multi && g.ver.Length > 0 ? " · " + g.ver : "")}", 12, color: C.Muted)));
                 bool dub = g.ver.Contains("دوبله"); string lbl = dub ? "دوبله" : "زیرنویس";
                 var tag = U.Tag(lbl, dub ? new SolidColorBrush(Color.Parse("#40B5651D")) : C.AccentSoft, dub ? new SolidColorBrush(Color.Parse("#FFC48A")) : C.AccentText, icon: dub ? "mic" : "cc");
@@ -542,9 +542,9 @@ namespace MelbeLix.Pages {
                         Idm.Available ? U.Btn("ارسال به IDM", "link", async () => { if (await Nav.NeedLogin()) { Idm.Send(avail.Select(x=>x.ln.Url)); Nav.Toast("به IDM فرستاده شد."); } }) : null,
                         U.Btn("دانلود همه‌ی فصل (" + Fa.Digits(avail.Count) + " قسمت)", "down", async () => {
                             if (!await Nav.NeedLogin()) return;
-                            foreach (var (en, ep) in avail)
-                                Downloads.Instance.Enqueue(ep.Url, Fa.SplitTitle(f.Name).Item1,
-                                    $"فصل {Fa.Digits(sn.Number)} · قسمت {Fa.Digits(en.Number)} · {g.q}", f.Id, f.Poster, f.Cover);
+                            foreach (var (e, ln) in avail)
+                                Downloads.Instance.Enqueue(ln.Url, Fa.SplitTitle(f.Name).En,
+                                    $"فصل {Fa.Digits(sn.Number)} · قسمت {Fa.Digits(e.Number)} · {g.q}", f.Id, f.Poster, f.Cover);
                             Nav.Toast(Fa.Digits(avail.Count) + " قسمت به صف دانلود اضافه شد.");
                             RenderBox();
                         }, accent: true));
@@ -591,6 +591,6 @@ namespace MelbeLix.Pages {
             return outer;
         }
 
-        private void sc(Control c) { c.Margin = new Thickness(0, 0, 8, 8); _extraTags.Children.Add(c); }
+        private void AddExtraTag(Control c) { c.Margin = new Thickness(0, 0, 8, 8); _extraTags.Children.Add(c); }
     }
 }

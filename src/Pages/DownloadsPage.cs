@@ -12,17 +12,17 @@ namespace MelbeLix.Pages;
 public sealed class DownloadsPage : PageBase
 {
     private int _tab;
-    private readonly DispatcherTimer _t = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     public DownloadsPage()
     {
         // Each tick rebuilds the whole page from scratch, which keeps the speed, percent and queue
         // state current without any per-item binding.
-        _t.Tick += (_, _) => Draw();
+        _timer.Tick += (_, _) => Draw();
         // The timer only runs while the page is on screen, so a page that has been navigated away
         // from stops redrawing.
-        AttachedToVisualTree += (_, _) => _t.Start();
-        DetachedFromVisualTree += (_, _) => _t.Stop();
+        AttachedToVisualTree += (_, _) => _timer.Start();
+        DetachedFromVisualTree += (_, _) => _timer.Stop();
         // One draw runs straight away so the page isn't blank for the first second before the
         // first tick.
         Draw();
@@ -182,10 +182,10 @@ public sealed class DownloadsPage : PageBase
         // Any status not listed here, including Error, is shown as the error chip.
         var (chip, chipBrush) = d.Status switch
         {
-            DlStatus.Paused => ("متوقف", (IBrush)C.Warn),
-            DlStatus.Queued => ("در صف", (IBrush)C.Muted),
-            DlStatus.Running => (Fa.Digits((int)(d.Progress * 100)) + "٪", (IBrush)C.Accent),
-            _ => ("خطا", (IBrush)C.Bad),
+            DlStatus.Paused => ("متوقف", C.Warn),
+            DlStatus.Queued => ("در صف", C.Muted),
+            DlStatus.Running => (Fa.Digits((int)(d.Progress * 100)) + "٪", C.Accent),
+            _ => ("خطا", C.Bad),
         };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         grid.Children.Add(U.Img(d.Poster, 46, 68, 9, 92, Stretch.UniformToFill));

@@ -18,7 +18,7 @@ public sealed class ExplorePage : PageBase
         Body.Children.Add(Cards.PageTitle("دسته‌بندی‌ها"));
 
         var tiles = new WrapPanel();
-        void V(string icon, string label, string color, Action a)
+        void Tile(string icon, string label, string color, Action a)
         {
             var tile = new Border { Width = 230, Height = 84, CornerRadius = new CornerRadius(18), Background = C.Soft, BorderBrush = C.Line, BorderThickness = new Thickness(1), Padding = new Thickness(16, 0), Margin = new Thickness(0, 0, 12, 12) };
             // The "#29" prefix makes an ARGB colour with a low alpha, so the icon box is a faint
@@ -27,27 +27,26 @@ public sealed class ExplorePage : PageBase
             var box = new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Color.Parse("#29" + color.TrimStart('#'))) };
             box.Child = new Panel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Children = { U.Icon(icon, 22, new SolidColorBrush(Color.Parse(color))) } };
             tile.Child = U.Row(14, box, U.T(label, 15, FontWeight.Bold));
-            // The result of U.Click is asserted non-null before it is added to the panel.
-            tiles.Children.Add(U.Click(tile, a)!);
+            tiles.Children.Add(U.Click(tile, a));
         }
         // Tiles appear in call order. Some open an ArchivePage through Go with a filter, and the
         // others navigate to a dedicated page.
-        V("tv", "سریال‌ها", "#6F7CFF", () => Go("سریال‌ها", new Filters { Type = "series" }));
-        V("film", "فیلم‌ها", "#FF7AA8", () => Go("فیلم‌ها", new Filters { Type = "movie" }));
-        V("fire", "پیشنهادی‌ها", "#FFBE5A", () => Go("پیشنهادی‌ها", new Filters { Featured = true }));
-        V("layers", "کالکشن‌ها", "#4FD1E6", () => MainWindow.Instance.Go(new CollectionsPage(), false, -2));
-        V("trophy", "۲۵۰ فیلم برتر IMDb", "#F5C518", () => MainWindow.Instance.Go(new Top250Page(false), false, -2));
-        V("trophy", "۲۵۰ سریال برتر IMDb", "#F5C518", () => MainWindow.Instance.Go(new Top250Page(true), false, -2));
-        V("star", "برندگان اسکار", "#E9C46A", () => MainWindow.Instance.Go(new OscarPage(), false, -2));
-        V("chart", "باکس آفیس", "#34D399", () => MainWindow.Instance.Go(new BoxOfficePage(), false, -2));
-        V("users", "انیمه‌ها", "#B57BFF", () => Go("انیمه‌ها", new Filters { Genre = "anime" }));
-        V("globe", "مستندها", "#3FA0FF", () => Go("مستندها", new Filters { Type = "documentary" }));
-        V("list", "لیست‌های کاربران", "#FF8A65", () => MainWindow.Instance.Go(new PublicListsPage(), false, -2));
-        V("user", "هنرمندان", "#9AA6BF", () => MainWindow.Instance.Go(new ArtistsPage(), false, -2));
-        V("mic", "دوبله فارسی", "#FFC48A", () => Go("دوبله فارسی", new Filters { Dubbed = true }));
-        V("play", "پخش آنلاین", "#7EE2B0", () => Go("پخش آنلاین", new Filters { Online = true }));
-        V("refresh", "به‌روزشده‌ها", "#4FD1E6", () => Go("به‌روزشده‌ها", new Filters { Sort = "updated" }));
-        V("plus", "جدیدترین‌ها", "#FF7AA8", () => Go("جدیدترین‌ها", new Filters { Sort = "newest" }));
+        Tile("tv", "سریال‌ها", "#6F7CFF", () => Go("سریال‌ها", new Filters { Type = "series" }));
+        Tile("film", "فیلم‌ها", "#FF7AA8", () => Go("فیلم‌ها", new Filters { Type = "movie" }));
+        Tile("fire", "پیشنهادی‌ها", "#FFBE5A", () => Go("پیشنهادی‌ها", new Filters { Featured = true }));
+        Tile("layers", "کالکشن‌ها", "#4FD1E6", () => MainWindow.Instance.Go(new CollectionsPage(), false, -2));
+        Tile("trophy", "۲۵۰ فیلم برتر IMDb", "#F5C518", () => MainWindow.Instance.Go(new Top250Page(false), false, -2));
+        Tile("trophy", "۲۵۰ سریال برتر IMDb", "#F5C518", () => MainWindow.Instance.Go(new Top250Page(true), false, -2));
+        Tile("star", "برندگان اسکار", "#E9C46A", () => MainWindow.Instance.Go(new OscarPage(), false, -2));
+        Tile("chart", "باکس آفیس", "#34D399", () => MainWindow.Instance.Go(new BoxOfficePage(), false, -2));
+        Tile("users", "انیمه‌ها", "#B57BFF", () => Go("انیمه‌ها", new Filters { Genre = "anime" }));
+        Tile("globe", "مستندها", "#3FA0FF", () => Go("مستندها", new Filters { Type = "documentary" }));
+        Tile("list", "لیست‌های کاربران", "#FF8A65", () => MainWindow.Instance.Go(new PublicListsPage(), false, -2));
+        Tile("user", "هنرمندان", "#9AA6BF", () => MainWindow.Instance.Go(new ArtistsPage(), false, -2));
+        Tile("mic", "دوبله فارسی", "#FFC48A", () => Go("دوبله فارسی", new Filters { Dubbed = true }));
+        Tile("play", "پخش آنلاین", "#7EE2B0", () => Go("پخش آنلاین", new Filters { Online = true }));
+        Tile("refresh", "به‌روزشده‌ها", "#4FD1E6", () => Go("به‌روزشده‌ها", new Filters { Sort = "updated" }));
+        Tile("plus", "جدیدترین‌ها", "#FF7AA8", () => Go("جدیدترین‌ها", new Filters { Sort = "newest" }));
         Body.Children.Add(tiles);
 
         // Taxonomies

@@ -14,7 +14,7 @@ public sealed class HomePage : PageBase, IBackdrop
 {
     readonly Panel _hero;
     List<PostCard> _featured = new();
-    int _k;
+    int _slide;
     Avalonia.Threading.DispatcherTimer? _timer;
     /// <summary>تصویرِ پس‌زمینه‌ی این صفحه — برای برگشت با دکمه‌ی «بازگشت»</summary>
     public string? BackdropUrl { get; private set; }
@@ -52,8 +52,8 @@ public sealed class HomePage : PageBase, IBackdrop
             _timer?.Stop(); _timer?.Start();
             // Dragging right moves forward and left moves back, wrapping at both ends; with 5
             // slides at index 0, a left drag gives (0 - 1 + 5) % 5 = 4.
-            ShowHero(x > 0 ? (_k + 1) % _featured.Count
-                           : (_k - 1 + _featured.Count) % _featured.Count);
+            ShowHero(x > 0 ? (_slide + 1) % _featured.Count
+                           : (_slide - 1 + _featured.Count) % _featured.Count);
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         _hero.Cursor = new Cursor(StandardCursorType.SizeWestEast);
         DetachedFromVisualTree += (_, _) => _timer?.Stop();
@@ -105,7 +105,7 @@ public sealed class HomePage : PageBase, IBackdrop
             Body.Children.Add(_hero);
             ShowHero(0);
             _timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(9) };
-            _timer.Tick += (_, _) => ShowHero((_k + 1) % _featured.Count);
+            _timer.Tick += (_, _) => ShowHero((_slide + 1) % _featured.Count);
             _timer.Start();
         }
 
@@ -148,7 +148,7 @@ public sealed class HomePage : PageBase, IBackdrop
         // انیمه‌هایی که سایت در گروهِ سریال گذاشته هم در «انیمه‌های به‌روز شده» می‌آیند
         var mergedAnime = h.Updated.Where(p => p.Anime)
             .Concat(anime?.Items ?? []).GroupBy(p => p.Id).Select(g => g.First()).ToList();
-        foreach (var ep in mergedAnime) { ep.Anime = true; ep.IsSeries = true; }
+        foreach (var p in mergedAnime) { p.Anime = true; p.IsSeries = true; }
         void PutAnime(List<PostCard> items)
         {
             animeHost.Children.Clear();
@@ -164,7 +164,7 @@ public sealed class HomePage : PageBase, IBackdrop
         // Fewer than 4 featured series are topped up with the top section's items, again keeping
         // the first copy of each Id.
         if (feat.Count < 4 && top != null) feat = feat.Concat(top.Items).GroupBy(p => p.Id).Select(g => g.First()).ToList();
-        foreach (var sv in feat) sv.IsSeries = true;
+        foreach (var p in feat) p.IsSeries = true;
         if (feat.Count > 0) Body.Children.Add(Cards.PosterRow(top?.Title ?? "برترین سریال‌ها", feat,
             onMore: top == null ? null : () => MainWindow.Instance.Go(new ArchivePage(top.Title, top.Filters), false, -2)));
 
@@ -190,7 +190,7 @@ public sealed class HomePage : PageBase, IBackdrop
             {
                 var af = new Filters { Type = "anime", Sort = "updated" };
                 foreach (var page in new[] { 1, 2 })
-                    animeIds.UnionWith((await Api.Instance.Archive(af, page)).Item1.Select(p => p.Id));
+                    animeIds.UnionWith((await Api.Instance.Archive(af, page)).items.Select(p => p.Id));
             }
             var keep = have.Where(p => !animeIds.Contains(p.Id)).ToList();
             var ids = keep.Select(p => p.Id).Concat(animeIds).ToHashSet();
@@ -222,7 +222,7 @@ public sealed class HomePage : PageBase, IBackdrop
 
     void ShowHero(int k)
     {
-        _k = k;
+        _slide = k;
         var p = _featured[k];
         // BackdropUrl follows the current slide so going back can restore the same backdrop.
         BackdropUrl = p.Wide;
@@ -343,9 +343,9 @@ public sealed class HomePage : PageBase, IBackdrop
             }
             catch (Exception ex) { Nav.Toast(ex.Message); }
         });
-        var host2 = new Panel { Children = { play, remove } };
-        host = host2;
-        return host2;
+        var outer = new Panel { Children = { play, remove } };
+        host = outer;
+        return outer;
     }
 
     static Control TrendCard(TrendItem t, int rank)

@@ -67,7 +67,7 @@ public sealed class ListsPage : PageBase
         for (int i = 0; i < 4; i++)
         {
             Control pic = i < films.Count ? U.Img(films[i].Poster, double.NaN, 130, 10, 180, Avalonia.Media.Stretch.UniformToFill)
-                                          : (Control)new Border { CornerRadius = new Avalonia.CornerRadius(10), Background = C.Soft };
+                                          : new Border { CornerRadius = new Avalonia.CornerRadius(10), Background = C.Soft };
             pic.Margin = new Avalonia.Thickness(3, 0); Grid.SetColumn(pic, i); mosaic.Children.Add(pic);
         }
         var card = U.Glass(U.Col(10, mosaic,
@@ -199,8 +199,7 @@ public sealed class PublicListsPage : PageBase
             // Only the first page of the "best" view is fetched, so the page shows at most one
             // server page of lists.
             var r = J.M(await Api.Instance.Get("/mobile/v2/app_lists", new() { ["view"] = "best", ["page"] = "1", ["user_token"] = Session.Instance.Token }));
-            var arr = J.L(r["items"]);
-            return arr.Select(J.M).ToList();
+            return J.L(r["items"]).Select(J.M).ToList();
         }, items =>
         {
             foreach (var j in items)
@@ -212,7 +211,7 @@ public sealed class PublicListsPage : PageBase
                 for (int i = 0; i < 4; i++)
                 {
                     Control pic = i < covers.Count ? U.Img(covers[i], double.NaN, 130, 10, 180, Avalonia.Media.Stretch.UniformToFill)
-                                                   : (Control)new Border { CornerRadius = new Avalonia.CornerRadius(10), Background = C.Soft };
+                                                   : new Border { CornerRadius = new Avalonia.CornerRadius(10), Background = C.Soft };
                     pic.Margin = new Avalonia.Thickness(3, 0); Grid.SetColumn(pic, i); mosaic.Children.Add(pic);
                 }
                 int id = J.I(j["id"]); string name = J.S(j["name"]);

@@ -47,20 +47,20 @@ namespace MelbeLix.Pages
                     {
                         case 0:
                             if (string.IsNullOrWhiteSpace(user.Text) || string.IsNullOrEmpty(pass.Text)) throw new ApiException("نام کاربری و رمز را وارد کنید.");
-                            await Api.Instance.Login(Fa.En(user.Text.Trim()), pass.Text); await re(); return;
+                            await Api.Instance.Login(Fa.En(user.Text.Trim()), pass.Text); await AfterSignIn(); return;
                         case 1:
                             string ph = Fa.En((phone.Text ?? "").Trim());
                             if (ph.Length < 10) throw new ApiException("شماره موبایل را درست وارد کنید.");
                             // Once the code is sent, only the flag flips and the form is rebuilt
                             // so the code box appears. busy is cleared before Build, and otp.Focus
                             // comes after it, because the box only joins the tree inside Build.
-                            // The return skips re(), so the user stays in the dialog.
+                            // The return skips AfterSignIn(), so the user stays in the dialog.
                             if (!otpSent) { await Api.Instance.OtpSend(ph); otpSent = true; busy = false; Build(); Nav.Toast("کد به شماره‌ی شما پیامک شد."); otp.Focus(); return; }
                             if (string.IsNullOrWhiteSpace(otp.Text)) throw new ApiException("کد پیامک‌شده را وارد کنید.");
-                            await Api.Instance.OtpVerify(ph, Fa.En(otp.Text.Trim())); await re(); return;
+                            await Api.Instance.OtpVerify(ph, Fa.En(otp.Text.Trim())); await AfterSignIn(); return;
                         case 2:
                             if (string.IsNullOrWhiteSpace(code.Text)) throw new ApiException("کد ورود آسان را وارد کنید.");
-                            await Api.Instance.EasyLoginClaim(Fa.En(code.Text.Trim())); await re(); return;
+                            await Api.Instance.EasyLoginClaim(Fa.En(code.Text.Trim())); await AfterSignIn(); return;
                         case 3:
                             // The phone number goes through Fa.En before the length check, so a
                             // number typed with local digits is counted the same way. A password
@@ -68,11 +68,11 @@ namespace MelbeLix.Pages
                             if (string.IsNullOrWhiteSpace(rName.Text) || string.IsNullOrWhiteSpace(rUser.Text) || string.IsNullOrWhiteSpace(rMail.Text) || (rPass.Text ?? "").Length < 6 || Fa.En(rPhone.Text ?? "").Trim().Length < 10) throw new ApiException("نام نمایشی، نام کاربری، ایمیل، شماره موبایل و رمز (حداقل ۶ حرف) را کامل وارد کنید.");
                             await Api.Instance.Register(rUser.Text.Trim(), rMail.Text.Trim(), rPass.Text);
                             // Registration has already succeeded at this point, so a profile
-                            // failure is only shown as a toast. re() still runs, and it reopens
+                            // failure is only shown as a toast. AfterSignIn() still runs, and it reopens
                             // CompleteProfile if the server still reports the account as
                             // incomplete.
                             try { await Api.Instance.CompleteProfile("", "", "", rName.Text.Trim(), Fa.En(rPhone.Text.Trim())); } catch (Exception px) { Nav.Toast(px.Message); }
-                            await re(); return;
+                            await AfterSignIn(); return;
                     }
                 }
                 catch (Exception e) { err.Text = e.Message; }
@@ -82,7 +82,7 @@ namespace MelbeLix.Pages
             // The handlers are wired once, outside Build. Build re-adds these same TextBox
             // instances on every rebuild, so wiring them there would stack up duplicate Run calls.
             // It also means typed text survives a mode switch.
-            foreach (var i in new[] { user, pass, phone, otp, code, rName, rUser, rMail, rPhone, rPass }) ((InputElement)i).KeyDown += (s, e) => { if (e.Key == Key.Enter) Run(); };
+            foreach (var i in new[] { user, pass, phone, otp, code, rName, rUser, rMail, rPhone, rPass }) i.KeyDown += (s, e) => { if (e.Key == Key.Enter) Run(); };
 
             void Build()
             {
@@ -121,13 +121,13 @@ namespace MelbeLix.Pages
             // read false and the fields start empty, so the form still opens.
             try { if (acc == null) acc = await Api.Instance.Account(); } catch { acc = new System.Text.Json.Nodes.JsonObject(); }
             bool needUser = J.B(acc["need_username"]), needPass = J.B(acc["need_password"]);
-            string email0 = J.S(acc["email"]);
+            string oldEmail = J.S(acc["email"]);
             string dnPre = J.S(acc["display_name"]);
             // A display name that is only a phone number, such as "+989121234567" (six or more
             // digits, optional plus), is blanked so the user must type a real name.
             if (Regex.IsMatch(dnPre, @"^\+?[0-9]{6,}$")) dnPre = ""; // نمایشی که خود شماره است نیاز به نام دارد
             TextBox dn = U.Input("نام نمایشی (مثل علی رضایی)", dnPre, false);
-            TextBox u = U.Input("نام کاربری (انگلیسی)", "", false), m = U.Input("ایمیل", email0, false), ph = U.Input("شماره موبایل", J.S(acc["phone"]), false), p = U.Input("رمز عبور (حداقل ۶ حرف)", "", true);
+            TextBox u = U.Input("نام کاربری (انگلیسی)", "", false), m = U.Input("ایمیل", oldEmail, false), ph = U.Input("شماره موبایل", J.S(acc["phone"]), false), p = U.Input("رمز عبور (حداقل ۶ حرف)", "", true);
             TextBlock err = U.T("", 12.5, FontWeight.Normal, C.Bad, true);
             bool done = false;
             var w = U.Col(12,
@@ -150,7 +150,7 @@ namespace MelbeLix.Pages
                     {
                         // An email left unchanged is sent as an empty string. The username and
                         // password are sent only when the server asked for them.
-                        await Api.Instance.CompleteProfile(needUser ? u.Text.Trim() : "", (m.Text ?? "").Trim() == email0 ? "" : m.Text.Trim(), needPass ? p.Text : "", dn.Text.Trim(), Fa.En((ph.Text ?? "").Trim()));
+                        await Api.Instance.CompleteProfile(needUser ? u.Text.Trim() : "", (m.Text ?? "").Trim() == oldEmail ? "" : m.Text.Trim(), needPass ? p.Text : "", dn.Text.Trim(), Fa.En((ph.Text ?? "").Trim()));
                         // The account is fetched again so that NeedsComplete reflects the saved
                         // data before the dialog is allowed to close.
                         await Api.Instance.Account();
@@ -177,7 +177,7 @@ namespace MelbeLix.Pages
         /// Runs after any successful sign-in or registration. The login dialog closes first, then
         /// the profile form may open as a new dialog.
         /// </summary>
-        internal static async Task re()
+        internal static async Task AfterSignIn()
         {
             MainWindow.Instance.CloseDialog(true);
             try

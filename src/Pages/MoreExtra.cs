@@ -12,7 +12,7 @@ namespace MelbeLix.Pages
     /// <summary>ورود آسان با کد.</summary>
     public sealed class EasyLoginPage : PageBase
     {
-        private Avalonia.Threading.DispatcherTimer? _t;
+        private Avalonia.Threading.DispatcherTimer? _timer;
 
         public EasyLoginPage()
         {
@@ -25,7 +25,7 @@ namespace MelbeLix.Pages
             {
                 // A rebuild stops the previous countdown before a new code is requested. Otherwise
                 // the old timer would keep ticking on a label that is no longer shown.
-                _t?.Stop();
+                _timer?.Stop();
                 host.Children.Clear();
                 Load(() => Api.Instance.EasyLoginCreate(), r =>
                 {
@@ -34,24 +34,24 @@ namespace MelbeLix.Pages
                     // If the server gives no positive lifetime, the countdown falls back to 120
                     // seconds. Example: 120 left shows 2:00 and 65 shows 1:05.
                     int left = J.I(r["expires_in"]) > 0 ? J.I(r["expires_in"]) : 120;
-                    var timer = U.T("", 13, FontWeight.Normal, C.Muted2);
+                    var countdown = U.T("", 13, FontWeight.Normal, C.Muted2);
                     var codeTb = new TextBlock { Text = code, FontSize = 52, FontWeight = FontWeight.Black, LetterSpacing = 10, Foreground = C.White, FlowDirection = FlowDirection.LeftToRight, HorizontalAlignment = HorizontalAlignment.Center };
-                    host.Children.Add(U.Glass(U.Col(12, codeTb, timer, U.Row(10, U.Btn("کپی کد", "copy", () => { TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(code); UI.Nav.Toast("کد کپی شد."); }), U.Btn("کد جدید", "refresh", Build))),
+                    host.Children.Add(U.Glass(U.Col(12, codeTb, countdown, U.Row(10, U.Btn("کپی کد", "copy", () => { TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(code); UI.Nav.Toast("کد کپی شد."); }), U.Btn("کد جدید", "refresh", Build))),
                         new Thickness(28), 22));
                     // The cast assumes U.Glass returns a Border whose Child is the StackPanel
                     // built by U.Col. It centers the code, the countdown and the button row inside
                     // the card.
-                    foreach (var row in ((StackPanel)((Border)host.Children[^1]).Child).Children) ((Layoutable)row).HorizontalAlignment = HorizontalAlignment.Center;
-                    _t = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                    foreach (var row in ((StackPanel)((Border)host.Children[^1]).Child).Children) row.HorizontalAlignment = HorizontalAlignment.Center;
+                    _timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     // The label stays empty until the first tick, a second after the card appears.
                     // At zero the timer stops, so the count never goes below zero.
-                    _t.Tick += (_, _) => { left--; timer.Text = left <= 0 ? "کد منقضی شد؛ «کد جدید» بزنید." : "اعتبار: " + Fa.Digits(left / 60) + ":" + Fa.Digits((left % 60).ToString("00")); if (left <= 0) _t.Stop(); };
-                    _t.Start();
+                    _timer.Tick += (_, _) => { left--; countdown.Text = left <= 0 ? "کد منقضی شد؛ «کد جدید» بزنید." : "اعتبار: " + Fa.Digits(left / 60) + ":" + Fa.Digits((left % 60).ToString("00")); if (left <= 0) _timer.Stop(); };
+                    _timer.Start();
                 }, host);
             }
             Build();
             // Leaving the page stops the timer so it no longer fires for a page that is gone.
-            DetachedFromVisualTree += (_, _) => _t?.Stop();
+            DetachedFromVisualTree += (_, _) => _timer?.Stop();
         }
     }
 

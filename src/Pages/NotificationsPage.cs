@@ -69,7 +69,7 @@ public sealed class NotificationsPage : PageBase
                         var tid = m.Success ? int.Parse(m.Groups[1].Value) : (J.I(j["ticket_id"])>0 ? J.I(j["ticket_id"]) : postId);
                         // An id with no matching ticket, or a failed ticket fetch, opens the
                         // ticket list instead.
-                        try { var tickets = await Api.Instance.Tickets(); var jt = tickets.FirstOrDefault(x => J.I(x["id"]) == tid); MainWindow.Instance.Go(jt != null ? (Avalonia.Controls.Control)new TicketChatPage(jt, "") : new TicketsPage(), root: false, section: -2); }
+                        try { var tickets = await Api.Instance.Tickets(); var jt = tickets.FirstOrDefault(x => J.I(x["id"]) == tid); MainWindow.Instance.Go(jt != null ? new TicketChatPage(jt, "") : new TicketsPage(), root: false, section: -2); }
                         catch { MainWindow.Instance.Go(new TicketsPage(), root: false, section: -2); }
                     }
                     else if (kind.Contains("درخواست") || kind.Contains("request")) MainWindow.Instance.Go(new RequestsPage(), root: false, section: -2);
@@ -175,16 +175,16 @@ public sealed class CommentsView : StackPanel
                 busy = true;
                 var action = like ? "like" : "dislike";
                 // optimistic: compute next state locally first
-                string OldVote = c.MyVote;
+                string oldVote = c.MyVote;
                 // The old vote is always taken back first, then the new one is added only if it
                 // differs. For example, with 5 likes and my vote "like", pressing dislike gives 4
                 // likes and one more dislike. Pressing like again instead gives 4 likes and no
                 // vote.
-                if (OldVote == "like") c.Likes = System.Math.Max(0, c.Likes - 1);
-                if (OldVote == "dislike") c.Dislikes = System.Math.Max(0, c.Dislikes - 1);
-                if (OldVote == action) c.MyVote = "";
+                if (oldVote == "like") c.Likes = System.Math.Max(0, c.Likes - 1);
+                if (oldVote == "dislike") c.Dislikes = System.Math.Max(0, c.Dislikes - 1);
+                if (oldVote == action) c.MyVote = "";
                 else { c.MyVote = action; if (like) c.Likes++; else c.Dislikes++; }
-                // The vote is saved under "cv_" plus the comment id. This is the key line 124
+                // The vote is saved under "cv_" plus the comment id. This is the key VoteBox
                 // reads back when the server sends no vote of its own.
                 Store.Instance.Set("cv_" + c.Id, c.MyVote);
                 Refresh();

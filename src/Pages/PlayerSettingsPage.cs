@@ -30,15 +30,15 @@ public sealed class PlayerSettingsPage : PageBase
         // section's panel before being added again, since a control can have only one parent.
         if (_preview.Parent is Panel old) old.Children.Remove(_preview);
 
-        var qalt = new[] { "auto", "1080", "720", "480" };
+        var qualities = new[] { "auto", "1080", "720", "480" };
         // An unknown stored quality gives IndexOf -1, which Math.Max turns into the first option,
         // auto.
-        host.Children.Add(SettSection("layers", "کیفیت پیش‌فرض", Seg(new[] { "خودکار", "1080p", "720p", "480p" }, Math.Max(0, System.Array.IndexOf(qalt, s.Get("pref_quality", "auto"))), k => s.Set("pref_quality", qalt[k])), T("اگر کیفیت انتخابی برای یک عنوان نبود، کیفیت اصلی پخش می‌شود.", 12, FontWeight.Normal, C.Muted)));
+        host.Children.Add(SettSection("layers", "کیفیت پیش‌فرض", Seg(new[] { "خودکار", "1080p", "720p", "480p" }, Math.Max(0, System.Array.IndexOf(qualities, s.Get("pref_quality", "auto"))), k => s.Set("pref_quality", qualities[k])), T("اگر کیفیت انتخابی برای یک عنوان نبود، کیفیت اصلی پخش می‌شود.", 12, FontWeight.Normal, C.Muted)));
 
         // Stored sub_mode uses 1 = Persian, 2 = English, 3 = both, anything else = off; the
         // segment order is Persian, English, both, off, so stored 3 maps to index 2 and 0 maps to
         // index 3.
-        int si = s.GetInt("sub_mode", 1) switch { 1 => 0, 2 => 1, 3 => 2, _ => 3 };
+        int subSeg = s.GetInt("sub_mode", 1) switch { 1 => 0, 2 => 1, 3 => 2, _ => 3 };
         bool dual = s.GetInt("sub_mode", 1) == 3;
         Preview();
         Control Choice(string key, string[] labels, int def, bool redraw = false) =>
@@ -69,7 +69,7 @@ public sealed class PlayerSettingsPage : PageBase
         // The inverse mapping turns segment index 2 into stored 3 and index 3 into stored 0; the
         // page is redrawn so the dual-only rows appear or disappear.
         host.Children.Add(SettSection("cc", "زیرنویس",
-            Seg(new[] { "فارسی", "انگلیسی", "هر دو", "خاموش" }, si, k => { s.Set("sub_mode", k switch { 0 => 1, 1 => 2, 2 => 3, _ => 0 }); Draw(host); }),
+            Seg(new[] { "فارسی", "انگلیسی", "هر دو", "خاموش" }, subSeg, k => { s.Set("sub_mode", k switch { 0 => 1, 1 => 2, 2 => 3, _ => 0 }); Draw(host); }),
             dual ? HintTxt("چیدمان دو زبانه") : null,
             dual ? Choice("sub_dual", new[] { "انگلیسی بالا", "فارسی بالا", "هر دو پایین" }, 0) : null,
             _preview,
@@ -81,11 +81,11 @@ public sealed class PlayerSettingsPage : PageBase
             Choice("sub_bg2", new[] { "بدون", "سایه", "کادر تیره" }, 1)));
 
         // An unrecognised stored speed falls back to index 0, the 0.75 option, not to "1".
-        var spd = new[] { "0.75", "1", "1.25", "1.5", "2" }; int si2 = Math.Max(0, System.Array.IndexOf(spd, s.Get("pref_speed", "1")));
+        var spd = new[] { "0.75", "1", "1.25", "1.5", "2" }; int speedSeg = Math.Max(0, System.Array.IndexOf(spd, s.Get("pref_speed", "1")));
         ToggleSwitch ToggleP(string key, bool def) { var sw = new ToggleSwitch { IsChecked = s.GetBool(key, def), OnContent = "", OffContent = "" }; sw.IsCheckedChanged += (_, _) => s.Set(key, sw.IsChecked == true); return sw; }
         host.Children.Add(SettSection("play", "پخش",
             HintTxt("سرعت پیش‌فرض"),
-            Seg(new[] { "۰٫۷۵×", "عادی", "۱٫۲۵×", "۱٫۵×", "۲×" }, si2, k => s.Set("pref_speed", spd[k])),
+            Seg(new[] { "۰٫۷۵×", "عادی", "۱٫۲۵×", "۱٫۵×", "۲×" }, speedSeg, k => s.Set("pref_speed", spd[k])),
             Bar(T("پخش خودکار قسمت بعد", 14), ToggleP("autoplay_next", true), 12),
             Bar(T("ادامه از جایی که ماندی", 14), ToggleP("resume", true), 12)));
 

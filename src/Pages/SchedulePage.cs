@@ -61,7 +61,7 @@ public sealed class SchedulePage : PageBase
                     U.Bar(U.T(w.En.Length > 0 ? w.En : w.FaName, 14, FontWeight.Bold, null, false, 1, true), w.Imdb.Length > 0 && w.Imdb != "0" ? U.Imdb(w.Imdb) : null, 12),
                     U.T(Fa.Digits(string.Join(" · ", new[] { w.SeasonLabel, w.EpLabel }.Where(s => s.Length > 0))), 12.5, FontWeight.Normal, C.Muted));
                 card.Width = 320; card.Margin = new Thickness(0, 0, 18, 22);
-                grid.Children.Add(U.Click(card, () => Nav.Detail(w.Id))!);
+                grid.Children.Add(U.Click(card, () => Nav.Detail(w.Id)));
             }
             _list.Children.Add(grid);
         }, _list);

@@ -53,11 +53,11 @@ public sealed class SettingsPage : UI.PageBase
             Row("globe", "سایت اصل موویز", AppConfig.SiteUrl, UI.U.Btn("باز کردن", "globe", () => UI.Nav.OpenUrl(AppConfig.SiteUrl), false)));
 
         grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
-        var col_left = Col(24, left, account);
+        var leftCol = Col(24, left, account);
         right = Col(24, playback);
         right.Margin = new Avalonia.Thickness(22, 0, 0, 0);
         Grid.SetColumn(right, 1);
-        grid.Children.Add(col_left);
+        grid.Children.Add(leftCol);
         grid.Children.Add(right);
         // Each Draw builds a new grid with two columns, so the cached mode is cleared. Without
         // this, ApplyCols would skip the first resize whenever the mode matched the old grid, and

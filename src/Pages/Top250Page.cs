@@ -39,15 +39,15 @@ public sealed class Top250Page : PageBase
         Body.Children.Add(podium); Body.Children.Add(list);
         // Running count of items rendered across all pages, kept outside Render so the fallback
         // rank keeps climbing between fetches.
-        int k = 0;
+        int rendered = 0;
         void Render(IEnumerable<PostCard> items)
         {
             foreach (var p in items)
             {
-                k++;
+                rendered++;
                 // Prefers the item's own Top250 position, then its Rank, and only uses arrival
                 // order when both are zero or negative.
-                int rank = p.Top250 > 0 ? p.Top250 : p.Rank > 0 ? p.Rank : k;
+                int rank = p.Top250 > 0 ? p.Top250 : p.Rank > 0 ? p.Rank : rendered;
                 // The count check keeps the podium at three cards even if several items claim a
                 // rank of three or better; any extra ones fall through to the list.
                 if (rank <= 3 && podium.Children.Count < 3)

@@ -21,9 +21,9 @@ public static class C
     /// bottom-right. Colours use Color.Parse, so a malformed string throws. With no stops the brush
     /// paints nothing.
     /// </summary>
-    public static IBrush Grad(double angleX1, double angleY1, double x2, double y2, params (string col, double pos)[] stops)
+    public static IBrush Grad(double x1, double y1, double x2, double y2, params (string col, double pos)[] stops)
     {
-        var b = new LinearGradientBrush { StartPoint = new RelativePoint(angleX1, angleY1, RelativeUnit.Relative), EndPoint = new RelativePoint(x2, y2, RelativeUnit.Relative) };
+        var b = new LinearGradientBrush { StartPoint = new RelativePoint(x1, y1, RelativeUnit.Relative), EndPoint = new RelativePoint(x2, y2, RelativeUnit.Relative) };
         foreach (var (col, pos) in stops) b.GradientStops.Add(new GradientStop(Color.Parse(col), pos));
         return b;
     }
