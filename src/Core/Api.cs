@@ -449,7 +449,7 @@ public sealed class Api
                 // hanks" matches "Hanks, Tom" but not "Tom Cruise". When nothing matches, all
                 // results are kept.
                 var exact = all.Where(a => words.All(w => J.S(a["name"]).ToLowerInvariant().Contains(w))).ToList();
-                return (((exact.Count > 0 ? exact : all)).OrderByDescending(a => J.I(a["count"])).ToList(), J.B(J.M(r["pagination"])["has_more"]));
+                return ((exact.Count > 0 ? exact : all).OrderByDescending(a => J.I(a["count"])).ToList(), J.B(J.M(r["pagination"])["has_more"]));
             }
             catch
             {
