@@ -322,8 +322,8 @@ public sealed class SearchPage : PageBase
         catch (Exception ex)
         {
             // Retry calls Run(), which restarts from page 1 and discards the results already
-            // loaded.
-            _more.Children.Add(U.Error(ex.Message, Run));
+            // loaded. A call that Run has replaced shows no error under the newer results.
+            if (run == _run) _more.Children.Add(U.Error(ex.Message, Run));
         }
         finally
         {

@@ -82,12 +82,15 @@ sealed class HeldSite : IDisposable
                 var server = new TcpClient();
                 await server.ConnectAsync(site.Host, site.Port);
                 _ = client.GetStream().CopyToAsync(server.GetStream());
-                _ = _open.Task.ContinueWith(_ => server.GetStream().CopyToAsync(client.GetStream()));
+                _ = _open.Task.ContinueWith(t => t.IsCanceled ? Task.Run(client.Close) : server.GetStream().CopyToAsync(client.GetStream()));
             }
         });
     }
 
     public void Open() => _open.TrySetResult();
+
+    /// <summary>Points the program back at the stand-in and drops the held requests unanswered.</summary>
+    public void Fail() { AppConfig.SiteUrl = _site; _open.TrySetCanceled(); }
 
     public void Dispose() { Open(); AppConfig.SiteUrl = _site; _listener.Stop(); }
 }

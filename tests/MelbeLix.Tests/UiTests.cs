@@ -64,20 +64,57 @@ public class UiTests
         Assert.True(await Ui.Until(() => Ui.Shows(w, "Dark")));
         await Ui.Until(() => false, 2);
         Assert.False(Ui.Shows(w, "The Dark Knight"));
+        // A search still loading fails after the type is changed: its error stays off the new results.
+        var url = AppConfig.SiteUrl;
+        using (var site = new HeldSite())
+        {
+            Ui.Box(w, "نام فیلم").RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            await Ui.Until(() => false, 1);
+            AppConfig.SiteUrl = url;
+            Ui.Click(w, "فیلم");
+            site.Fail();
+            Assert.True(await Ui.Until(() => Ui.Shows(w, "The Dark Knight")));
+            await Ui.Until(() => false, 1);
+            Assert.False(Ui.Shows(w, "اینترنت"));
+        }
     }
 
     [AvaloniaFact]
     public async Task Artist_search_typed_while_the_first_page_loads_finds_the_artist()
     {
         var w = Ui.Window();
-        using var site = new HeldSite();
-        w.Go(new ArtistsPage());
+        using (var site = new HeldSite())
+        {
+            w.Go(new ArtistsPage());
+            w.UpdateLayout();
+            Ui.Box(w, "جستجوی هنرمند").Text = "Brad";
+            await Ui.Until(() => false, 1);
+            site.Open();
+            Assert.True(await Ui.Until(() => Ui.Shows(w, "Brad Pitt")));
+            Assert.Single(Ui.Texts(w), t => t.Text!.EndsWith(" اثر"));
+        }
+        // A letter typed and taken back while a later page loads: the list starts again at page one.
+        var top = J.S((await Api.Instance.Artists("", 1)).items[0]["name"]);
+        var page = new ArtistsPage();
+        w.Go(page);
         w.UpdateLayout();
-        Ui.Box(w, "جستجوی هنرمند").Text = "Brad";
+        var grid = page.GetVisualDescendants().OfType<AutoGrid>().First();
+        Assert.True(await Ui.Until(() => grid.Children.Count > 0));
         await Ui.Until(() => false, 1);
-        site.Open();
-        Assert.True(await Ui.Until(() => Ui.Shows(w, "Brad Pitt")));
-        Assert.Single(Ui.Texts(w), t => t.Text!.EndsWith(" اثر"));
+        using (var site = new HeldSite())
+        {
+            ((ScrollViewer)page.Content!).Offset = new Avalonia.Vector(0, 1e6);
+            await Ui.Until(() => false, 1);
+            var box = Ui.Box(w, "جستجوی هنرمند");
+            box.Text = "x";
+            await Ui.Until(() => false, 1);
+            box.Text = "";
+            await Ui.Until(() => false, 1);
+            site.Open();
+            Assert.True(await Ui.Until(() => grid.Children.Count > 0));
+            await Ui.Until(() => false, 1);
+            Assert.True(Ui.Shows(grid.Children[0], top), top);
+        }
     }
 
     [AvaloniaFact]
@@ -86,14 +123,45 @@ public class UiTests
         Api.Instance.ResetHome();
         var best = (await Api.Instance.Archive(new Filters { Type = "movie", Sort = "imdb_score" })).items;
         var w = Ui.Window();
-        using var site = new HeldSite();
-        w.Go(new ArchivePage("فیلم‌ها", new Filters { Type = "movie" }));
-        await Ui.Until(() => false, 1);
-        Ui.Click(w, "امتیاز IMDb");
-        site.Open();
-        var grid = w.GetVisualDescendants().OfType<AutoGrid>().First();
-        Assert.True(await Ui.Until(() => grid.Children.Count >= best.Count));
-        Assert.All(best, (p, i) => Assert.True(Ui.Shows(grid.Children[i], p.En), p.En));
+        using (var site = new HeldSite())
+        {
+            w.Go(new ArchivePage("فیلم‌ها", new Filters { Type = "movie" }));
+            await Ui.Until(() => false, 1);
+            Ui.Click(w, "امتیاز IMDb");
+            site.Open();
+            var grid = w.GetVisualDescendants().OfType<AutoGrid>().First();
+            Assert.True(await Ui.Until(() => grid.Children.Count >= best.Count));
+            Assert.All(best, (p, i) => Assert.True(Ui.Shows(grid.Children[i], p.En), p.En));
+        }
+        // The same with the earlier load failing: its error stays off the new sort's page.
+        using (var site = new HeldSite())
+        {
+            w.Go(new ArchivePage("فیلم‌ها", new Filters { Type = "series" }));
+            await Ui.Until(() => false, 1);
+            Ui.Click(w, "امتیاز IMDb");
+            site.Fail();
+            Assert.True(await Ui.Until(() => w.GetVisualDescendants().OfType<AutoGrid>().First().Children.Count > 0));
+            await Ui.Until(() => false, 1);
+            Assert.False(Ui.Shows(w, "اینترنت"));
+        }
+        // Picked and taken back while the second page loads: the grid starts again at page one.
+        var first = (await Api.Instance.Archive(new Filters { Type = "movie" })).items;
+        using (var site = new HeldSite())
+        {
+            var page = new ArchivePage("فیلم‌ها", new Filters { Type = "movie" });
+            w.Go(page);
+            w.UpdateLayout();
+            var again = page.GetVisualDescendants().OfType<AutoGrid>().First();
+            Assert.True(await Ui.Until(() => again.Children.Count == first.Count));
+            ((ScrollViewer)page.Content!).Offset = new Avalonia.Vector(0, 1e6);
+            await Ui.Until(() => false, 1);
+            Ui.Click(w, "امتیاز IMDb");
+            Ui.Click(w, "پیش\u200Cفرض");
+            site.Open();
+            Assert.True(await Ui.Until(() => again.Children.Count >= first.Count));
+            await Ui.Until(() => false, 1);
+            Assert.All(first, (p, i) => Assert.True(Ui.Shows(again.Children[i], p.En), p.En));
+        }
     }
 
     [AvaloniaFact]
