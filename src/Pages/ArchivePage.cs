@@ -68,13 +68,14 @@ public sealed class ArchivePage : PageBase
         _more.Children.Add(ld);
         var sort = _f.Sort;
         var page = _page;
+        // A sort picked while this page loaded cleared the grid and was turned away as busy: the
+        // old sort's page or error is dropped, as is a later page when the sort was picked and
+        // taken back, and the current sort loads from its first page once this call ends.
+        bool Stale() => sort != _f.Sort || _page < page;
         try
         {
             var (list, max) = await Api.Instance.Archive(_f, page + 1);
-            // A sort picked while this page loaded cleared the grid and was turned away as busy:
-            // the old sort's page or error is dropped, as is a later page when the sort was picked
-            // and taken back, and the current sort loads from its first page once this call ends.
-            if (sort != _f.Sort || _page < page) return;
+            if (Stale()) return;
             _page++;
             // When the server reports no page count, the current page is treated as the last, so
             // scrolling stops requesting.
@@ -92,14 +93,14 @@ public sealed class ArchivePage : PageBase
             if (_grid.Children.Count == 0)
                 _more.Children.Add(U.Empty("film", "چیزی پیدا نشد."));
         }
-        catch (Exception ex) { if (sort == _f.Sort && _page >= page) _more.Children.Add(U.T(ex.Message, 13, FontWeight.Normal, C.Muted)); }
+        catch (Exception ex) { if (!Stale()) _more.Children.Add(U.T(ex.Message, 13, FontWeight.Normal, C.Muted)); }
         // Runs after success, a caught error and a dropped page, so the loader is always removed
         // and paging can continue.
         finally
         {
             _more.Children.Remove(ld);
             _busy = false;
-            if (sort != _f.Sort || _page < page) _ = More();
+            if (Stale()) _ = More();
         }
     }
 }

@@ -59,22 +59,23 @@ public sealed class ArtistsPage : PageBase
         var sp = Loading(); _more.Children.Add(sp);
         var q = _q;
         var page = _page;
+        // The query may change while the request is in flight, or change and come back, which
+        // restarts paging below this page. A stale page or error is not shown, and a stale page
+        // does not advance _page. The reset's own load was turned away as busy, so the load for
+        // the current query starts once this one ends.
+        bool Stale() => q != _q || _page < page;
         try
         {
             var (list, has) = await Api.Instance.Artists(q, page + 1);
-            // The query may change while the request is in flight, or change and come back, which
-            // restarts paging below this page; a stale page or error must not be shown, and a
-            // stale page must not advance _page. The reset's own load was turned away as busy, so
-            // the load for the current query starts once this one ends.
-            if (q != _q || _page < page) return;
+            if (Stale()) return;
             _page++; _has = has;
             foreach (var a in list) _grid.Children.Add(Card(a));
             // The empty message appears only when nothing at all has loaded for this query.
             if (_grid.Children.Count == 0)
                 _more.Children.Add(U.Empty("user", "هنرمندی پیدا نشد؛ نام هنرمند را انگلیسی بنویسید (مثل Brad Pitt)."));
         }
-        catch (Exception e) { if (q == _q && _page >= page) _more.Children.Add(U.T(e.Message, 13, color: C.Muted)); }
-        finally { _more.Children.Remove(sp); _busy = false; if (q != _q || _page < page) _ = More(); }
+        catch (Exception e) { if (!Stale()) _more.Children.Add(U.T(e.Message, 13, color: C.Muted)); }
+        finally { _more.Children.Remove(sp); _busy = false; if (Stale()) _ = More(); }
     }
     public static Control Card(JsonObject j)
     {
