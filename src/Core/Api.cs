@@ -470,8 +470,8 @@ public sealed class Api
                 return (J.L(r["data"]).Select(J.M).Where(a => J.S(a["name"]).Length > 0).ToList(), J.B(r["has_more"]));
         }
         catch { }
-        var a = J.M(await Get("/mobile/v2/actors/archive", new() { ["page"] = page.ToString(), ["per_page"] = "30" }));
-        return (J.L(a["data"]).Select(J.M).Where(x => J.S(x["name"]).Length > 0).ToList(), J.B(J.M(a["pagination"])["has_more"]));
+        var archive = J.M(await Get("/mobile/v2/actors/archive", new() { ["page"] = page.ToString(), ["per_page"] = "30" }));
+        return (J.L(archive["data"]).Select(J.M).Where(x => J.S(x["name"]).Length > 0).ToList(), J.B(J.M(archive["pagination"])["has_more"]));
     }
 
     /// <summary>

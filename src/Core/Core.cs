@@ -60,38 +60,38 @@ public sealed class Store
     public static readonly Store Instance = new("prefs.json");
     private readonly object _lock = new();
     private readonly string _path;
-    private JsonObject _o;
+    private JsonObject _data;
 
     public Store(string file)
     {
         _path = Path.Combine(AppConfig.DataDir, file);
         // A missing or unreadable file, or a file whose root is not an object, gives an empty
         // store.
-        try { _o = JsonNode.Parse(File.ReadAllText(_path)) as JsonObject ?? new(); }
-        catch { _o = new(); }
+        try { _data = JsonNode.Parse(File.ReadAllText(_path)) as JsonObject ?? new(); }
+        catch { _data = new(); }
     }
 
     /// <summary>
     /// Reads are locked because the poll timer, pulls and the UI can all use the same store.
     /// </summary>
-    public string Get(string k, string def = "") { lock (_lock) return _o[k] is { } n ? J.S(n) : def; }
-    public int GetInt(string k, int def = 0) { lock (_lock) return _o[k] is { } n ? J.I(n) : def; }
-    public bool GetBool(string k, bool def = false) { lock (_lock) return _o[k] is { } n ? J.B(n) : def; }
+    public string Get(string k, string def = "") { lock (_lock) return _data[k] is { } n ? J.S(n) : def; }
+    public int GetInt(string k, int def = 0) { lock (_lock) return _data[k] is { } n ? J.I(n) : def; }
+    public bool GetBool(string k, bool def = false) { lock (_lock) return _data[k] is { } n ? J.B(n) : def; }
 
     public void Set(string k, object v)
     {
         lock (_lock)
         {
             // Types not listed here are saved as their ToString text.
-            _o[k] = v switch { null => null, string s => JsonValue.Create(s), int i => JsonValue.Create(i),
+            _data[k] = v switch { null => null, string s => JsonValue.Create(s), int i => JsonValue.Create(i),
                 bool b => JsonValue.Create(b), double d => JsonValue.Create(d), _ => JsonValue.Create(v.ToString()) };
             // Every Set rewrites the whole file. A failed write is ignored, so the value stays
             // only in memory until the next successful write.
-            try { File.WriteAllText(_path, _o.ToJsonString(new JsonSerializerOptions { WriteIndented = true })); } catch { }
+            try { File.WriteAllText(_path, _data.ToJsonString(new JsonSerializerOptions { WriteIndented = true })); } catch { }
         }
     }
 
-    public void Remove(string k) { lock (_lock) { _o.Remove(k); try { File.WriteAllText(_path, _o.ToJsonString()); } catch { } } }
+    public void Remove(string k) { lock (_lock) { _data.Remove(k); try { File.WriteAllText(_path, _data.ToJsonString()); } catch { } } }
 }
 
 /// <summary>نشست کاربر — پس از ورود، بازیابی خودکار.</summary>
@@ -320,7 +320,7 @@ public static class Background
 /// <summary>فقط یک نمونه از برنامه می‌تواند باز باشد؛ از آن به بعد همان نمونه می‌آید جلو.</summary>
 public static class SingleInstance
 {
-    private static Mutex _m;
+    private static Mutex _mutex;
     private const string Name = "MelbeLixDesktop_Single";
 
     /// <summary>
@@ -330,7 +330,7 @@ public static class SingleInstance
     public static bool Acquire()
     {
         // The mutex is kept in a static field so it stays held for the life of the process.
-        _m = new Mutex(true, Name, out var owned);
+        _mutex = new Mutex(true, Name, out var owned);
         if (owned) return true;
         // Outside Windows a second copy is allowed to start.
         if (!OperatingSystem.IsWindows()) return true;
@@ -539,7 +539,7 @@ public sealed class DlPart
 
 public sealed class DlItem
 {
-    [System.Text.Json.Serialization.JsonIgnore] internal CancellationTokenSource Cts;
+    [System.Text.Json.Serialization.JsonIgnore] internal CancellationTokenSource? Cts;
     [System.Text.Json.Serialization.JsonIgnore] internal long LastBytes;
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public int PostId { get; set; }

@@ -20,7 +20,7 @@ public sealed class Downloads
     readonly string _path = Path.Combine(AppConfig.DataDir, "downloads.json");
     readonly Timer _timer;
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
-    static readonly JsonSerializerOptions Json = new() { IgnoreReadOnlyProperties = true };
+    static readonly JsonSerializerOptions JsonOptions = new() { IgnoreReadOnlyProperties = true };
     double _lastTick;
     int _posted, _ticks, _idle = 3;
 
@@ -119,7 +119,7 @@ public sealed class Downloads
     void Save()
     {
         lock (_lock)
-            try { File.WriteAllText(_path, JsonSerializer.Serialize(_items, Json)); }
+            try { File.WriteAllText(_path, JsonSerializer.Serialize(_items, JsonOptions)); }
             catch (Exception e) { Log.Write("dl save: " + e.Message); }
     }
 
@@ -203,7 +203,7 @@ public sealed class Downloads
         finally
         {
             d.Speed = 0;
-            lock (_lock) if (d.Cts == cts) { d.Cts = null!; _tasks.Remove(d); }
+            lock (_lock) if (d.Cts == cts) { d.Cts = null; _tasks.Remove(d); }
             cts.Dispose();
             Changes();
         }

@@ -90,11 +90,11 @@ public sealed class FilmDetail
             position++;
             var s = J.M(sn);
             var season = new Season { Name = J.S(s["seasonName"]), Status = J.S(s["episodeCount"]) };
-            var mm = System.Text.RegularExpressions.Regex.Match(season.Name, @"\d+");
+            var m = System.Text.RegularExpressions.Regex.Match(season.Name, @"\d+");
             // The season number is the first number in the season name, for example "Season 3"
             // gives 3. If the name has none, its 1-based position in the feed is used. The
             // int.Parse call throws on a digit run that overflows int.
-            season.Number = mm.Success ? int.Parse(mm.Value) : position;
+            season.Number = m.Success ? int.Parse(m.Value) : position;
             // Where a link has no size, take it from the first link of the same quality that has one.
             var firstSize = new Dictionary<string, string>();
             foreach (var en in J.L(s["episode"]))
@@ -107,9 +107,9 @@ public sealed class FilmDetail
                     OnlineUrl = J.S(e["online_link"]), Online = Qualities(e["quality"]),
                     SubFa = J.S(e["subtitle"]), SubEn = J.S(e["subtitle_en"]),
                 };
-                foreach (var k in J.L(e["link"]))
+                foreach (var link in J.L(e["link"]))
                 {
-                    var l = J.M(k);
+                    var l = J.M(link);
                     var url = J.S(l["link"]);
                     var dl = new DlLink(url, J.S(l["quality"]), "", J.S(l["size"]),
                         (l["has_link"] is not JsonValue lv || !lv.TryGetValue<bool>(out var lb) || lb) && url.Length > 0);
