@@ -97,7 +97,7 @@ public static class Cards
         var accentA = p.Anime ? "#C46BFF" : "#4D8DFF";
         var accentB = p.Anime ? "#9440E8" : "#2F6FED";
 
-        Avalonia.Controls.Border Chip(string t, bool ep)
+        Avalonia.Controls.Border Chip(string text, bool ep)
         {
             IBrush fill = ep ? C.Grad(0,0,0,1, (accentA,0),(accentB,1)) : new SolidColorBrush(Color.Parse("#12FFFFFF"));
             return new Avalonia.Controls.Border
@@ -105,7 +105,7 @@ public static class Cards
                 Padding = new(7, 2), CornerRadius = new(8),
                 Background = fill,
                 BorderBrush = ep ? Brushes.Transparent : new SolidColorBrush(Color.Parse("#1AFFFFFF")), BorderThickness = new(0.7),
-                Child = U.T(t, 11, FontWeight.Bold, C.White)
+                Child = U.T(text, 11, FontWeight.Bold, C.White)
             };
         }
 
@@ -182,20 +182,20 @@ public static class Cards
         };
 
         // meta strip over the image
-        var meta = U.T(string.Join("  ", p.Genres.Take(3)), 11, FontWeight.SemiBold, new SolidColorBrush(Color.Parse("#AAB7D6")), maxLines: 1);
-        var ratingChip = U.Row(8);
+        var genres = U.T(string.Join("  ", p.Genres.Take(3)), 11, FontWeight.SemiBold, new SolidColorBrush(Color.Parse("#AAB7D6")), maxLines: 1);
+        var ratingRow = U.Row(8);
         if (p.Imdb.Length > 0 && p.Imdb != "0")
-            ratingChip.Children.Add(new Avalonia.Controls.Border { Padding = new(8, 3), CornerRadius = new(10), Background = new SolidColorBrush(Color.Parse("#B8060D20")), Child = U.T("★ " + p.Imdb, 11.5, FontWeight.Bold, C.Gold, false, 0, true) });
-        ratingChip.Children.Add(meta);
+            ratingRow.Children.Add(new Avalonia.Controls.Border { Padding = new(8, 3), CornerRadius = new(10), Background = new SolidColorBrush(Color.Parse("#B8060D20")), Child = U.T("★ " + p.Imdb, 11.5, FontWeight.Bold, C.Gold, false, 0, true) });
+        ratingRow.Children.Add(genres);
 
-        var topInfo = U.Row(6);
+        var episodeRow = U.Row(6);
         if (p.Season.Length > 0)
-            topInfo.Children.Add(new Avalonia.Controls.Border { Padding = new(10, 6), CornerRadius = new(12), Background = new SolidColorBrush(Color.Parse("#B8060D20")), Child = U.T("فصل " + Fa.Digits(p.Season), 12, FontWeight.Bold, C.White) });
-        topInfo.Children.Add(new Avalonia.Controls.Border { Padding = new(12, 6), CornerRadius = new(12), Background = C.Grad(0,0,0,1, (accentA,0),(accentB,1)), Child = U.Row(4,
+            episodeRow.Children.Add(new Avalonia.Controls.Border { Padding = new(10, 6), CornerRadius = new(12), Background = new SolidColorBrush(Color.Parse("#B8060D20")), Child = U.T("فصل " + Fa.Digits(p.Season), 12, FontWeight.Bold, C.White) });
+        episodeRow.Children.Add(new Avalonia.Controls.Border { Padding = new(12, 6), CornerRadius = new(12), Background = C.Grad(0,0,0,1, (accentA,0),(accentB,1)), Child = U.Row(4,
             U.T(p.Episode.Length > 0 ? "قسمت " + Fa.Digits(p.Episode) : (p.Anime ? "انیمه" : "سریال"), 12, FontWeight.Bold, C.White),
             U.Icon("chevl", 12, C.White, 2)) });
 
-        var bottomInfo = U.Col(8, ratingChip, topInfo);
+        var bottomInfo = U.Col(8, ratingRow, episodeRow);
         bottomInfo.VerticalAlignment = VerticalAlignment.Bottom;
         bottomInfo.HorizontalAlignment = HorizontalAlignment.Left;
         bottomInfo.Margin = new(14, 0, 14, 14);
@@ -309,16 +309,16 @@ public static class Cards
     /// <summary>auto-wrapping poster grid (movies page)</summary>
     public static Panel Grid(IEnumerable<PostCard> items, double w = 168)
     {
-        var wrap = new AutoGrid();
+        var grid = new AutoGrid();
         foreach (var p in items)
         {
             var c = Poster(p, w);
             // The right and bottom margins give the grid's gutters, so the grid panel itself adds
             // no spacing.
             c.Margin = new(0, 0, 18, 24);
-            wrap.Children.Add(c);
+            grid.Children.Add(c);
         }
-        return wrap;
+        return grid;
     }
 
     public static Control PageTitle(string text, Control? actions = null)

@@ -131,16 +131,16 @@ public sealed class MainWindow : Window
 
     void DevArgs()
     {
-        // dev hooks: --section N | --detail ID | --selftest [FILE] | --stress | --shot PATH [--wait SECS]
+        // dev hooks: --section N | --detail ID | --selftest FILE | --stress | --shot PATH [--wait SECS]
         var a = Environment.GetCommandLineArgs();
         // Returns the token that follows flag k, or null when the flag is missing or is the last
         // argument.
         string? Arg(string k) { var i = Array.IndexOf(a, k); return i >= 0 && i + 1 < a.Length ? a[i + 1] : null; }
         if (int.TryParse(Arg("--section"), out var s)) GoSection(s);
         if (int.TryParse(Arg("--detail"), out var id)) Go(new Pages.DetailPage(id));
-        var st = Arg("--selftest");
+        var selfTestFile = Arg("--selftest");
         // Self-test mode quits the app when it finishes. The early return skips the other hooks.
-        if (st != null) { _ = Task.Run(async () => { await SelfTest.Run(st); Dispatcher.UIThread.Post(Core.Background.Quit); }); return; }
+        if (selfTestFile != null) { _ = Task.Run(async () => { await SelfTest.Run(selfTestFile); Dispatcher.UIThread.Post(Core.Background.Quit); }); return; }
         if (a.Contains("--stress")) // minimize/restore/click storm
             DispatcherTimer.RunOnce(() =>
             {
@@ -167,7 +167,7 @@ public sealed class MainWindow : Window
                 // Screenshot mode always exits after it tries the capture, whether or not saving
                 // succeeded.
                 Core.Background.Quit();
-            }, TimeSpan.FromSeconds(int.TryParse(Arg("--wait"), out var w) ? w : 14));
+            }, TimeSpan.FromSeconds(int.TryParse(Arg("--wait"), out var secs) ? secs : 14));
     }
 
     // ---------------------------------------------------------------- splash
@@ -320,15 +320,15 @@ public sealed class MainWindow : Window
             Background = Brushes.Transparent, // whole bar = titlebar (drag + double-click maximize)
         };
         var brand = U.Row(10, new Border { Width = 38, Height = 38, CornerRadius = new(11), Background = C.AccentGrad, Child = U.T("FS", 15, FontWeight.Black, C.White, false, 0, true) }, U.T("فیلم‌سرا", 21, FontWeight.Black));
-        ((TextBlock)((Border)brand.Children[0]).Child!).HorizontalAlignment = HorizontalAlignment.Center;
+        ((Border)brand.Children[0]).Child!.HorizontalAlignment = HorizontalAlignment.Center;
         try
         {
             // prefer the logo image when the asset loads
-            var iconImg = new Image { Height = 36, Stretch = Stretch.Uniform };
-            iconImg.Source = new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://MelbeLix/Assets/logo.png")));
+            var logoImg = new Image { Height = 36, Stretch = Stretch.Uniform };
+            logoImg.Source = new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://MelbeLix/Assets/logo.png")));
             // When logo.png loads, it replaces the whole brand row, including the text. On failure
             // the "FS" badge and title stay.
-            brand = U.Row(0, iconImg);
+            brand = U.Row(0, logoImg);
         }
         catch { }
         var left = U.Row(10, U.Click(brand, () => GoSection(0)),
@@ -418,7 +418,7 @@ public sealed class MainWindow : Window
             {
                 // Enter opens the full results page for the typed query
                 e.Handled = true;
-                submit(box.Text!.Trim());
+                submit(box.Text.Trim());
             }
         }, RoutingStrategies.Tunnel, true);
         box.TextChanged += async (_, _) =>
@@ -500,9 +500,9 @@ public sealed class MainWindow : Window
         grid.Children.Add(img);
         Grid.SetColumn(mid, 1); mid.Margin = new(12, 0);
         grid.Children.Add(mid);
-        var pill = U.T(Fa.Digits(meta), 11.5, FontWeight.Normal, C.Muted2);
-        Grid.SetColumn(pill, 2);
-        grid.Children.Add(pill);
+        var metaText = U.T(Fa.Digits(meta), 11.5, FontWeight.Normal, C.Muted2);
+        Grid.SetColumn(metaText, 2);
+        grid.Children.Add(metaText);
         var row = new Border { Padding = new Thickness(8, 6), CornerRadius = new(12), Background = Brushes.Transparent, Child = grid };
         row.PointerEntered += (_, _) => row.Background = C.Soft;
         row.PointerExited += (_, _) => row.Background = Brushes.Transparent;
@@ -510,8 +510,8 @@ public sealed class MainWindow : Window
     }
     Control BellBtn()
     {
-        // The notifications page is pushed on the history stack with section -1, so the nav
-        // highlights the bell entry.
+        // The notifications page opens as a new root, with the history cleared, and with section
+        // -1, so the nav highlights the bell entry.
         var btn = U.IconBtn("bell", () => Go(new Pages.NotificationsPage(), true, -1), "اعلان‌ها");
         return new Panel { Children = { btn, _bellDot } };
     }
@@ -564,18 +564,18 @@ public sealed class MainWindow : Window
         _nav.Children.Add(new Border { Height = 1, Background = C.Line, Margin = new(8, 10) });
         int dl = Downloads.Instance.ActiveCount;
         _nav.Children.Add(NavItem("down", "دانلودها", DownloadsIndex, dl > 0 ? Fa.Digits(dl) : null));
-        int un = Api.Instance.Unread;
-        _nav.Children.Add(NavItem("bell", "اعلان‌ها", -1, un > 0 ? Fa.Digits(un) : null));
+        int unread = Api.Instance.Unread;
+        _nav.Children.Add(NavItem("bell", "اعلان‌ها", -1, unread > 0 ? Fa.Digits(unread) : null));
         if (_bottomNav != null)
         {
             // The bottom items are rebuilt too, because their active state depends on _section.
-            // The _bottomNav check covers the first render inside Sidebar before it is assigned.
+            // The _bottomNav check covers a render before Sidebar has built the bottom items.
             _bottomNav.Children.Clear();
             _bottomNav.Children.Add(NavItem("gear", "تنظیمات", SettingsIndex));
             _bottomNav.Children.Add(NavItem("user", "پنل کاربری", PanelIndex));
         }
         _dlCount.Text = Fa.Digits(dl);
-        _dlBadge.IsVisible = dl > 0; _bellDot.IsVisible = un > 0;
+        _dlBadge.IsVisible = dl > 0; _bellDot.IsVisible = unread > 0;
     }
 
     void RenderUser()
@@ -784,11 +784,11 @@ public sealed class MainWindow : Window
     {
         Dispatcher.UIThread.Post(() =>
         {
-            var t = new Border { Background = new SolidColorBrush(Color.Parse("#F01E2233")), BorderBrush = C.Line2, BorderThickness = new(1), CornerRadius = new(14), Padding = new(18, 12), Child = U.T(msg, 13.5, FontWeight.SemiBold) };
-            t.BoxShadow = Avalonia.Media.BoxShadows.Parse("0 12 30 0 #99000000");
-            _toasts.Children.Add(t);
+            var toast = new Border { Background = new SolidColorBrush(Color.Parse("#F01E2233")), BorderBrush = C.Line2, BorderThickness = new(1), CornerRadius = new(14), Padding = new(18, 12), Child = U.T(msg, 13.5, FontWeight.SemiBold) };
+            toast.BoxShadow = Avalonia.Media.BoxShadows.Parse("0 12 30 0 #99000000");
+            _toasts.Children.Add(toast);
             // Each toast removes itself after 3.2s. Several toasts stack in the bottom panel.
-            DispatcherTimer.RunOnce(() => _toasts.Children.Remove(t), TimeSpan.FromSeconds(3.2));
+            DispatcherTimer.RunOnce(() => _toasts.Children.Remove(toast), TimeSpan.FromSeconds(3.2));
         });
     }
 
