@@ -107,7 +107,7 @@ public sealed class PlayerView : UserControl
                 // because native libvlc reads the process environment directly and may not see the
                 // managed copy.
                 Environment.SetEnvironmentVariable("VLC_PLUGIN_PATH", Path.Combine(root, "plugins"));
-                try { setenv("VLC_PLUGIN_PATH", Path.Combine(root, "plugins"), 1); } catch (Exception mex) { Log.Write("setenv: " + mex.Message); }
+                try { setenv("VLC_PLUGIN_PATH", Path.Combine(root, "plugins"), 1); } catch (Exception ex) { Log.Write("setenv: " + ex.Message); }
                 // libvlccore is loaded before libvlc because libvlc depends on it. Loading libvlc
                 // first can fail to resolve the dependency.
                 NativeLibrary.Load(Path.Combine(lib, "libvlccore.dylib"));   // dependencies first
@@ -148,7 +148,7 @@ public sealed class PlayerView : UserControl
             | Color.Parse(SubColors[Math.Clamp(s.GetInt("sub_color", 0), 0, SubColors.Length - 1)]).G << 8
             | Color.Parse(SubColors[Math.Clamp(s.GetInt("sub_color", 0), 0, SubColors.Length - 1)]).B;
         int pos = Math.Clamp(s.GetInt("sub_pos", 9), 0, 60);
-        var a = new List<string>
+        var args = new List<string>
         {
             $"--freetype-rel-fontsize={rel}",
             $"--freetype-color={color}",
@@ -159,14 +159,14 @@ public sealed class PlayerView : UserControl
         // box, and any other value (default 1) uses an outline with a shadow.
         switch (bgMode)
         {
-            case 0: a.Add("--freetype-outline-thickness=0"); a.Add("--freetype-shadow-opacity=0"); break;
-            case 2: a.Add("--freetype-outline-thickness=0"); a.Add("--freetype-shadow-opacity=0");
-                a.Add("--freetype-background-opacity=180"); a.Add("--freetype-background-color=0"); break;
-            default: a.Add("--freetype-outline-thickness=2"); a.Add("--freetype-shadow-opacity=200"); break;
+            case 0: args.Add("--freetype-outline-thickness=0"); args.Add("--freetype-shadow-opacity=0"); break;
+            case 2: args.Add("--freetype-outline-thickness=0"); args.Add("--freetype-shadow-opacity=0");
+                args.Add("--freetype-background-opacity=180"); args.Add("--freetype-background-color=0"); break;
+            default: args.Add("--freetype-outline-thickness=2"); args.Add("--freetype-shadow-opacity=200"); break;
         }
         // The args are joined with newlines because LibFor splits on '\n'. The string also serves
         // as the cache key and as the value compared against _style.
-        return string.Join("\n", a);
+        return string.Join("\n", args);
     }
     /// <summary>موتور VLC را در پس‌زمینه گرم می‌کند تا لحظهٔ پخش فوری شروع شود</summary>
     public static void Warm() => Task.Run(() =>
@@ -180,7 +180,7 @@ public sealed class PlayerView : UserControl
     MediaPlayer _mp = null!;
     LibVLC _vlc = null!;
     string _style = "";
-    Media _media = null!;
+    Media? _media;
     readonly Image _img;
     WriteableBitmap? _wb;
     IntPtr _buf;
@@ -188,10 +188,10 @@ public sealed class PlayerView : UserControl
     int _pending;
     int _srcH;
     readonly object _bufLock = new();
-    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoFormatCb _fmt;
-    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoCleanupCb _clean;
-    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoLockCb _lock;
-    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoDisplayCb _disp;
+    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoFormatCb _formatCb;
+    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoCleanupCb _cleanupCb;
+    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoLockCb _lockCb;
+    readonly LibVLCSharp.Shared.MediaPlayer.LibVLCVideoDisplayCb _displayCb;
     readonly Grid _ui;
     readonly Slider _seek = new() { Minimum = 0, Maximum = 1, FlowDirection = FlowDirection.LeftToRight };
     readonly TextBlock _cur = U.T("00:00", 13, FontWeight.Bold, null, false, 0, true),
@@ -277,7 +277,7 @@ public sealed class PlayerView : UserControl
         var oldMedia = _media;
         // The old media is detached from the field so that Start, called after the rebuild, does
         // not dispose it while the old player may still be using it.
-        _media = null!;
+        _media = null;
         int vol = old.Volume;
         _status.Text = "در حال بارگذاری…";
         // Stopping VLC can block, so it runs off the UI thread. The new player is built on the UI
@@ -332,10 +332,10 @@ public sealed class PlayerView : UserControl
         _req = req;
         // The delegates are stored in fields so the GC cannot collect them while native VLC still
         // holds function pointers to them; a collected delegate would crash on the next frame.
-        _fmt = Format;
-        _clean = Cleanup;
-        _lock = Lock;
-        _disp = Display;
+        _formatCb = Format;
+        _cleanupCb = Cleanup;
+        _lockCb = Lock;
+        _displayCb = Display;
         // The saved volume is used if present, otherwise the older volume_boost value, otherwise
         // 100.
         NewPlayer(Store.Instance.GetInt("volume", Store.Instance.GetInt("volume_boost", 100)));
@@ -430,8 +430,8 @@ public sealed class PlayerView : UserControl
         var mp = new MediaPlayer(_vlc);
         // Video is rendered through callbacks into our own bitmap instead of a native window, so
         // Avalonia overlays can draw on top of it.
-        mp.SetVideoFormatCallbacks(_fmt, _clean);
-        mp.SetVideoCallbacks(_lock, null, _disp);
+        mp.SetVideoFormatCallbacks(_formatCb, _cleanupCb);
+        mp.SetVideoCallbacks(_lockCb, null, _displayCb);
         mp.Volume = volume;
         mp.LengthChanged += (_, e) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
@@ -659,16 +659,16 @@ public sealed class PlayerView : UserControl
             ? new Regex(@"\b(fa|fas|per|farsi|persian)\b|فارسی", RegexOptions.IgnoreCase)
             : new Regex(@"\b(en|eng|english)\b", RegexOptions.IgnoreCase);
         foreach (var t in tracks)
-            if (want.IsMatch((t.Name ?? "").ToLowerInvariant())) return t.Id;
+            if (want.IsMatch(t.Name.ToLowerInvariant())) return t.Id;
         // an untagged single embedded track in a Persian copy is almost certainly Persian
-        if (lang == "fa" && tracks.Count == 1 && !Regex.IsMatch((tracks[0].Name ?? "").ToLowerInvariant(), @"\b(en|eng|english)\b"))
+        if (lang == "fa" && tracks.Count == 1 && !Regex.IsMatch(tracks[0].Name.ToLowerInvariant(), @"\b(en|eng|english)\b"))
             return tracks[0].Id;
         return -1;
     }
-    /// <summary>Embedded tracks usually appear only a moment after playback starts — pick one
-    /// that matches the chosen language when they show up (or directly if already available)</summary>
     bool _embChecked;
     string _embLang = "";   // when set, this language's subtitle comes from the file, rendered by VLC
+    /// <summary>Embedded tracks usually appear only a moment after playback starts — pick one
+    /// that matches the chosen language when they show up (or directly if already available)</summary>
     void CheckEmbedded()
     {
         // The check runs once per start: _embChecked is reset in Start and set only after tracks
@@ -784,11 +784,11 @@ public sealed class PlayerView : UserControl
         var bar = U.T(status, 12.5, color: _syncMsg.Length > 0 ? new SolidColorBrush(Color.Parse("#8CF5A0")) : C.Muted2, wrap: true);
         bar.TextAlignment = TextAlignment.Center;
         var btns = new Grid { ColumnDefinitions = new("*,8,*,8,Auto") };
-        var b1 = Mark(true);
-        var b2 = Mark(false); Grid.SetColumn(b2, 2);
+        var heardBtn = Mark(true);
+        var seenBtn = Mark(false); Grid.SetColumn(seenBtn, 2);
         var reset = U.Btn("بازنشانی", null, () => { SetDelay(0); _syncMsg = "تأخیر زیرنویس صفر شد"; RenderSync(); });
         reset.Opacity = _subDelay == 0 ? 0.45 : 1; Grid.SetColumn(reset, 4);
-        btns.Children.Add(b1); btns.Children.Add(b2); btns.Children.Add(reset);
+        btns.Children.Add(heardBtn); btns.Children.Add(seenBtn); btns.Children.Add(reset);
         _syncBox.Child = U.Col(10, head, bar, btns);
     }
     /// <summary>Renders subtitle cues sequenced from the audio clock, with our own styling</summary>
@@ -826,13 +826,13 @@ public sealed class PlayerView : UserControl
         _subBox.IsVisible = main.Length > 0 || second.Length > 0;
         _subTop.IsVisible = top.Length > 0;
     }
-    void StyleText(TextBlock t, double size, int color, int bg, bool fa)
+    void StyleText(TextBlock t, double size, int colorIndex, int bgMode, bool fa)
     {
         t.FontSize = size; t.FontWeight = FontWeight.Bold;
         t.FlowDirection = fa ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
-        t.Foreground = new SolidColorBrush(Color.Parse(SubColors[Math.Clamp(color, 0, SubColors.Length - 1)]));
+        t.Foreground = new SolidColorBrush(Color.Parse(SubColors[Math.Clamp(colorIndex, 0, SubColors.Length - 1)]));
         t.LineHeight = size * 1.4;
-        t.Effect = bg == 1 ? new DropShadowEffect { BlurRadius = 7, OffsetX = 0, OffsetY = 2, Color = Colors.Black, Opacity = 1 } : null;
+        t.Effect = bgMode == 1 ? new DropShadowEffect { BlurRadius = 7, OffsetX = 0, OffsetY = 2, Color = Colors.Black, Opacity = 1 } : null;
     }
     void StyleSubs()
     {
@@ -930,22 +930,22 @@ public sealed class PlayerView : UserControl
             col.Children.Add(U.Seg(["بدون", "سایه", "کادر تیره"], s.GetInt("sub_bg2", 1),
                 k => { s.Set("sub_bg2", k); StyleSubs(); }, 34));
             var delay = U.T(DelayText(), 12.5, FontWeight.Bold);
-            var dsl = new Slider { Minimum = -30, Maximum = 30, Value = Math.Clamp(_subDelay / 1000.0, -30, 30),
+            var delaySlider = new Slider { Minimum = -30, Maximum = 30, Value = Math.Clamp(_subDelay / 1000.0, -30, 30),
                 FlowDirection = FlowDirection.LeftToRight, TickFrequency = 0.5, IsSnapToTickEnabled = true };
-            dsl.PropertyChanged += (_, e) =>
+            delaySlider.PropertyChanged += (_, e) =>
             {
                 if (e.Property != RangeBase.ValueProperty) return;
                 // The slider works in seconds with 0.5 s snapping and SetDelay takes milliseconds,
                 // so the range is ±30 s even though SetDelay allows ±60 s.
-                SetDelay((long)(dsl.Value * 1000));
+                SetDelay((long)(delaySlider.Value * 1000));
                 delay.Text = DelayText();
             };
             var row = new Grid { ColumnDefinitions = new("Auto,*,Auto"), FlowDirection = FlowDirection.LeftToRight };
             row.Children.Add(U.IconBtn("min",
-                () => dsl.Value = Math.Max(-30, dsl.Value - 0.5), "زودتر", 32, 13));
-            Grid.SetColumn(dsl, 1); dsl.Margin = new Thickness(8, 0); row.Children.Add(dsl);
+                () => delaySlider.Value = Math.Max(-30, delaySlider.Value - 0.5), "زودتر", 32, 13));
+            Grid.SetColumn(delaySlider, 1); delaySlider.Margin = new Thickness(8, 0); row.Children.Add(delaySlider);
             var plus = U.IconBtn("plus",
-                () => dsl.Value = Math.Min(30, dsl.Value + 0.5), "دیرتر", 32, 13);
+                () => delaySlider.Value = Math.Min(30, delaySlider.Value + 0.5), "دیرتر", 32, 13);
             Grid.SetColumn(plus, 2); row.Children.Add(plus);
             col.Children.Add(U.Col(2, U.Bar(U.T("هماهنگی زمان", 12.5, color: C.Muted2), delay, 12), row));
             col.Children.Add(MenuItem("هماهنگی زیرنویس (صدا شنیده شد / زیرنویس دیده شد)", false, ShowSync));
@@ -1226,7 +1226,7 @@ public sealed class PlayerView : UserControl
         var top = new Grid { ColumnDefinitions = new("Auto,*,Auto"), Margin = new Thickness(30, 40, 22, 0), VerticalAlignment = VerticalAlignment.Top };
         var actions = U.Row(10, _req.Film is { IsSeries: true } || _req.Film?.Versions.Count > 1
             ? U.Btn(_req.Film!.IsSeries ? "فصل و قسمت" : "نسخه‌ها", "list", () => TogglePanel("eps", ShowEpisodes), false, false)
-            : null!, U.Btn("زیرنویس", "cc", () => TogglePanel("sub", ShowSubPanel), false, false));
+            : null, U.Btn("زیرنویس", "cc", () => TogglePanel("sub", ShowSubPanel), false, false));
         Grid.SetColumn(actions, 2);
         top.Children.Add(actions);
         var titles = U.Col(2, _title, _sub);
@@ -1448,8 +1448,8 @@ public sealed class PlayerView : UserControl
             var eps = new WrapPanel();
             foreach (var ep in season.Episodes)
             {
-                int sn = season.Number, en = ep.Number;
-                bool cur = _req.Season == sn && _req.Episode == en;
+                int seasonNo = season.Number, episodeNo = ep.Number;
+                bool cur = _req.Season == seasonNo && _req.Episode == episodeNo;
                 // Episodes without any online link are dimmed and labelled as download only;
                 // clicking them still tries to build a request.
                 bool offline = ep.OnlineUrl.Length == 0 && ep.Online.Count == 0;
@@ -1464,17 +1464,17 @@ public sealed class PlayerView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Spacing = 0,
                         Children =
                         {
-                            U.T(Fa.Digits(en), 19, FontWeight.Black, C.White),
+                            U.T(Fa.Digits(episodeNo), 19, FontWeight.Black, C.White),
                             U.T(cur ? "در حال پخش" : "قسمت", 9.5, color: cur ? C.White : C.Muted),
                         },
                     },
                 };
                 foreach (var c in ((StackPanel)chip.Child).Children) c.HorizontalAlignment = HorizontalAlignment.Center;
-                string name = ep.Title.Length > 0 ? ep.Title : "قسمت " + Fa.Digits(en);
+                string name = ep.Title.Length > 0 ? ep.Title : "قسمت " + Fa.Digits(episodeNo);
                 eps.Children.Add(U.Click(chip, () =>
                 {
                     if (cur) { _subPanel.IsVisible = false; return; }   // already playing — just step out
-                    var req = PlayRequest.Build(f, sn, en);
+                    var req = PlayRequest.Build(f, seasonNo, episodeNo);
                     if (req != null) Switch(req); else Nav.Toast("لینک پخش این قسمت ثبت نشده.");
                 }, offline ? name + " (فقط دانلود)" : name));
             }
