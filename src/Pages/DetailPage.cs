@@ -75,12 +75,12 @@ namespace MelbeLix.Pages {
             RenderBox();
             var more = U.Col(14, U.H2("اطلاعات بیشتر و بازیگران"), About(f));
             var rel = f.Related.Count > 0 ? Cards.PosterRow("پیشنهادی", f.Related, "") : null;
-            var cm = U.Col(14, U.H2(f.TotalComments > 0 ? "نظرات (" + Fa.Digits(f.TotalComments) + ")" : "نظرات"), new CommentsView(f));
+            var comments = U.Col(14, U.H2(f.TotalComments > 0 ? "نظرات (" + Fa.Digits(f.TotalComments) + ")" : "نظرات"), new CommentsView(f));
 
             tabs.Add(("دانلود و تماشا", box));
             tabs.Add(("اطلاعات بیشتر", more));
             if (rel != null) tabs.Add(("پیشنهادی", rel));
-            tabs.Add((f.TotalComments > 0 ? "نظرات (" + Fa.Digits(f.TotalComments) + ")" : "نظرات", cm));
+            tabs.Add((f.TotalComments > 0 ? "نظرات (" + Fa.Digits(f.TotalComments) + ")" : "نظرات", comments));
 
             var bar = new WrapPanel();
             foreach (var (label, ct) in tabs) {
@@ -99,7 +99,7 @@ namespace MelbeLix.Pages {
                 Child = bar,
                 HorizontalAlignment = HorizontalAlignment.Left
             });
-            Body.Children.Add(box); Body.Children.Add(more); if (rel != null) Body.Children.Add(rel); Body.Children.Add(cm);
+            Body.Children.Add(box); Body.Children.Add(more); if (rel != null) Body.Children.Add(rel); Body.Children.Add(comments);
             _ = LoadExtra();
         }
 
@@ -247,7 +247,8 @@ namespace MelbeLix.Pages {
 
             string playLabel = f.IsSeries ? "پخش آنلاین" : "تماشای آنلاین";
             if (f.IsSeries && f.ResumeEpisode > 0) playLabel = "ادامه: فصل " + Fa.Digits(f.ResumeSeason) + " · قسمت " + Fa.Digits(f.ResumeEpisode);
-            // A movie resume point under 30 seconds is ignored, and the plain watch label is kept.
+            // A movie resume point of 30 seconds or less is ignored, and the plain watch label is
+            // kept.
             if (!f.IsSeries && ResumeAt > 30) playLabel = "ادامه از " + Fa.Time(TimeSpan.FromSeconds(ResumeAt));
 
             // Local toggle results override the fetched flags, so a rebuilt hero shows the state
@@ -415,8 +416,8 @@ namespace MelbeLix.Pages {
                     PostId = _f.Id, Title = item.Title, Subtitle = item.Subtitle, Url = item.File, IsLocal = true, Backdrop = _f.Cover
                 }), false, true, C.OkText, C.OkSoft, new SolidColorBrush(Color.Parse("#5934D399")));
             else if (item != null && item.Status is DlStatus.Running or DlStatus.Queued or DlStatus.Paused) {
-                string pct = item.Status == DlStatus.Paused ? "متوقف" : item.Status == DlStatus.Queued ? "در صف" : Fa.Digits((int)(item.Progress * 100)) + "٪";
-                b = U.Btn(label + " · " + pct, item.Status == DlStatus.Running ? "pause" : "play", () => {
+                string state = item.Status == DlStatus.Paused ? "متوقف" : item.Status == DlStatus.Queued ? "در صف" : Fa.Digits((int)(item.Progress * 100)) + "٪";
+                b = U.Btn(label + " · " + state, item.Status == DlStatus.Running ? "pause" : "play", () => {
                     if (item.Status == DlStatus.Running) Downloads.Instance.Pause(item); else Downloads.Instance.Resume(item);
                     RenderBox();
                 }, false, true, null, C.Grad(1, 0, 0, 0, ("#1F5B6CFF", 0), ("#525B6CFF", Math.Max(0.01, item.Progress)), ("#0BFFFFFF", Math.Min(1, item.Progress + 0.001))),
@@ -439,7 +440,7 @@ namespace MelbeLix.Pages {
             var v = f.Versions[_version];
             bool first = true;
             foreach (var ln in v.Links) {
-                var (main, q2) = Fa.SplitQuality(ln.Quality);
+                var (main, other) = Fa.SplitQuality(ln.Quality);
                 var res = Regex.Match(main, "(2160|1080|720|480|4K)", RegexOptions.IgnoreCase).Value;
                 // The first link is marked as recommended only when there is more than one.
                 bool rec = first && v.Links.Count > 1; first = false;
@@ -450,11 +451,11 @@ namespace MelbeLix.Pages {
                 }.Where(x => x.Length > 0));
                 // File name and quality text are both checked, because the 10-bit marker may
                 // appear in either.
-                bool tenBit = TenBit(ln.Quality + " " + q2 + " " + ln.Url.Split('/').Last());
+                bool tenBit = TenBit(ln.Quality + " " + other + " " + ln.Url.Split('/').Last());
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
                 // 2160 and 4K are shown as 4K; a quality with no known resolution is labelled HD.
                 grid.Children.Add(ResBox(res.Length > 0 ? (res == "2160" || res.Equals("4K", StringComparison.OrdinalIgnoreCase) ? "4K" : res + "p") : "HD", rec, tenBit));
-                var col = U.Col(3, U.T(main + "   " + q2, 14.5, FontWeight.Bold, null, false, 1, true),
+                var col = U.Col(3, U.T(main + "   " + other, 14.5, FontWeight.Bold, null, false, 1, true),
                     U.T(sub, 12, FontWeight.Normal, C.Muted, false, 0, true));
                 Grid.SetColumn(col, 1); col.Margin = new Thickness(16, 0); col.VerticalAlignment = VerticalAlignment.Center;
                 grid.Children.Add(col);
@@ -494,12 +495,12 @@ namespace MelbeLix.Pages {
             var groups = new List<(string key, string ver, string q, string other, string size, bool subFa, List<(Episode e, DlLink ln)> eps)>();
             foreach (var e in sn.Episodes)
                 foreach (var ln in e.Links) {
-                    var (q, q2) = Fa.SplitQuality(ln.Quality);
+                    var (q, other) = Fa.SplitQuality(ln.Quality);
                     // Links with an empty quality are skipped and never shown.
                     if (q.Length == 0) continue;
                     string key = $"{sn.Number}|{e.Version}|{q}";
                     int i = groups.FindIndex(x => x.key == key);
-                    if (i < 0) { groups.Add((key, e.Version, q, q2, ln.Size.TrimStart('~'), e.SubFa.Length > 0, new List<(Episode, DlLink)>())); i = groups.Count - 1; }
+                    if (i < 0) { groups.Add((key, e.Version, q, other, ln.Size.TrimStart('~'), e.SubFa.Length > 0, new List<(Episode, DlLink)>())); i = groups.Count - 1; }
                     groups[i].eps.Add((e, ln));
                 }
             if (groups.Count == 0) { _box.Children.Add(U.Empty("down", "لینکی برای این فصل ثبت نشده.")); return; }

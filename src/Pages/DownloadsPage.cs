@@ -129,10 +129,10 @@ public sealed class DownloadsPage : PageBase
                 CornerRadius = new CornerRadius(8),
                 Background = r >= 1 ? C.Grad(0, 1, 0, 0, ("#1FA971", 0d), ("#34D399", 1d)) : C.Grad(0, 1, 0, 0, ("#4E5BEA", 0d), ("#8F9BFF", 1d))
             };
-            var b = new Panel { Height = 46 };
-            b.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = C.Soft2 });
-            b.Children.Add(bar);
-            var col = U.Col(4, b, U.T(Fa.Digits((int)(r * 100)) + "٪", 10.5, FontWeight.Normal, C.Muted));
+            var track = new Panel { Height = 46 };
+            track.Children.Add(new Border { CornerRadius = new CornerRadius(8), Background = C.Soft2 });
+            track.Children.Add(bar);
+            var col = U.Col(4, track, U.T(Fa.Digits((int)(r * 100)) + "٪", 10.5, FontWeight.Normal, C.Muted));
             ((TextBlock)col.Children[1]).HorizontalAlignment = HorizontalAlignment.Center;
             col.Margin = new Thickness(3, 0);
             Grid.SetColumn(col, i);
@@ -277,7 +277,7 @@ public sealed class SparkLine : Control
                 // samples and a width of 100, they sit at x = 100, 75, 50, 25 and 0, so the line
                 // always fills the width whatever the history length.
                 double x = w - i * w / (_v.Count - 1);
-                // Indexing from the end keeps i = 0 on the newest sample. Dividing by h - 4 rather
+                // Indexing from the end keeps i = 0 on the newest sample. Scaling by h - 4 rather
                 // than h leaves a small margin at the top, so the 2.2-wide stroke at the peak is
                 // not cut off.
                 double y = h - (_v[^(1 + i)] / max) * (h - 4);

@@ -311,7 +311,7 @@ public sealed class HomePage : PageBase, IBackdrop
 
         // The remove handler needs the outer panel, which is created later, so it is captured
         // through this variable.
-        var host = (Control?)null;
+        Control? host = null;
         var remove = U.IconBtn("x", async () =>
         {
             try

@@ -71,7 +71,7 @@ namespace MelbeLix.Pages
                             // failure is only shown as a toast. AfterSignIn() still runs, and it reopens
                             // CompleteProfile if the server still reports the account as
                             // incomplete.
-                            try { await Api.Instance.CompleteProfile("", "", "", rName.Text.Trim(), Fa.En(rPhone.Text.Trim())); } catch (Exception px) { Nav.Toast(px.Message); }
+                            try { await Api.Instance.CompleteProfile("", "", "", rName.Text.Trim(), Fa.En(rPhone.Text.Trim())); } catch (Exception ex) { Nav.Toast(ex.Message); }
                             await AfterSignIn(); return;
                     }
                 }
@@ -82,7 +82,7 @@ namespace MelbeLix.Pages
             // The handlers are wired once, outside Build. Build re-adds these same TextBox
             // instances on every rebuild, so wiring them there would stack up duplicate Run calls.
             // It also means typed text survives a mode switch.
-            foreach (var i in new[] { user, pass, phone, otp, code, rName, rUser, rMail, rPhone, rPass }) i.KeyDown += (s, e) => { if (e.Key == Key.Enter) Run(); };
+            foreach (var box in new[] { user, pass, phone, otp, code, rName, rUser, rMail, rPhone, rPass }) box.KeyDown += (s, e) => { if (e.Key == Key.Enter) Run(); };
 
             void Build()
             {
@@ -122,35 +122,35 @@ namespace MelbeLix.Pages
             try { if (acc == null) acc = await Api.Instance.Account(); } catch { acc = new System.Text.Json.Nodes.JsonObject(); }
             bool needUser = J.B(acc["need_username"]), needPass = J.B(acc["need_password"]);
             string oldEmail = J.S(acc["email"]);
-            string dnPre = J.S(acc["display_name"]);
+            string displayName = J.S(acc["display_name"]);
             // A display name that is only a phone number, such as "+989121234567" (six or more
             // digits, optional plus), is blanked so the user must type a real name.
-            if (Regex.IsMatch(dnPre, @"^\+?[0-9]{6,}$")) dnPre = ""; // نمایشی که خود شماره است نیاز به نام دارد
-            TextBox dn = U.Input("نام نمایشی (مثل علی رضایی)", dnPre, false);
-            TextBox u = U.Input("نام کاربری (انگلیسی)", "", false), m = U.Input("ایمیل", oldEmail, false), ph = U.Input("شماره موبایل", J.S(acc["phone"]), false), p = U.Input("رمز عبور (حداقل ۶ حرف)", "", true);
+            if (Regex.IsMatch(displayName, @"^\+?[0-9]{6,}$")) displayName = ""; // نمایشی که خود شماره است نیاز به نام دارد
+            TextBox nameBox = U.Input("نام نمایشی (مثل علی رضایی)", displayName, false);
+            TextBox userBox = U.Input("نام کاربری (انگلیسی)", "", false), emailBox = U.Input("ایمیل", oldEmail, false), phoneBox = U.Input("شماره موبایل", J.S(acc["phone"]), false), passBox = U.Input("رمز عبور (حداقل ۶ حرف)", "", true);
             TextBlock err = U.T("", 12.5, FontWeight.Normal, C.Bad, true);
             bool done = false;
-            var w = U.Col(12,
+            var form = U.Col(12,
                 U.T("تکمیل اطلاعات حساب", 19, FontWeight.Black, null),
                 U.T("حساب شما تازه ساخته شده؛ برای استفاده از اصل موویز این اطلاعات را کامل کنید.", 12.5, FontWeight.Normal, C.Muted2, true),
-                dn);
-            if (needUser) w.Children.Add(u);
-            w.Children.Add(m); w.Children.Add(ph);
-            if (needPass) w.Children.Add(p);
-            w.Children.Add(err);
-            w.Children.Add(U.Row(10,
+                nameBox);
+            if (needUser) form.Children.Add(userBox);
+            form.Children.Add(emailBox); form.Children.Add(phoneBox);
+            if (needPass) form.Children.Add(passBox);
+            form.Children.Add(err);
+            form.Children.Add(U.Row(10,
                 U.Btn("ذخیره و ادامه", "ok", async () =>
                 {
                     err.Text = "";
-                    if ((dn.Text ?? "").Trim().Length < 2) { err.Text = "نام نمایشی را بنویسید."; return; }
-                    if (needUser && (u.Text ?? "").Trim().Length < 3) { err.Text = "نام کاربری انگلیسی (حداقل ۳ حرف) را بنویسید."; return; }
-                    if ((m.Text ?? "").Trim().Length < 5) { err.Text = "ایمیل را بنویسید."; return; }
-                    if (needPass && (p.Text ?? "").Length < 6) { err.Text = "رمز عبور حداقل ۶ حرف باشد."; return; }
+                    if ((nameBox.Text ?? "").Trim().Length < 2) { err.Text = "نام نمایشی را بنویسید."; return; }
+                    if (needUser && (userBox.Text ?? "").Trim().Length < 3) { err.Text = "نام کاربری انگلیسی (حداقل ۳ حرف) را بنویسید."; return; }
+                    if ((emailBox.Text ?? "").Trim().Length < 5) { err.Text = "ایمیل را بنویسید."; return; }
+                    if (needPass && (passBox.Text ?? "").Length < 6) { err.Text = "رمز عبور حداقل ۶ حرف باشد."; return; }
                     try
                     {
                         // An email left unchanged is sent as an empty string. The username and
                         // password are sent only when the server asked for them.
-                        await Api.Instance.CompleteProfile(needUser ? u.Text.Trim() : "", (m.Text ?? "").Trim() == oldEmail ? "" : m.Text.Trim(), needPass ? p.Text : "", dn.Text.Trim(), Fa.En((ph.Text ?? "").Trim()));
+                        await Api.Instance.CompleteProfile(needUser ? userBox.Text.Trim() : "", (emailBox.Text ?? "").Trim() == oldEmail ? "" : emailBox.Text.Trim(), needPass ? passBox.Text : "", nameBox.Text.Trim(), Fa.En((phoneBox.Text ?? "").Trim()));
                         // The account is fetched again so that NeedsComplete reflects the saved
                         // data before the dialog is allowed to close.
                         await Api.Instance.Account();
@@ -164,7 +164,7 @@ namespace MelbeLix.Pages
                 U.Btn("خروج از حساب", "logout", () => { MainWindow.Instance.CloseDialog(); }, false, true)));
             // The lock is set once the dialog is shown (showing resets it) and cleared only after it
             // returns, so the dialog cannot be dismissed the usual way while it is open.
-            var shown = MainWindow.Instance.ShowDialog(w, 480);
+            var shown = MainWindow.Instance.ShowDialog(form, 480);
             MainWindow.Instance.DialogLocked = true; // بدون تکمیل اطلاعات بسته نشود
             await shown;
             MainWindow.Instance.DialogLocked = false;

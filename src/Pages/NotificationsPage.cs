@@ -58,12 +58,12 @@ public sealed class NotificationsPage : PageBase
                     if (unread) { try { await Api.Instance.NotifAction("read", new[] { id }); _ = Api.Instance.RefreshUnread(); } catch { } }
                     // The target is guessed from type, title and text together, lowercased, so
                     // either an English or a Persian keyword matches.
-                    var kind = (J.S(j["type"]) + " " + J.S(j["title"]) + " " + J.S(j["message"]) + " " + J.S(j["text"])).ToLowerInvariant();
-                    if (kind.Contains("ticket") || kind.Contains("تیکت"))
+                    var text = (J.S(j["type"]) + " " + J.S(j["title"]) + " " + J.S(j["message"]) + " " + J.S(j["text"])).ToLowerInvariant();
+                    if (text.Contains("ticket") || text.Contains("تیکت"))
                     {
                         // Takes the first number that follows the ticket word within 12 non-digit
                         // characters.
-                        var m = System.Text.RegularExpressions.Regex.Match(Fa.En(kind), @"(?:تیکت|ticket)[^0-9]{0,12}(\d+)");
+                        var m = System.Text.RegularExpressions.Regex.Match(Fa.En(text), @"(?:تیکت|ticket)[^0-9]{0,12}(\d+)");
                         // With no number in the text, ticket_id is used if positive, otherwise
                         // post_id.
                         var tid = m.Success ? int.Parse(m.Groups[1].Value) : (J.I(j["ticket_id"])>0 ? J.I(j["ticket_id"]) : postId);
@@ -72,7 +72,7 @@ public sealed class NotificationsPage : PageBase
                         try { var tickets = await Api.Instance.Tickets(); var jt = tickets.FirstOrDefault(x => J.I(x["id"]) == tid); MainWindow.Instance.Go(jt != null ? new TicketChatPage(jt, "") : new TicketsPage(), root: false, section: -2); }
                         catch { MainWindow.Instance.Go(new TicketsPage(), root: false, section: -2); }
                     }
-                    else if (kind.Contains("درخواست") || kind.Contains("request")) MainWindow.Instance.Go(new RequestsPage(), root: false, section: -2);
+                    else if (text.Contains("درخواست") || text.Contains("request")) MainWindow.Instance.Go(new RequestsPage(), root: false, section: -2);
                     else if (postId > 0) { Nav.Detail(postId); }
                 }));
             }
@@ -110,7 +110,7 @@ public sealed class CommentsView : StackPanel
                 // The text is cleared only on success, so a failed send keeps the draft.
                 box.Text = "";
             }
-            catch (System.Exception x) { Nav.Toast(x.Message); }
+            catch (System.Exception ex) { Nav.Toast(ex.Message); }
         }, true);
         return U.Glass(U.Col(10, box, U.Bar(spoiler, send)), new Avalonia.Thickness(16), 18);
     }
@@ -142,7 +142,7 @@ public sealed class CommentsView : StackPanel
                 list.Children.Add(more);
             }
         }
-        catch (System.Exception x) { list.Children.Remove(loading); list.Children.Add(U.T(x.Message, 13, FontWeight.Normal, C.Muted)); }
+        catch (System.Exception ex) { list.Children.Remove(loading); list.Children.Add(U.T(ex.Message, 13, FontWeight.Normal, C.Muted)); }
     }
     static Avalonia.Controls.Control VoteBox(Comment c)
     {
@@ -196,7 +196,7 @@ public sealed class CommentsView : StackPanel
                     // the store.
                     if (ok) { c.Likes = l; c.Dislikes = d; c.MyVote = vote; Store.Instance.Set("cv_" + c.Id, vote); Refresh(); }
                 }
-                catch (System.Exception x) { Nav.Toast(x.Message); }
+                catch (System.Exception ex) { Nav.Toast(ex.Message); }
                 finally { busy = false; }
             }, like ? "پسندیدم" : "نپسندیدم");
         }

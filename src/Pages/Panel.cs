@@ -99,8 +99,8 @@ public sealed class TicketsPage : PageBase
             if (items.Count == 0) { list.Children.Add(U.Empty("ticket", "هنوز تیکتی ندارید. سؤال یا مشکلی دارید؟ «تیکت جدید» بزنید.")); return; }
             foreach (var t in items)
             {
-                var (stText, stColor) = St(J.I(t["status"]));
-                var dep = Dep(J.S(t["department"]));
+                var (stText, stColor) = StatusStyle(J.I(t["status"]));
+                var dep = DepartmentName(J.S(t["department"]));
                 list.Children.Add(PanelUi.Row("chat", stColor, J.S(t["subject"]).Length > 0 ? J.S(t["subject"]) : J.S(t["title"]),
                     string.Join(" · ", new[] { dep, J.S(t["created_at"]) }.Where(x => x.Length > 0)),
                     PanelUi.Status(stText, stColor),
@@ -113,13 +113,13 @@ public sealed class TicketsPage : PageBase
     /// Returns an empty string when no department matches; the row subtitle then drops it, since
     /// empty parts are filtered before joining with " · ".
     /// </summary>
-    private string Dep(string id) => _deps.Where(d => J.S(d["ticket_dep_id"]) == id).Select(d => J.S(d["ticket_dep_name"])).FirstOrDefault() ?? "";
+    private string DepartmentName(string id) => _deps.Where(d => J.S(d["ticket_dep_id"]) == id).Select(d => J.S(d["ticket_dep_name"])).FirstOrDefault() ?? "";
 
     /// <summary>
     /// Any status outside 2–5, including 0, 1 or a missing value, falls through to the pending
     /// label and amber color.
     /// </summary>
-    private static (string, string) St(int s) => s switch
+    private static (string, string) StatusStyle(int s) => s switch
     {
         2 => ("پاسخ داده شده", "#3DDC97"), 3 => ("بسته شده", "#FF6B6B"),
         4 => ("در حال بررسی", "#8FB0FF"), 5 => ("از طرف مدیریت", "#B39CFF"),
@@ -172,8 +172,8 @@ public sealed class TicketChatPage : PageBase
     public TicketChatPage(JsonObject t, string dep)
     {
         var id = J.I(t["id"]);
-        // Status 3 is the closed state, matching the "بسته شده" entry in TicketsPage.St; a closed
-        // ticket gets a notice instead of the reply box.
+        // Status 3 is the closed state, matching the "بسته شده" entry in TicketsPage.StatusStyle; a
+        // closed ticket gets a notice instead of the reply box.
         bool closed = J.I(t["status"]) == 3;
         Body.Children.Add(Cards.PageTitle(J.S(t["subject"]).Length > 0 ? J.S(t["subject"]) : "تیکت"));
         if (dep.Length > 0) Body.Children.Add(U.T("بخش: " + dep, 13, FontWeight.Normal, C.Muted2));

@@ -102,10 +102,10 @@ public sealed class SearchPage : PageBase
     async Task BuildAdvanced()
     {
         _adv.Children.Clear();
-        JsonObject t;
+        JsonObject terms;
         try
         {
-            t = await Api.Instance.SearchTerms();
+            terms = await Api.Instance.SearchTerms();
         }
         catch
         {
@@ -114,7 +114,7 @@ public sealed class SearchPage : PageBase
         }
 
         List<(string Name, string Slug)> Terms(string key, bool id = false) =>
-            J.L(t[key]).Select(n => J.M(n))
+            J.L(terms[key]).Select(n => J.M(n))
                 .Select(x => (Name: J.S(x["term_name"]), Slug: id ? J.S(x["term_id"]) : J.S(x["term_slug"])))
                 .Where(x => x.Name.Length > 0).ToList();
 
@@ -145,7 +145,7 @@ public sealed class SearchPage : PageBase
         var scores = Terms("score").Where(x => !x.Name.Contains('_')).Select(x => (Name: "IMDb " + x.Name, Slug: x.Slug)).ToList();
         // The "default" sort key is mapped to an empty slug and dropped, because the prepended
         // "all" entry already stands for the default order.
-        var sorts = J.M(t["sort_options"]).Select(kv => (Name: J.S(kv.Value), Slug: kv.Key == "default" ? "" : kv.Key)).Where(x => x.Slug.Length > 0).ToList();
+        var sorts = J.M(terms["sort_options"]).Select(kv => (Name: J.S(kv.Value), Slug: kv.Key == "default" ? "" : kv.Key)).Where(x => x.Slug.Length > 0).ToList();
         var grid = new Grid { ColumnDefinitions = new("*,*,*,*,*") };
         Control[] combos =
         [
@@ -161,7 +161,7 @@ public sealed class SearchPage : PageBase
             grid.Children.Add(combos[n]);
         }
         // سؤیچ‌های فیلتر
-        var sw = new WrapPanel();
+        var switches = new WrapPanel();
         (string Label, string Icon, Func<bool> Get, Action<bool> Set)[] toggles =
         [
             ("دوبله فارسی", "mic", () => _f.Dubbed, v => _f.Dubbed = v),
@@ -185,7 +185,7 @@ public sealed class SearchPage : PageBase
             }
 
             Refresh();
-            sw.Children.Add(U.Click(pill, () =>
+            switches.Children.Add(U.Click(pill, () =>
             {
                 set(!get());
                 Refresh();
@@ -197,7 +197,7 @@ public sealed class SearchPage : PageBase
         // typed text and an open panel.
         var actions = U.Row(10, U.Btn("پاک کردن همه", "x", () => MainWindow.Instance.Go(new SearchPage(_box.Text ?? "", new Filters { Type = _f.Type }, _type, true), true, 1)), U.Btn("نمایش نتایج", "search", Run, accent: true));
         var bottom = new Grid { ColumnDefinitions = new("*,Auto") };
-        bottom.Children.Add(sw);
+        bottom.Children.Add(switches);
         Grid.SetColumn(actions, 1);
         bottom.Children.Add(actions);
         var panel = new Border
@@ -262,11 +262,11 @@ public sealed class SearchPage : PageBase
                 var low = q.ToLowerInvariant();
                 for (var pg = 1; pg <= 8; pg++)
                 {
-                    var (pool, pm) = await Api.Instance.Archive(_f, pg);
+                    var (pool, pages) = await Api.Instance.Archive(_f, pg);
                     items.AddRange(pool.Where(p =>
                         (p.En + " " + p.FaTitle + " " + p.Name).ToLowerInvariant().Contains(low)));
                     // Stops early when the archive reports fewer pages than 8.
-                    if (pg >= pm) break;
+                    if (pg >= pages) break;
                 }
 
                 if (page > 1) items.Clear(); // همه در یک صفحه نشان داده شده‌اند
