@@ -64,8 +64,8 @@ public sealed class ArchivePage : PageBase
     {
         if (_busy || _page >= _max) return;
         _busy = true;
-        Control ld = U.Loading();
-        _more.Children.Add(ld);
+        Control loading = U.Loading();
+        _more.Children.Add(loading);
         var sort = _f.Sort;
         var page = _page;
         // A sort picked while this page loaded cleared the grid and was turned away as busy: the
@@ -98,7 +98,7 @@ public sealed class ArchivePage : PageBase
         // and paging can continue.
         finally
         {
-            _more.Children.Remove(ld);
+            _more.Children.Remove(loading);
             _busy = false;
             if (Stale()) _ = More();
         }

@@ -18,7 +18,7 @@ public sealed class ArtistsPage : PageBase
     private readonly StackPanel _more = new();
     private int _page = 0;
     private string _q = "";
-    private bool _has = true;
+    private bool _hasMore = true;
     private bool _busy = false;
 
     public ArtistsPage()
@@ -35,14 +35,13 @@ public sealed class ArtistsPage : PageBase
             catch { return; }
             // A new query restarts paging from the first page and clears existing cards before
             // loading.
-            _q = (box.Text ?? "").Trim(); _page = 0; _has = true;
+            _q = (box.Text ?? "").Trim(); _page = 0; _hasMore = true;
             _grid.Children.Clear(); _more.Children.Clear(); _ = More();
         };
         Body.Children.Add(Cards.PageTitle("هنرمندان", box));
         Body.Children.Add(_grid);
         Body.Children.Add(_more);
-        var scroller = (ScrollViewer)Content!;
-        scroller.ScrollChanged += (s, e) =>
+        ((ScrollViewer)Content!).ScrollChanged += (s, e) =>
         {
             var sv = (ScrollViewer)s!;
             // Loads the next page once the view is within 600 pixels of the bottom; More ignores
@@ -54,9 +53,9 @@ public sealed class ArtistsPage : PageBase
     private async Task More()
     {
         // Guards against overlapping loads from repeated scroll events.
-        if (_busy || !_has) return;
+        if (_busy || !_hasMore) return;
         _busy = true;
-        var sp = Loading(); _more.Children.Add(sp);
+        var loading = Loading(); _more.Children.Add(loading);
         var q = _q;
         var page = _page;
         // The query may change while the request is in flight, or change and come back, which
@@ -66,16 +65,16 @@ public sealed class ArtistsPage : PageBase
         bool Stale() => q != _q || _page < page;
         try
         {
-            var (list, has) = await Api.Instance.Artists(q, page + 1);
+            var (list, hasMore) = await Api.Instance.Artists(q, page + 1);
             if (Stale()) return;
-            _page++; _has = has;
+            _page++; _hasMore = hasMore;
             foreach (var a in list) _grid.Children.Add(Card(a));
             // The empty message appears only when nothing at all has loaded for this query.
             if (_grid.Children.Count == 0)
                 _more.Children.Add(U.Empty("user", "هنرمندی پیدا نشد؛ نام هنرمند را انگلیسی بنویسید (مثل Brad Pitt)."));
         }
         catch (Exception e) { if (!Stale()) _more.Children.Add(U.T(e.Message, 13, color: C.Muted)); }
-        finally { _more.Children.Remove(sp); _busy = false; if (Stale()) _ = More(); }
+        finally { _more.Children.Remove(loading); _busy = false; if (Stale()) _ = More(); }
     }
     public static Control Card(JsonObject j)
     {

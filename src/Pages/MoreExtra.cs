@@ -41,7 +41,7 @@ namespace MelbeLix.Pages
                     // The cast assumes U.Glass returns a Border whose Child is the StackPanel
                     // built by U.Col. It centers the code, the countdown and the button row inside
                     // the card.
-                    foreach (var row in ((StackPanel)((Border)host.Children[^1]).Child).Children) row.HorizontalAlignment = HorizontalAlignment.Center;
+                    foreach (var child in ((StackPanel)((Border)host.Children[^1]).Child).Children) child.HorizontalAlignment = HorizontalAlignment.Center;
                     _timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                     // The label stays empty until the first tick, a second after the card appears.
                     // At zero the timer stops, so the count never goes below zero.
@@ -67,7 +67,7 @@ namespace MelbeLix.Pages
             var pass = U.Input("رمز عبور جدید (اختیاری)", "", password: true);
             var pass2 = U.Input("تکرار رمز جدید", "", password: true);
             var err = U.T("", 12.5, FontWeight.Normal, C.Bad, wrap: true);
-            var c = U.Col(12, U.T("نام نمایشی", 12.5, FontWeight.Normal, C.Muted2), name,
+            var form = U.Col(12, U.T("نام نمایشی", 12.5, FontWeight.Normal, C.Muted2), name,
                 U.T("ایمیل", 12.5, FontWeight.Normal, C.Muted2), email,
                 U.T("تغییر رمز", 12.5, FontWeight.Normal, C.Muted2), pass, pass2,
                 err,
@@ -95,9 +95,9 @@ namespace MelbeLix.Pages
                     catch (Exception ex) { err.Text = ex.Message; }
                 }, true, false)
             );
-            c.MaxWidth = 520;
-            c.HorizontalAlignment = HorizontalAlignment.Left;
-            Body.Children.Add(U.Glass(c, new Thickness(24), 22));
+            form.MaxWidth = 520;
+            form.HorizontalAlignment = HorizontalAlignment.Left;
+            Body.Children.Add(U.Glass(form, new Thickness(24), 22));
         }
     }
 

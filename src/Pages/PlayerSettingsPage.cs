@@ -55,13 +55,13 @@ public sealed class PlayerSettingsPage : PageBase
         Panel Swatches(string key, int def)
         {
             var row = Row(10);
-            for (int k = 0; k < Colors.Length; k++)
+            for (int k = 0; k < SubColors.Length; k++)
             {
                 int c = k;
                 bool on = s.GetInt(key, def) == c;
                 // c is copied per iteration so each click handler stores its own index rather than
                 // the final loop value.
-                row.Children.Add(Click(new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = new SolidColorBrush(Avalonia.Media.Color.Parse(Colors[c])), BorderBrush = on ? C.Accent : C.Line2, BorderThickness = new Thickness(on ? 3 : 1) }, () => { s.Set(key, c); Draw(host); }));
+                row.Children.Add(Click(new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = new SolidColorBrush(Avalonia.Media.Color.Parse(SubColors[c])), BorderBrush = on ? C.Accent : C.Line2, BorderThickness = new Thickness(on ? 3 : 1) }, () => { s.Set(key, c); Draw(host); }));
             }
             return row;
         }
@@ -81,28 +81,28 @@ public sealed class PlayerSettingsPage : PageBase
             Choice("sub_bg2", new[] { "بدون", "سایه", "کادر تیره" }, 1)));
 
         // An unrecognised stored speed falls back to index 0, the 0.75 option, not to "1".
-        var spd = new[] { "0.75", "1", "1.25", "1.5", "2" }; int speedSeg = Math.Max(0, System.Array.IndexOf(spd, s.Get("pref_speed", "1")));
-        ToggleSwitch ToggleP(string key, bool def) { var sw = new ToggleSwitch { IsChecked = s.GetBool(key, def), OnContent = "", OffContent = "" }; sw.IsCheckedChanged += (_, _) => s.Set(key, sw.IsChecked == true); return sw; }
+        var speeds = new[] { "0.75", "1", "1.25", "1.5", "2" }; int speedSeg = Math.Max(0, System.Array.IndexOf(speeds, s.Get("pref_speed", "1")));
+        ToggleSwitch PrefToggle(string key, bool def) { var sw = new ToggleSwitch { IsChecked = s.GetBool(key, def), OnContent = "", OffContent = "" }; sw.IsCheckedChanged += (_, _) => s.Set(key, sw.IsChecked == true); return sw; }
         host.Children.Add(SettSection("play", "پخش",
             HintTxt("سرعت پیش‌فرض"),
-            Seg(new[] { "۰٫۷۵×", "عادی", "۱٫۲۵×", "۱٫۵×", "۲×" }, speedSeg, k => s.Set("pref_speed", spd[k])),
-            Bar(T("پخش خودکار قسمت بعد", 14), ToggleP("autoplay_next", true), 12),
-            Bar(T("ادامه از جایی که ماندی", 14), ToggleP("resume", true), 12)));
+            Seg(new[] { "۰٫۷۵×", "عادی", "۱٫۲۵×", "۱٫۵×", "۲×" }, speedSeg, k => s.Set("pref_speed", speeds[k])),
+            Bar(T("پخش خودکار قسمت بعد", 14), PrefToggle("autoplay_next", true), 12),
+            Bar(T("ادامه از جایی که ماندی", 14), PrefToggle("resume", true), 12)));
 
         var save = Btn("ذخیره تنظیمات", "ok", async () => { Nav.Toast(await MelbeLix.Core.PlayerPrefs.Push() ? "ذخیره شد؛ در سایت و اپ موبایل هم اعمال می‌شود." : "روی این دستگاه ذخیره شد."); }, true);
         save.HorizontalAlignment = HorizontalAlignment.Left;
         host.Children.Add(save);
     }
 
-    static readonly string[] Colors = { "#FFFFFF", "#FFE135", "#7EE2FF", "#8CF5A0", "#FFB4D2" };
+    static readonly string[] SubColors = { "#FFFFFF", "#FFE135", "#7EE2FF", "#8CF5A0", "#FFB4D2" };
     void Preview()
     {
         var s = Store.Instance;
-        int layout = s.GetInt("sub_mode", 1), bg = s.GetInt("sub_bg2", 1);
+        int mode = s.GetInt("sub_mode", 1), bg = s.GetInt("sub_bg2", 1);
         TextBlock Line(string t, int color, double size, bool fa) => new TextBlock
         {
             Text = t, FontSize = size, FontWeight = FontWeight.Bold,
-            Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse(Colors[Math.Clamp(color, 0, 4)])),
+            Foreground = new SolidColorBrush(Avalonia.Media.Color.Parse(SubColors[Math.Clamp(color, 0, SubColors.Length - 1)])),
             FlowDirection = fa ? FlowDirection.RightToLeft : FlowDirection.LeftToRight, HorizontalAlignment = HorizontalAlignment.Center,
             Effect = bg == 1 ? new Avalonia.Media.DropShadowEffect { BlurRadius = 5, OffsetX = 0, OffsetY = 1.5, Color = Avalonia.Media.Colors.Black, Opacity = 1 } : null
         };
@@ -123,9 +123,9 @@ public sealed class PlayerSettingsPage : PageBase
         var bottom = new StackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(10, 0, 10, 8 + s.GetInt("sub_pos", 9) * 1.2) };
         var top = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(10, 12, 10, 0) };
         int dual = s.GetInt("sub_dual", 0);
-        if (layout == 1) bottom.Children.Add(Line("کجا داری میری؟", s.GetInt("sub_color", 0), fs, true));
-        else if (layout == 2) bottom.Children.Add(Line("Where are you going?", s.GetInt("sub_color", 0), fs, false));
-        else if (layout == 3)
+        if (mode == 1) bottom.Children.Add(Line("کجا داری میری؟", s.GetInt("sub_color", 0), fs, true));
+        else if (mode == 2) bottom.Children.Add(Line("Where are you going?", s.GetInt("sub_color", 0), fs, false));
+        else if (mode == 3)
         {
             int c1 = s.GetInt("sub_color", 0), c2 = s.GetInt("sub_color2", 1);
             // sub_dual 2 puts both lines at the bottom, 1 puts Persian on top, and any other value

@@ -51,17 +51,17 @@ public sealed class SchedulePage : PageBase
         {
             if (items.Count == 0) { _list.Children.Add(U.Empty("cal", "برای این روز سریالی ثبت نشده.")); return; }
             var grid = new AutoGrid();
-            foreach (var w in items)
+            foreach (var show in items)
             {
                 // The English name is used when present, otherwise the Persian name. The IMDb
                 // badge is hidden when the rating is empty or "0". Empty season or episode labels
                 // are left out of the joined line.
                 var card = U.Col(8,
-                    U.Img(w.Image, 320, 180, 16, 640, Stretch.UniformToFill),
-                    U.Bar(U.T(w.En.Length > 0 ? w.En : w.FaName, 14, FontWeight.Bold, null, false, 1, true), w.Imdb.Length > 0 && w.Imdb != "0" ? U.Imdb(w.Imdb) : null, 12),
-                    U.T(Fa.Digits(string.Join(" · ", new[] { w.SeasonLabel, w.EpLabel }.Where(s => s.Length > 0))), 12.5, FontWeight.Normal, C.Muted));
+                    U.Img(show.Image, 320, 180, 16, 640, Stretch.UniformToFill),
+                    U.Bar(U.T(show.En.Length > 0 ? show.En : show.FaName, 14, FontWeight.Bold, null, false, 1, true), show.Imdb.Length > 0 && show.Imdb != "0" ? U.Imdb(show.Imdb) : null, 12),
+                    U.T(Fa.Digits(string.Join(" · ", new[] { show.SeasonLabel, show.EpLabel }.Where(s => s.Length > 0))), 12.5, FontWeight.Normal, C.Muted));
                 card.Width = 320; card.Margin = new Thickness(0, 0, 18, 22);
-                grid.Children.Add(U.Click(card, () => Nav.Detail(w.Id)));
+                grid.Children.Add(U.Click(card, () => Nav.Detail(show.Id)));
             }
             _list.Children.Add(grid);
         }, _list);

@@ -29,7 +29,7 @@ public sealed class SettingsPage : UI.PageBase
                 var p = f.FirstOrDefault()?.TryGetLocalPath();
                 // Cancelling the picker, or picking a folder with no local path, leaves the folder
                 // unchanged.
-                if (!string.IsNullOrEmpty(p)) { Downloads.Instance.Folder = p!; Draw(); }
+                if (!string.IsNullOrEmpty(p)) { Downloads.Instance.Folder = p; Draw(); }
             }, false)),
             Row("speed", "اتصال هم‌زمان برای هر فایل", "بیشتر = سریع‌تر، مثل IDM", Seg("dl_connections", new[] { "۴", "۸", "۱۶" }, new[] { 4, 8, 16 }, 8)),
             Row("down", "دانلود هم‌زمان چند فایل", "", Seg("dl_parallel", new[] { "۱", "۲", "۳" }, new[] { 1, 2, 3 }, 2)),
@@ -62,7 +62,7 @@ public sealed class SettingsPage : UI.PageBase
         // Each Draw builds a new grid with two columns, so the cached mode is cleared. Without
         // this, ApplyCols would skip the first resize whenever the mode matched the old grid, and
         // a narrow window would keep two columns.
-        cur = null;
+        oneColumn = null;
         grid.SizeChanged += (_, e) => ApplyCols(e.NewSize.Width);
         Body.Children.Add(grid);
     }
@@ -122,8 +122,8 @@ public sealed class SettingsPage : UI.PageBase
         // The layout is rebuilt only when the mode flips. Every resize raises SizeChanged, and
         // without this check the column and row definitions would be replaced on each pixel of a
         // drag.
-        if (cur == one) return;
-        cur = one;
+        if (oneColumn == one) return;
+        oneColumn = one;
         grid.ColumnDefinitions = new ColumnDefinitions(one ? "*" : "*,*");
         Grid.SetColumn(right, one ? 0 : 1);
         // In one-column mode the playback column moves below the download and account column. It
@@ -133,7 +133,7 @@ public sealed class SettingsPage : UI.PageBase
         right.Margin = one ? new Avalonia.Thickness(0, 24, 0, 0) : new Avalonia.Thickness(22, 0, 0, 0);
     }
 
-    private bool? cur;
+    private bool? oneColumn;
     private Grid grid = null!;
     private StackPanel right = null!;
 }

@@ -99,7 +99,7 @@ public sealed class Top250Page : PageBase
             {
                 Render(first.items);
                 // Pages 2 onward are fetched one at a time, capped at page 13 or at the reported
-                // Total, whichever is smaller.
+                // page count, whichever is smaller.
                 for (int p = 2; p <= Math.Min(13, first.pages); p++)
                 {
                     // An empty page or any failed request ends the paging quietly, and the pages
