@@ -221,9 +221,9 @@ public sealed class PublicListsPage : PageBase
                 {
                     try
                     {
-                        var lj = J.M(await Api.Instance.Get("/mobile/v2/app_list", new() { ["id"] = id.ToString(), ["user_token"] = Session.Instance.Token }));
-                        var fs = J.L(lj["films"]).Select(PostCard.From).ToList();
-                        MainWindow.Instance.Go(new SimpleGridPage(name, fs, J.S(lj["desc"])));
+                        var list = J.M(await Api.Instance.Get("/mobile/v2/app_list", new() { ["id"] = id.ToString(), ["user_token"] = Session.Instance.Token }));
+                        var films = J.L(list["films"]).Select(PostCard.From).ToList();
+                        MainWindow.Instance.Go(new SimpleGridPage(name, films, J.S(list["desc"])));
                     }
                     catch (Exception e) { Nav.Toast(e.Message); }
                 }));
