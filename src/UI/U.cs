@@ -165,7 +165,7 @@ public static class U
     {
         // NaN is passed through so an unsized side stretches with the layout instead of taking a
         // fixed size.
-        var img = new Image { Stretch = stretch, Width = double.IsNaN(w) ? double.NaN : w, Height = double.IsNaN(h) ? double.NaN : h };
+        var img = new Image { Stretch = stretch, Width = w, Height = h };
         var box = new Border { Width = w, Height = h, CornerRadius = new CornerRadius(radius), ClipToBounds = true,
             Background = new SolidColorBrush(Color.Parse("#1A1C22")), Child = img };
         // Decode width defaults to twice the layout width, e.g. w = 180 gives 360 decoded pixels;
